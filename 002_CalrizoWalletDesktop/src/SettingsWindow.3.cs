@@ -196,9 +196,9 @@ internal sealed partial class SettingsWindow : Window
         var state = source.State switch
         {
             SourceState.Ready => Ui.Chip("Ready", ""),
-            SourceState.Unauthenticated => Ui.Chip("No key", "outline"),
+            SourceState.NeedsKey => Ui.Chip("No key", "outline"),
             SourceState.Unavailable => Ui.Chip("Unavailable", "outline"),
-            _ => Ui.Chip(source.State == SourceState.Missing ? "Not found" : "Failed", "ink")
+            _ => Ui.Chip(source.State == SourceState.NeedsModel ? "Not found" : "Failed", "ink")
         };
         return FoldRow(ModelLine(enabled, source.Name, "paid speech, your own key"), state, _openSources, "speech:" + source.Id,
             "SourceExpand-" + source.Id, source.Name, () => SpeechSourceDetails(source, description, extras));

@@ -101,20 +101,20 @@ public sealed class AgentCliSource : IAgentTextSource
             _lastError = $"exit code {result.ExitCode.ToString(CultureInfo.InvariantCulture)}";
             // Only the first line of the error output, masked, goes into the message.
             var said = Mask(result.Errors);
-            throw new TextSourceException($"the agent stopped with code {result.ExitCode.ToString(CultureInfo.InvariantCulture)}" + (said is { Length: > 0 } ? $": {said}" : ""), tokensUsed: true, neutral: true);
+            throw new TextSourceException($"the agent stopped with code {result.ExitCode.ToString(CultureInfo.InvariantCulture)}" + (said is { Length: > 0 } ? $": {said}" : ""), responseReceived: true);
         }
 
         var text = Parse(result.Output, out var input, out var output);
         if (text is null)
         {
             _lastError = "no answer";
-            throw new TextSourceException("the agent gave no answer", tokensUsed: true, neutral: true);
+            throw new TextSourceException("the agent gave no answer", responseReceived: true);
         }
 
         // Cleared on success so StateText stops reporting the last failure.
         _lastError = null;
         // Zero cost: the subscription is not charged per question.
-        return new TextAnswer(text, decimal.Zero, input, output, Program, Reasoned: false);
+        return new TextAnswer(text, decimal.Zero, input, output, Program);
     }
 
     /// <summary>

@@ -270,7 +270,7 @@ public sealed class CloudChatSource : ITextSource, IStreamingTextSource
                 estimate = fallback;
             var answer = Texts.CleanAnswer(settled.Text);
             // An empty answer still costs money, so the estimate travels with the exception.
-            if (answer.Length == 0) throw new TextSourceException("The service answered nothing", estimate, charged: true);
+            if (answer.Length == 0) throw new TextSourceException("The service answered nothing", estimate, responseReceived: true, drew: true);
             return new TextAnswer(answer, estimate, inputTokens, outputTokens,
                 Model + " · " + (ApiServices.Find(Service)?.Name ?? "API"));
         }
@@ -346,7 +346,7 @@ public sealed class CloudChatSource : ITextSource, IStreamingTextSource
             throw new TextSourceException(request.Choices == null
                     ? "The service answered nothing"
                     : "The service did not answer with one of the choices",
-                estimate, charged: true);
+                estimate, responseReceived: true, drew: true);
         return new TextAnswer(outcome, estimate, inputTokens, outputTokens,
             Model + " · " + (ApiServices.Find(Service)?.Name ?? "API"));
     }

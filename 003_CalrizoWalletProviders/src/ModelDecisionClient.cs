@@ -162,7 +162,9 @@ public sealed class ModelDecisionClient : IDecisionClient
                 ? "the model chosen to check requests could not be asked"
                 : ex.Message, ex.Cost ?? 0m, ex);
         }
-        catch (InvalidOperationException ex)
+        // A service that could not be reached or answered an error is a judge that could not be
+        // asked, which the guard reports as unavailable.
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException)
         {
             throw new DecisionException("the model chosen to check requests could not be asked: " + ex.Message, 0m, ex);
         }

@@ -95,7 +95,7 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
     /// </summary>
     public SourceState State => !string.IsNullOrWhiteSpace(UnavailableReason)
         ? SourceState.Unavailable
-        : string.IsNullOrWhiteSpace(Model) || Listed == false ? SourceState.Unconfigured : SourceState.Available;
+        : string.IsNullOrWhiteSpace(Model) || Listed == false ? SourceState.NeedsModel : SourceState.Ready;
 
     /// <summary>
     /// Up null reads as "ready when … runs" for both local and remote servers. Load state is shown
@@ -104,7 +104,7 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
     public string StateText => State switch
     {
         SourceState.Unavailable => $"unavailable: {UnavailableReason}",
-        SourceState.Unconfigured => string.IsNullOrWhiteSpace(Model) ? "no model chosen yet" : $"{RuntimeName} does not offer {Model}",
+        SourceState.NeedsModel => string.IsNullOrWhiteSpace(Model) ? "no model chosen yet" : $"{RuntimeName} does not offer {Model}",
         _ => Up == false
             ? $"{(_loopback ? RuntimeName : $"another computer ({_base.IdnHost})")} is not running"
             : Up == true && !_loopback
@@ -162,7 +162,7 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
             // Paid is always false here, so only a set thinking limit skips the retry. With that
             // limit the budget was chosen on purpose, and a bigger answer budget is not tried.
             if (Paid || ReasoningBudget(request) > 0)
-                throw new TextSourceException($"{RuntimeName} spent all its tokens on hidden reasoning; raise maxTokens", Refund: true);
+                throw new TextSourceException($"{RuntimeName} spent all its tokens on hidden reasoning; raise maxTokens", responseReceived: true, outOfTokens: true);
             (json, var second, finish) = await ChatAsync(request, useSchema: !_schemaBlocked, tokenFactor: 4, ct).ConfigureAwait(false);
             message = ChatCompletions.First(json)?["message"];
             text = AnswerOf(request, message);
@@ -170,13 +170,13 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
             // attempts are added.
             tokens = (tokens.Prompt + second.Prompt, tokens.Completion + second.Completion);
             if (text.Length == 0 && finish == "length" && !string.IsNullOrEmpty(ChatCompletions.Str(message?["reasoning_content"])))
-                throw new TextSourceException($"{RuntimeName} spent all its tokens on hidden reasoning; raise maxTokens", Refund: true);
+                throw new TextSourceException($"{RuntimeName} spent all its tokens on hidden reasoning; raise maxTokens", responseReceived: true, outOfTokens: true);
         }
         // With choices, an empty text means the reply matched none of them, because AnswerOf maps
         // a missing match to "".
         if (text.Length == 0)
             throw new TextSourceException(request.Choices == null ? $"{RuntimeName} answered nothing" : $"{RuntimeName} did not answer with one of the choices",
-                0m, ProviderAttempted: true, OutputContractRejected: true);
+                0m, responseReceived: true);
         return new TextAnswer(text, 0m, tokens.Prompt, tokens.Completion,
             $"{RuntimeName} · {Model} · {watch.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture)} s", false);
     }
@@ -219,7 +219,7 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
             return retried;
         }
         if (text.Length == 0)
-            throw new TextSourceException($"{RuntimeName} answered nothing", 0m, ProviderAttempted: true, OutputContractRejected: true);
+            throw new TextSourceException($"{RuntimeName} answered nothing", 0m, responseReceived: true);
         var (prompt, completion) = ChatCompletions.Tokens(read.Usage);
         return new TextAnswer(text, 0m, prompt, completion,
             $"{RuntimeName} · {Model} · {watch.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture)} s", false);

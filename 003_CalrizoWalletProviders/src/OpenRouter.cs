@@ -35,7 +35,7 @@ public static class Pkce
     /// which ExchangeAsync sends.
     /// </summary>
     public static string AuthUrl(string callbackUrl, string challenge, string state)
-        => "https://openrouter.ai/auth?callback_url=" + Uri.EscapeDataString(callbackUrl)
+        => new Uri(OpenRouterAddress.Root, "auth") + "?callback_url=" + Uri.EscapeDataString(callbackUrl)
          + "&code_challenge=" + Uri.EscapeDataString(challenge)
          + "&code_challenge_method=S256"
          + "&state=" + Uri.EscapeDataString(state);
@@ -78,7 +78,7 @@ public sealed class OpenRouterAuth : IDisposable
         _wait = wait;
 
         // https always; plain http only to loopback.
-        if (!Uri.TryCreate(string.IsNullOrWhiteSpace(exchangeUrl) ? "https://openrouter.ai/api/v1/auth/keys" : exchangeUrl.Trim(), UriKind.Absolute, out var exchange)
+        if (!Uri.TryCreate(string.IsNullOrWhiteSpace(exchangeUrl) ? OpenRouterAddress.Api + "/auth/keys" : exchangeUrl.Trim(), UriKind.Absolute, out var exchange)
             || string.IsNullOrWhiteSpace(exchange.Host)
             || (exchange.Scheme != Uri.UriSchemeHttps && (exchange.Scheme != Uri.UriSchemeHttp || !OpenAiCompatibleSource.IsLoopback(exchange.Host))))
         {

@@ -35,7 +35,7 @@ public sealed partial class OpenRouterCatalog : IModelCatalog
     {
         _http = http;
         _cachePath = cachePath;
-        _baseUrl = baseUrl ?? new Uri("https://openrouter.ai/");
+        _baseUrl = baseUrl ?? OpenRouterAddress.Root;
         LoadCache();
     }
 
@@ -115,11 +115,49 @@ public sealed partial class OpenRouterCatalog : IModelCatalog
             SaveCache(json);
             return true;
         }
-        catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException)
+        // The 30-second cap is a failure like any other; only the caller's own cancellation goes on up.
+        catch (Exception ex) when (ex is not OutOfMemoryException &&
+                                   (ex is not OperationCanceledException || !ct.IsCancellationRequested))
         {
             return false;
         }
     }
+
+    /// <summary>
+    /// The listing's data array as models. An entry without an id is skipped, and a missing name
+    /// is the id. Text that is not the listing's shape gives an empty list, not an error, so a bad
+    /// cache file or answer leaves the current list in place.
+    /// </summary>
+    internal static IReadOnlyList<CatalogModel> Parse(string json)
+    {
+        JsonNode? root;
+        try { root = JsonNode.Parse(json); }
+        catch (JsonException) { return []; }
+        if (root is not JsonObject listing || listing["data"] is not JsonArray data)
+            return [];
+        var models = new List<CatalogModel>(data.Count);
+        foreach (var item in data)
+        {
+            if (item is not JsonObject entry || Text(entry["id"]) is not { } id)
+                continue;
+            var architecture = entry["architecture"] as JsonObject;
+            var pricing = entry["pricing"] as JsonObject;
+            models.Add(new CatalogModel(
+                id,
+                Text(entry["name"]) ?? id,
+                (int)Math.Clamp(Whole(entry["context_length"]), 0, int.MaxValue),
+                Price(pricing?["prompt"]),
+                Price(pricing?["completion"]),
+                Whole(entry["created"]),
+                Words(architecture?["input_modalities"]),
+                Words(architecture?["output_modalities"])));
+        }
+        return models;
+    }
+
+    /// <summary>A whole number, or zero when the field is missing or not one.</summary>
+    private static long Whole(JsonNode? node) =>
+        node is JsonValue value && value.TryGetValue(out long number) ? number : 0;
 
     private static IReadOnlyList<string>? Words(JsonNode? node)
     {

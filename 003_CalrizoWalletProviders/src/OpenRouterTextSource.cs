@@ -50,7 +50,7 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
         _http = http; _key = key; _hasKey = hasKey;
         // A relative request URI is appended to the base path, so the host form cannot say
         // https://host/api/v1/... — that would replace the configured /api root, an openai.ts F9.
-        _baseUrl = baseUrl ?? new Uri("https://openrouter.ai/");
+        _baseUrl = baseUrl ?? OpenRouterAddress.Root;
     }
 
     /// <summary>The user's own words, which the catalogue keys on too — the reason "Llama 9" is
@@ -166,7 +166,7 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
         var knows = _refusesText;
         if (knows is not null)
             throw new TextSourceException(_displayModel + " " + knows + ": it is not asked for text",
-                0m, commits: false, inflight: false);
+                0m, providerCalled: false);
     }
 
     // GenerateAsync needs no model line: the request's Model is a test seam, never wired
@@ -263,10 +263,9 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
             drewPicture ? DrewInstead
             : ranOut ? _displayModel + " spent all its tokens on hidden reasoning; raise maxTokens"
             : request.Choices is null ? "OpenRouter answered nothing" : "OpenRouter did not answer with one of the choices",
-            cost, commits: true, inflight: true,
-            drewPicture: drewPicture,
-            emptyButSettled: ranOut && request.Choices is null);
-        return new TextAnswer(text, cost, tokensIn, tokensOut, Model + " · OpenRouter", DrewPicture: drewPicture);
+            cost, responseReceived: true, drew: true,
+            outOfTokens: ranOut && request.Choices is null);
+        return new TextAnswer(text, cost, tokensIn, tokensOut, Model + " · OpenRouter", Drew: drewPicture);
     }
 
     /// <summary>The same call as <see cref="GenerateAsync"/>, with the text handed on as it
@@ -332,10 +331,9 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
             drewPicture ? DrewInstead
             : ranOut ? _displayModel + " spent all its tokens on hidden reasoning; raise maxTokens"
             : "OpenRouter answered nothing",
-            cost, commits: true, inflight: true,
-            drewPicture: drewPicture,
-            emptyButSettled: ranOut);
-        return new TextAnswer(text, cost, tokensIn, tokensOut, Model + " · OpenRouter", DrewPicture: drewPicture);
+            cost, responseReceived: true, drew: true,
+            outOfTokens: ranOut);
+        return new TextAnswer(text, cost, tokensIn, tokensOut, Model + " · OpenRouter", Drew: drewPicture);
     }
 
     // OpenRouter gives a nano-banana edit and a text-only model the same shape. A picture
@@ -435,7 +433,7 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
             }
         // A 200 answer with no picture in it is not an answer to the request that was
         // signed: the caller learns exactly the fact it was charged for, and it is named.
-        if (pictures.Count == 0) throw new TextSourceException("OpenRouter answered no picture", cost, commits: true, inflight: true);
+        if (pictures.Count == 0) throw new TextSourceException("OpenRouter answered no picture", cost, responseReceived: true, drew: true);
         return new ImageAnswer(pictures, cost, Model + " · OpenRouter");
     }
 

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using Calrizo.Wallet.Guard;
 using Calrizo.Wallet.Registry;
 using Calrizo.Wallet.Secrets;
 using Calrizo.Wallet.Settings;
@@ -46,14 +47,18 @@ public sealed class SourceSet : IDisposable
     private readonly Func<string, CancellationToken, Task<IPAddress[]>> _resolveEndpoint;
     private readonly CancellationTokenSource _scans = new();
     private readonly bool _refreshCatalog;
+    private readonly string _agentFolder;
 
     public SourceSet(
         SettingsStore store,
         SecretStore secrets,
         HttpClient http,
         Func<string, CancellationToken, Task<IPAddress[]>>? endpointResolver = null,
-        string? catalogPath = null)
+        string? catalogPath = null,
+        string? agentFolder = null)
     {
+        // An agent runs in an empty folder of its own, so it has no files to read.
+        _agentFolder = agentFolder ?? Path.Combine(Path.GetTempPath(), "calrizo-agent");
         _store = store;
         _secrets = secrets;
         _resolveEndpoint = endpointResolver ?? ((host, ct) => Dns.GetHostAddressesAsync(host, ct));
@@ -197,6 +202,13 @@ public sealed class SourceSet : IDisposable
     public ITextSource? FindText(string id) => _text.FirstOrDefault(s => s.Id == id);
     public ISpeechSource? FindSpeech(string id) => _speech.FirstOrDefault(s => s.Id == id);
 
+    /// <summary>
+    /// The guard's judge when the visitor picked one of their own text sources (GuardService's
+    /// judge factory): that source asked through ModelDecisionClient. Null when no source has the id.
+    /// </summary>
+    public IDecisionClient? Judge(string sourceId, int maxInputChars) =>
+        FindText(sourceId) is { } source ? new ModelDecisionClient(source, maxInputChars) : null;
+
     /// <summary>Settings this app could not turn into a working source.</summary>
     public IReadOnlyList<InvalidTextSource> InvalidTextSources
     {
@@ -327,15 +339,21 @@ public sealed class SourceSet : IDisposable
 
     public ITextSource? CreateTextSource(SourceSetting setting, string? transientApiKey)
     {
-        if (setting.Kind is null || string.IsNullOrWhiteSpace(setting.Model))
+        if (setting.Kind is null)
             return null;
         string kind = setting.Kind.Trim().ToLowerInvariant();
+        // An agent's program runs on this computer: it needs no model name and no address.
+        if (kind == "agent")
+            return new AgentCliSource(new AgentCliSource.SourceSettingView(setting.Id, setting.Model, setting.Label,
+                setting.AgentFlavor ?? "", setting.AgentCommand ?? "", setting.AgentModel), _agentFolder);
+        if (string.IsNullOrWhiteSpace(setting.Model))
+            return null;
         // "api" uses the setting's endpoint, or else the service's BaseUrl. If both are missing,
         // the empty endpoint goes to EndpointPolicy.Check. Other kinds without an endpoint fall
         // back to the kind's default.
         string endpoint = kind switch
         {
-            "openrouter" => "https://openrouter.ai/api/v1",
+            "openrouter" => OpenRouterAddress.Api,
             "api" => setting.Endpoint?.Trim() is { Length: > 0 } apiEndpoint
                 ? apiEndpoint
                 : ApiServices.Find(setting.Service)?.BaseUrl ?? "",
@@ -352,9 +370,9 @@ public sealed class SourceSet : IDisposable
         ITextSource? source = kind switch
         {
             "lmstudio" or "ollama" =>
-                new OpenAiCompatibleSource(setting.Kind, setting.Model.Trim(), setting.Label, setting.Endpoint, TextHttp, null),
+                new OpenAiCompatibleSource(kind, setting.Model.Trim(), setting.Label, setting.Endpoint, TextHttp, null),
             "openai-compatible" when !string.IsNullOrWhiteSpace(setting.Endpoint) =>
-                new OpenAiCompatibleSource(setting.Kind, setting.Model.Trim(), setting.Label, setting.Endpoint, TextHttp, null),
+                new OpenAiCompatibleSource(kind, setting.Model.Trim(), setting.Label, setting.Endpoint, TextHttp, null),
             "openrouter" => new OpenRouterTextSource(
                 setting.Model.Trim(),
                 setting.Label,
@@ -399,7 +417,7 @@ public sealed class SourceSet : IDisposable
         if (!assessment.Allowed)
             throw new ArgumentException(assessment.Message);
         var source = new OpenAiCompatibleSpeechSource(
-            setting.Kind, setting.Model.Trim(), setting.Label, setting.Endpoint, setting.Languages, TextHttp);
+            kind, setting.Model.Trim(), setting.Label, setting.Endpoint, setting.Languages, TextHttp);
         if (setting.AddedByAgent && !setting.EndpointConfirmed)
             source.MarkUnavailable("waiting for visitor endpoint confirmation");
         return source;
@@ -417,13 +435,16 @@ public sealed class SourceSet : IDisposable
 
     private IEnumerable<(string Kind, string Endpoint)> AddedEndpoints() =>
         _store.Snapshot().Sources.Where(s =>
-                s.Enabled && s.Kind is "lmstudio" or "ollama" or "openai-compatible")
+                s.Enabled && Kind(s) is "lmstudio" or "ollama" or "openai-compatible")
             // Pre-arrival sources are loopback defaults. For an added source, keep
             // the name/address/port/transport ceiling until the exact host is
             // confirmed; otherwise the scanner could deliberately probe a link-
             // local default gateway or other exposed address.
             .Where(s => s.EndpointConfirmed || (!s.AddedByAgent && IsLoopbackEndpoint(s.Endpoint)))
-            .Select(s => (s.Kind!, ScannerEndpoint(s.Kind, s.Endpoint)));
+            .Select(s => (Kind(s), ScannerEndpoint(Kind(s), s.Endpoint)));
+
+    /// <summary>The kind as the sources are built with it: trimmed and lower case.</summary>
+    private static string Kind(SourceSetting setting) => setting.Kind?.Trim().ToLowerInvariant() ?? "";
 
     private static bool IsLoopbackEndpoint(string? endpoint)
     {
@@ -442,21 +463,22 @@ public sealed class SourceSet : IDisposable
         foreach (SourceSetting setting in settings.Sources.Where(s => s.Kind is not null))
         {
             if (setting.Kind!.Equals("openrouter", StringComparison.OrdinalIgnoreCase))
-                setting.Endpoint = "https://openrouter.ai/api/v1";
+                setting.Endpoint = OpenRouterAddress.Api;
             // Loopback endpoints that the user set up count as confirmed. Agent-added ones never
             // do.
             if (!setting.AddedByAgent && IsLoopbackEndpoint(setting.Endpoint))
                 setting.EndpointConfirmed = true;
         }
         (string OldId, string NewId)[] renames = [.. settings.Sources
-            .Where(s => s.Kind is not null && !string.IsNullOrWhiteSpace(s.Model))
+            // An agent keeps the id its program gave it (AgentPrograms.IdOf).
+            .Where(s => s.Kind is not null && !string.IsNullOrWhiteSpace(s.Model) && Kind(s) != "agent")
             .Select(s => (
                 s.Id,
                 s.Kind!.Equals("openrouter", StringComparison.OrdinalIgnoreCase)
                     ? "openrouter:" + s.Model!.Trim()
                     : s.Kind.Equals("api", StringComparison.OrdinalIgnoreCase)
                         ? SourceIds.Api(s.Service ?? "", s.Model!, s.Endpoint)
-                        : OpenAiCompatibleSource.MakeId(s.Kind, s.Model!, s.Endpoint, SkillOf(s))))
+                        : OpenAiCompatibleSource.MakeId(Kind(s), s.Model!, s.Endpoint, SkillOf(s))))
             .Where(pair => pair.Item1 != pair.Item2)];
         foreach ((string oldId, string newId) in renames)
         {
@@ -498,17 +520,19 @@ public sealed class SourceSet : IDisposable
     public async Task RefreshAsync(CancellationToken ct)
     {
         IReadOnlyList<RuntimeInfo> runtimes = await Scanner.ScanAsync(ct).ConfigureAwait(false);
-        await Catalog.RefreshAsync(ct, false).ConfigureAwait(false);
+        // Only a catalog kept on disk is refreshed; one made without a cache path is never fetched.
+        if (_refreshCatalog)
+            await Catalog.RefreshAsync(ct, false).ConfigureAwait(false);
         foreach (SourceSetting setting in _store.Snapshot().Sources)
         {
             if (setting is null || !setting.Enabled || setting.Kind is null || string.IsNullOrEmpty(setting.Model))
                 continue;
             // Matches the built source by its computed id or its stored id, because normalization
             // may not have renamed a setting whose new id collided.
-            string sourceId = OpenAiCompatibleSource.MakeId(setting.Kind, setting.Model, setting.Endpoint, SkillOf(setting));
-            string address = ScannerEndpoint(setting.Kind, setting.Endpoint);
+            string sourceId = OpenAiCompatibleSource.MakeId(Kind(setting), setting.Model, setting.Endpoint, SkillOf(setting));
+            string address = ScannerEndpoint(Kind(setting), setting.Endpoint);
             RuntimeInfo? runtime = runtimes.FirstOrDefault(r =>
-                r.Kind == setting.Kind && r.Endpoint.Equals(address, StringComparison.OrdinalIgnoreCase));
+                r.Kind == Kind(setting) && r.Endpoint.Equals(address, StringComparison.OrdinalIgnoreCase));
             bool running = runtime is not null && runtime.Running;
             // Up is null when the scan found no runtime for this address, meaning unknown, not
             // down. Listed is known only while the runtime is running.
@@ -559,7 +583,7 @@ public sealed class SourceSet : IDisposable
                 await RefreshAsync(ct).ConfigureAwait(false);
                 await Task.Delay(TimeSpan.FromSeconds(30), ct).ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }

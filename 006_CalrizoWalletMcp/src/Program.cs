@@ -265,7 +265,7 @@ internal sealed class StdioMcpServer
                 // cancellation the closed pipe is expected and retrying would ignore the cancel.
                 if (outcome.Failure == PipeCallFailure.Closed && !ct.IsCancellationRequested)
                 {
-                    Console.Error.WriteLine(outcome.Result["error"]?.GetValue<string>() ?? "The wallet connection ended; reconnecting.");
+                    Console.Error.WriteLine(outcome.Response["error"]?.GetValue<string>() ?? "The wallet connection ended; reconnecting.");
                     ConnectionAttempt attempt;
                     try
                     {
@@ -285,11 +285,11 @@ internal sealed class StdioMcpServer
                     if (wallet is null)
                         result = AgentPipeProtocol.Error("The wallet is not running. Open CALRIZO Agent wallet and try again; this bridge will not start it.");
                     else
-                        result = (await wallet.CallDetailedAsync(name, arguments, ct).ConfigureAwait(false)).Result;
+                        result = (await wallet.CallDetailedAsync(name, arguments, ct).ConfigureAwait(false)).Response;
                 }
                 else
                 {
-                    result = outcome.Result;
+                    result = outcome.Response;
                 }
             }
         }

@@ -216,14 +216,14 @@ public sealed partial class WalletEngine
         {
             foreach (var step in steps)
             {
-                if (step.Source.State != SourceState.Available) continue;
+                if (step.Source.State != SourceState.Ready) continue;
                 if (step.Source is not IWarmable warmable) return;
                 try
                 {
                     await WarmOnce(step.Source.Id,
                                    () => warmable.WarmAsync(language))
                           .ConfigureAwait(false);
-                    if (step.Source.State == SourceState.Available)
+                    if (step.Source.State == SourceState.Ready)
                         return;
                 }
                 catch (Exception e) when (e is not OutOfMemoryException) { }
@@ -287,7 +287,7 @@ public sealed partial class WalletEngine
         {
             foreach (var step in steps)
             {
-                if (step.Source.State != SourceState.Available) continue;
+                if (step.Source.State != SourceState.Ready) continue;
                 if (step.Source is not ITextSourceWarmable warmable) return;
                 try
                 {
@@ -298,7 +298,7 @@ public sealed partial class WalletEngine
                                              language,
                                              CancellationToken.None))
                           .ConfigureAwait(false);
-                    if (step.Source.State == SourceState.Available)
+                    if (step.Source.State == SourceState.Ready)
                         return;
                 }
                 catch (Exception e) when (e is not OutOfMemoryException) { }

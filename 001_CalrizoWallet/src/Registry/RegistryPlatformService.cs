@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Calrizo.Wallet.Configuration;
 using Calrizo.Wallet.Sources;
 
 namespace Calrizo.Wallet.Registry;
@@ -7,7 +6,7 @@ namespace Calrizo.Wallet.Registry;
 public sealed record RegistrySourceInfo(
     string Id,
     string Name,
-    string Kind,
+    string? Kind,
     string Model,
     string Endpoint,
     IReadOnlyList<string> Skills,
@@ -26,7 +25,7 @@ public sealed record RegistrySourceInfo(
 /// </summary>
 public sealed record RegistryChainInfo(
     string Skill,
-    string Language,
+    string? Language,
     IReadOnlyList<string> OrderedSourceIds);
 
 /// <summary>

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Calrizo.Wallet.Models;
-using Calrizo.Wallet.Services;
 
 namespace Calrizo.Wallet.Registry;
 

@@ -1,7 +1,5 @@
 using System.Text.RegularExpressions;
 using Calrizo.Wallet.Settings;
-using Calrizo.Core;
-using Calrizo.Wallet.Peers;
 
 namespace Calrizo.Wallet.Sources;
 

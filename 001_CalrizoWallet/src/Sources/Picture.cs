@@ -1,5 +1,4 @@
 using Calrizo.Wallet.Settings;
-using Calrizo.Core;
 
 namespace Calrizo.Wallet.Sources;
 

@@ -25,6 +25,9 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
     private readonly ConcurrentDictionary<string, (JsonNode? Id, string Type)> _pending =
         new(StringComparer.Ordinal);
 
+    // id (as JSON) → pictures still to come after its reply was relayed.
+    private readonly ConcurrentDictionary<string, int> _pictures = new(StringComparer.Ordinal);
+
     public async Task RunAsync(CancellationToken ct = default)
     {
         var forwards = new List<Task>();
@@ -123,15 +126,31 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
             {
                 var reply = await Framing.ReadAsync(wallet, 8 * 1024 * 1024, ct).ConfigureAwait(false);
                 if (reply is null) break; // wallet hung up
+                if (!Wire.TryPeek(reply, out var id, out var type)) continue;
+                // A reply's picture frames follow it under the same id; they pass until the last
+                // piece of the last picture, and none is over the browser's 1 MiB cap.
+                if (type == "image")
+                {
+                    if (_pictures.TryGetValue(Key(id), out var left) && reply.Length <= 1024 * 1024)
+                    {
+                        await WriteBrowserAsync(reply, ct).ConfigureAwait(false);
+                        if (LastPiece(reply) && left <= 1) _pictures.TryRemove(Key(id), out _);
+                        else if (LastPiece(reply)) _pictures[Key(id)] = left - 1;
+                    }
+                }
                 // Replies with no matching pending id are discarded.
-                if (Wire.TryPeek(reply, out var id, out _) && _pending.TryRemove(Key(id), out var request))
+                else if (_pending.TryRemove(Key(id), out var request))
                 {
                     // Replies over 1 MiB are replaced by the request type's fallback rather than
                     // relayed.
                     if (reply.Length > 1024 * 1024)
                         await AnswerAsync(id, Wire.Fallback(request.Type), ct)
                             .ConfigureAwait(false);
-                    else await WriteBrowserAsync(reply, ct).ConfigureAwait(false);
+                    else
+                    {
+                        await WriteBrowserAsync(reply, ct).ConfigureAwait(false);
+                        if (PicturesOf(reply) is > 0 and var count) _pictures[Key(id)] = count;
+                    }
                 }
             }
         }
@@ -145,6 +164,18 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
                     p.Type == "status" ? NotRunning() : Wire.Fallback(p.Type),
                     CancellationToken.None).ConfigureAwait(false);
     }
+
+    /// <summary>How many pictures a successful reply announces in its output.images.</summary>
+    private static int PicturesOf(byte[] reply) =>
+        JsonNode.Parse(reply)?["result"] is JsonObject result && result["ok"] is JsonValue ok
+        && ok.TryGetValue<bool>(out var succeeded) && succeeded && result["output"]?["images"] is JsonArray images
+            ? images.Count
+            : 0;
+
+    /// <summary>Whether a picture frame is its picture's last piece (seq + 1 == of).</summary>
+    private static bool LastPiece(byte[] frame) =>
+        JsonNode.Parse(frame) is JsonObject part && part["seq"] is JsonValue seq && part["of"] is JsonValue of
+        && seq.TryGetValue<int>(out var at) && of.TryGetValue<int>(out var all) && at + 1 >= all;
 
     private void Drop(Stream wallet)
     {

@@ -52,14 +52,20 @@ internal sealed class PipeConnector : IWalletConnector
         // The environment variable overrides the executable beside the host.
         var exe = Environment.GetEnvironmentVariable("CALRIZO_WALLET_EXE");
         if (string.IsNullOrWhiteSpace(exe))
-            exe = Path.Combine(AppContext.BaseDirectory, "Calrizo.Wallet.exe");
+            exe = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Calrizo.Wallet.exe" : "Calrizo.Wallet");
         if (!File.Exists(exe)) return false;
 
         // If the detached start fails on Windows, falls back to a shell start.
         if (OperatingSystem.IsWindows() && Native.StartDetached(exe, "--background")) return true;
         try
         {
-            var startInfo = new ProcessStartInfo(exe, "--background") { UseShellExecute = true };
+            // Elsewhere the wallet gets stdio of its own: it must not hold or write into the
+            // browser's channel, which is the host's stdin and stdout.
+            var own = !OperatingSystem.IsWindows();
+            var startInfo = new ProcessStartInfo(exe, "--background")
+            {
+                UseShellExecute = !own, RedirectStandardInput = own, RedirectStandardOutput = own, RedirectStandardError = own,
+            };
             // Only the handle is disposed here; the started process keeps running.
             using var started = Process.Start(startInfo);
             return started is not null;
