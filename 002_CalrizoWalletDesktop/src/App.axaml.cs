@@ -954,4 +954,33 @@ public partial class App : Application
             }
         });
     }
+
+    // ---- Theme factories ----------------------------------------------
+    // The brushes with a *Color key are made from that colour, so they stay in step with it; the
+    // rest are shades of the same palette. The three faces list a fallback for each system.
+    private object? BuildSign(IServiceProvider? _) => Paint("SignColor");
+    private object? BuildSignHover(IServiceProvider? _) => Paint(0xFF2B438F);
+    private object? BuildSignMuted(IServiceProvider? _) => Paint(0xFF6E7CA8);
+    private object? BuildSignal(IServiceProvider? _) => Paint("SignalColor");
+    private object? BuildSignalDeep(IServiceProvider? _) => Paint("SignalDeepColor");
+    private object? BuildSignalDark(IServiceProvider? _) => Paint("SignalDarkColor");
+    private object? BuildInk(IServiceProvider? _) => Paint("InkColor");
+    private object? BuildInk2(IServiceProvider? _) => Paint("Ink2Color");
+    private object? BuildMuted(IServiceProvider? _) => Paint("MutedColor");
+    private object? BuildRule(IServiceProvider? _) => Paint("RuleColor");
+    private object? BuildWinBar(IServiceProvider? _) => Paint("WinBarColor");
+    private object? BuildWinRule(IServiceProvider? _) => Paint("WinRuleColor");
+    private object? BuildField(IServiceProvider? _) => Paint("FieldColor");
+    private object? BuildEnamel(IServiceProvider? _) => Paint(0xFFFBFBFD);
+    private object? BuildConcourse(IServiceProvider? _) => Paint("ConcourseColor");
+    private object? BuildChipGrey(IServiceProvider? _) => Paint(0xFFE4E7EC);
+    private object? BuildBadgeGrey(IServiceProvider? _) => Paint(0xFF8A90A0);
+    private object? BuildDenyBorder(IServiceProvider? _) => Paint(0xFFB9BFCA);
+    private object? BuildOutline(IServiceProvider? _) => Paint(0xFFA3A9B6);
+    private object? BuildBody(IServiceProvider? _) => new FontFamily("Segoe UI, SF Pro Text, Noto Sans, DejaVu Sans");
+    private object? BuildSignFace(IServiceProvider? _) => new FontFamily("Bahnschrift, SF Pro Display, Noto Sans, DejaVu Sans");
+    private object? BuildMono(IServiceProvider? _) => new FontFamily("Cascadia Mono, Consolas, Menlo, DejaVu Sans Mono");
+
+    private IBrush Paint(string colorKey) => new Avalonia.Media.Immutable.ImmutableSolidColorBrush((Color)Resources[colorKey]!);
+    private static IBrush Paint(uint argb) => new Avalonia.Media.Immutable.ImmutableSolidColorBrush(argb);
 }

@@ -295,24 +295,24 @@ internal sealed class ConsentWindow : CornerWindow
 
     /// <summary>
     /// The result is set before the window closes, because Closed also offers a decline and only
-    /// the first TrySetResult counts. ShowLimits is true when there is no limits box or it is
-    /// ticked. RememberAnswer is true only with a ticked code box. Each model list is copied, so
+    /// the first TrySetResult counts. UseSiteLimits is true when there is no limits box or it is
+    /// ticked. CheckConfirmed is true only with a ticked code box. Each model list is copied, so
     /// ticks changed later do not alter the answer. Models is null when no section asks for models.
     /// </summary>
     private void Answer(bool allow)
     {
         // TrySetResult: the other way is the timer closing the window.
         _answer.TrySetResult(allow
-            ? new ConsentAnswer(IncludeSite: true,
+            ? new ConsentAnswer(Allow: true,
                 Budget: _budget,
                 AutoDecide: _model.AutoDecide,
                 LeftOff: _leftOff.ToList(),
                 Models: _picks.Count == 0 ? null
                     : _picks.ToDictionary(p => p.Key, p => (IReadOnlyList<string>)p.Value.Order.ToList(),
                         System.StringComparer.Ordinal),
-                ShowModelNames: _model.ShowModelNames,
-                ShowLimits: _siteLimits?.IsChecked != false,
-                RememberAnswer: _checkSame?.IsChecked == true)
+                ShowNames: _model.ShowModelNames,
+                UseSiteLimits: _siteLimits?.IsChecked != false,
+                CheckConfirmed: _checkSame?.IsChecked == true)
             : ConsentAnswer.Declined);
         // Close raises Closed. Its TrySetResult then finds the answer already set and does
         // nothing.
@@ -1583,7 +1583,7 @@ internal sealed class ConsentWindow : CornerWindow
         if (asked.CallSeconds is { } wait) differences.Add("waiting up to " + Number(wait) + " seconds for an answer (yours: " + Number(current.CallSeconds) + ")");
         if (asked.ParallelCalls is { } parallel) differences.Add(Number(parallel) + " questions at once (yours: " + Number(current.ParallelCalls) + ")");
         if (asked.CallsPerMinute is { } rate) differences.Add(Number(rate) + " questions a minute (yours: " + Number(current.CallsPerMinute) + ")");
-        // The box starts ticked, and Answer reads it as ShowLimits.
+        // The box starts ticked, and Answer reads it as UseSiteLimits.
         _siteLimits = new CheckBox
         {
             IsChecked = true,

@@ -25,6 +25,9 @@ sealed class LinuxAgentProcessInfo : IAgentProcessInfo
     [System.Runtime.InteropServices.DllImport("libc",SetLastError=true)]
     static extern long sysconf(int name);
 
+    int? IAgentProcessInfo.PeerProcessId(int socket) => PeerProcessId(socket);
+    ObservedAgentProcess? IAgentProcessInfo.Describe(int pid) => Describe(pid);
+
     internal static ObservedAgentProcess? Describe(int pid)
     {
         var image = ImagePath(pid);

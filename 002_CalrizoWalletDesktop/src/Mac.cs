@@ -8,6 +8,9 @@ namespace Calrizo.Wallet.Desktop;
 /// What a socket or PID is running, through libSystem
 internal sealed class MacAgentProcessInfo : IAgentProcessInfo
 {
+    int? IAgentProcessInfo.PeerProcessId(int socket) => PeerProcessId(socket);
+    ObservedAgentProcess? IAgentProcessInfo.Describe(int pid) => Describe(pid);
+
     /// <summary>
     /// Returns null when the program's image path cannot be read. The manager path is the parent's
     /// image path, and stays null when the parent is unknown or not positive.

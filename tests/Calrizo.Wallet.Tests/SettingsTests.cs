@@ -23,8 +23,8 @@ public class SettingsTests : IDisposable
             s.AddSite(new SiteRecord { Origin = "https://a.example", Status = SiteStatus.Blocked });
             s.Limits.SiteCallsPerDay = 7;
         });
-        var snapshot = store.Snapshot();
-        snapshot.Sites.Clear();
+        store.Snapshot().Sites.Clear();
+        Assert.Single(store.Read(s => s.Sites));
 
         var again = new SettingsStore(_home);
         Assert.Equal(1, changed);
@@ -71,6 +71,19 @@ public class SettingsTests : IDisposable
 
         Assert.Equal(steps, string.Join(" ", plan.Steps.Select(s => s.Source.Id + (s.AskFirst ? "?" : ""))));
         Assert.Equal(skipped, string.Join("; ", plan.Skipped.Select(s => s.Source.Id + ": " + s.Why)));
+    }
+
+    [Fact]
+    public void AnAddedSpeechSourceJoinsTheRouteBeforeTheBuiltInPaidOneOnce()
+    {
+        var settings = new WalletSettings();
+        settings.Sources.Add(new SourceSetting { Id = "whisper", Kind = "lmstudio", Skills = [Router.SpeechSkill] });
+
+        Assert.True(Router.EnsureDefaults(settings) & Router.EnsureSpeechChainFromSettings(settings));
+        Assert.False(Router.EnsureDefaults(settings) | Router.EnsureSpeechChainFromSettings(settings));
+        var speech = settings.Chains.Single(c => c.Skill == Router.SpeechSkill);
+        Assert.Equal(["whisper", Router.BuiltInSpeech], speech.Stops.Select(s => s.SourceId));
+        Assert.Empty(settings.Chains.Single(c => c.Skill == Router.TextSkill).Stops);
     }
 
     [Fact]

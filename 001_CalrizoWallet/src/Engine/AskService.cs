@@ -1,6 +1,4 @@
 using Calrizo.Wallet.Settings;
-using Calrizo.Wallet.Skills;
-using Calrizo.Wallet.Translate;
 
 namespace Calrizo.Wallet.Engine;
 

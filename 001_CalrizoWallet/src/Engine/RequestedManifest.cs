@@ -83,7 +83,7 @@ public sealed record RequestedModels(
                 .Where(any => any.Count > 0).Select(any => new ModelWish(any)).ToList()
             : [];
         return new RequestedModels(
-            RequestedManifest.Text(o["kind"]) is "agent" or "any" and var kind ? kind : "model",
+            RequestedManifest.Text(o["kind"]) is "agent" or "any" ? RequestedManifest.Text(o["kind"])! : "model",
             min,
             Math.Clamp(Number(o["max"]) ?? min, min, 8),
             o["byVendor"] is JsonValue v && v.TryGetValue<bool>(out var byVendor) && byVendor,

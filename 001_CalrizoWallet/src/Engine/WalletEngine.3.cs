@@ -61,8 +61,8 @@ public sealed partial class WalletEngine
             _store.Update(s =>
             {
                 var r = s.Sites.FirstOrDefault(x => x.Origin == origin);
-                (r ?? (s.AddSite(new SiteRecord { Origin = origin }), s.Sites.First(x => x.Origin == origin)).Item2)
-                    .UnseenAt = Now;
+                var held = r ?? (s.AddSite(new SiteRecord { Origin = origin }), s.Sites.First(x => x.Origin == origin)).Item2;
+                (held.UnseenAt, held.QuietRequests) = (Now, held.QuietRequests + 1);
             });
             Interlocked.Increment(ref _unseenQuiet);
             _ui.QuietRequest(origin);

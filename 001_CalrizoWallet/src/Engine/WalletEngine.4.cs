@@ -30,7 +30,7 @@ public sealed partial class WalletEngine
         var sources = sourceOverride ?? _sources;
         var route = Router.Plan(chain, sources, IsOn, language);
         bool IsOn(string id) => settings.IsOn(id);
-        string IdOf(ISpeechSource s) => s.Kind;
+        string IdOf(ISpeechSource s) => s.Id;
         var trail = new Route();
         foreach (var s in route.Skipped.Where(k => k.Why == "turned off")) trail.Add(IdOf(s.Source), $"{s.Source.Name}: turned off");
         var parameters = new JsonObject();
@@ -77,12 +77,12 @@ public sealed partial class WalletEngine
                 decision = check.Decision; reasons = check.Reasons.ToArray();
                 // Under the session lock, an allowed or warned call records its time and reserves
                 // the estimate, so concurrent calls in the same session see both.
-                if (decision is Decision.Allow or Decision.Warn)
+                if (decision is Decision.Allowed or Decision.Warn)
                 { session.CallTimes.Add(now); session.Spent += cost; }
             }
             finally { session.Gate.Release(); }
             var why = string.Join(", ", reasons.Select(r => r.Code).Distinct());
-            if (decision == Decision.Deny)
+            if (decision == Decision.Blocked)
             {
                 // A deny whose reasons are all "not-local" only rules out this source. Any other
                 // deny ends the whole call without trying later sources.
@@ -102,7 +102,7 @@ public sealed partial class WalletEngine
             if (step.AskFirst && !site.PaidAllowed)
             {
                 var answer = await AskPaidAsync(session, site, source.Name, cost, trail.All(), ct).ConfigureAwait(false);
-                if (answer == PaidAnswer.No)
+                if (answer == PaidAnswer.Refuse)
                 {
                     // The gate has already counted this cost, so a refusal has to hand it back.
                     await Unreserve(session, now, cost).ConfigureAwait(false);
@@ -118,6 +118,7 @@ public sealed partial class WalletEngine
             {
                 using var sourceCut = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 sourceCut.CancelAfter(SourceTimeout);
+                entry.ProviderCalled = true;
                 transcript = await source.TranscribeAsync(clip.Samples, language, sourceCut.Token).ConfigureAwait(false);
             }
             catch (Exception e)

@@ -189,8 +189,8 @@ public sealed partial class WalletEngine
         var settings = _store.Snapshot();
         var plan = Router.PlanText(chain, _textSources, id => SourceOn(settings, id), request.Language);
         var route = new Route();
-        foreach (var skipped in plan.Skipped)
-            route.Add(RouteKey(settings, skipped.Source), skipped.Source.Name + ": " + skipped.Why);
+        foreach (var skipped in plan.Skipped.Where(k => k.Why == "turned off"))
+            route.Add(RouteKey(settings, skipped.Source), skipped.Source.Name + ": turned off");
 
         string? stopReason = null;
         var totalCost = 0m;

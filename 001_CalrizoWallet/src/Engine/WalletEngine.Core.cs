@@ -99,7 +99,7 @@ public sealed partial class WalletEngine
     private JsonNode Done(ActivityEntry entry, string outcome, string? note, JsonNode? result = null)
     {
         entry.Outcome = outcome;
-        if (note != null) entry.Note = JoinNotes(entry.Note, note);
+        if (note != null) entry.Note = note;
         Log(entry);
         if (result != null) return result;
         // A blocked, declined or unanswered site hears what it hears when there is no wallet.

@@ -112,9 +112,19 @@ public sealed partial class WalletEngine : IOwnCalls
             Skills = new HashSet<string>(["text.generate", Router.SpeechSkill], StringComparer.Ordinal),
             Models = new Dictionary<string, IReadOnlyList<GrantedModel>>(),
             ExpiresAt = Now + SessionLength,
-            Budget = settings.Everywhere.AllowPaid ? Money.Parse(settings.Limits.DefaultSessionBudget, 0.20m) : 0m,
+            Budget = Money.Parse(settings.Limits.DefaultSessionBudget, 0.20m),
             Limits = TextLimits.For(null, settings.Limits),
         };
+    }
+
+    /// <summary>The wallet's route for the skill; without Everywhere's paid setting, its paid sources are left out.</summary>
+    private SkillChain OwnChain(string skill, string? language)
+    {
+        var settings = _store.Snapshot();
+        var chain = ChainFor(settings, skill, language);
+        if (settings.Everywhere.AllowPaid) return chain;
+        var paid = _sources.Where(s => s.Paid).Select(s => s.Id).Concat(_textSources.Where(s => s.Paid).Select(s => s.Id)).ToHashSet(StringComparer.Ordinal);
+        return new SkillChain { Skill = chain.Skill, Language = chain.Language, Stops = chain.Stops.Where(s => !paid.Contains(s.SourceId)).ToList() };
     }
 
     private SiteRecord OwnSite() => _store.Read(s => new SiteRecord
@@ -137,7 +147,7 @@ public sealed partial class WalletEngine : IOwnCalls
         }
         return await OwnAsync(entry, language, (session, site, hold, day, started) =>
             TranscribeAsync(session, Router.SpeechSkill, clip, clip.Seconds, site, hold, day.SitePerDay, day.WalletPerDay,
-                entry, started, ct, language), ct).ConfigureAwait(false);
+                entry, started, ct, language, OwnChain(Router.SpeechSkill, language)), ct).ConfigureAwait(false);
     }
 
     public async Task<OwnResult> GenerateAsync(IReadOnlyList<ChatMessage> messages, CancellationToken ct)
@@ -150,7 +160,7 @@ public sealed partial class WalletEngine : IOwnCalls
             if (chars > limits.InputChars)
                 return Failed(entry, "invalid", "text too long for the wallet: at most " + limits.InputChars + " characters", null, "limit");
             var request = new TextRequest(messages, limits.AnswerTokens);
-            var chain = ChainFor(_store.Snapshot(), "text.generate", null);
+            var chain = OwnChain("text.generate", null);
             var callsPerDay = _store.Read(s => s.Limits.SiteCallsPerDay);
             return await RouteTextAsync(entry, session, site, request, chain, [], callsPerDay, day, hold, started, ct).ConfigureAwait(false);
         }, ct).ConfigureAwait(false);
@@ -172,7 +182,8 @@ public sealed partial class WalletEngine : IOwnCalls
         {
             try
             {
-                answer = await call(session, site, hold, new DayLimits(Money.Parse(limits.SitePerDay, 0.20m), Money.Parse(limits.WalletPerDay, 1.00m)),
+                // The wallet's own calls have no site of their own: only the wallet's money per day holds them.
+                answer = await call(session, site, hold, new DayLimits(decimal.MaxValue, Money.Parse(limits.WalletPerDay, 1.00m)),
                     started).ConfigureAwait(false);
             }
             finally { ReleaseDaily(hold); }

@@ -273,7 +273,7 @@ public sealed partial class WalletEngine
         await session.Gate.WaitAsync(ct).ConfigureAwait(false);
         try { session.Budget = Math.Max(session.Budget, value); }
         finally { session.Gate.Release(); }
-        _store.Update(s => Site(s, session.Origin).Budget = Money.ToSpec(value));
+        if (session.Origin != OwnOrigin) _store.Update(s => Site(s, session.Origin).Budget = Money.ToSpec(value));
         site.Budget = Money.ToSpec(value);
         return true;
     }

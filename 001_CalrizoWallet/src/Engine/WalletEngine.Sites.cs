@@ -2,12 +2,13 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Calrizo.Wallet.Activity;
 using Calrizo.Wallet.Direct;
+using Calrizo.Wallet.Registry;
 using Calrizo.Wallet.Settings;
 using Calrizo.Wallet.Sources;
 
 namespace Calrizo.Wallet.Engine;
 
-public sealed partial class WalletEngine
+public sealed partial class WalletEngine : ISiteAdministration
 {
     // ---- The grant ---------------------------------------------------------------------
 
@@ -395,12 +396,18 @@ public sealed partial class WalletEngine
         EndSessions(origin);
     });
 
-    /// <summary>The site's limits (or the wallet's, for null) changed: open sessions take them at once.</summary>
+    /// <summary>The site's limits (or the wallet's, for null) changed: open sessions take them, and the site's budget, at once.</summary>
     public void LimitsChanged(string? origin)
     {
         var settings = _store.Snapshot();
         foreach (var session in _sessions.Values.Where(s => origin == null || s.Origin == origin))
-            session.Limits = TextLimits.For(settings.Site(session.Origin), settings.Limits);
+        {
+            var site = settings.Site(session.Origin);
+            session.Limits = TextLimits.For(site, settings.Limits);
+            session.Gate.Wait();
+            try { session.Budget = Money.Parse(site?.Budget, session.Budget); }
+            finally { session.Gate.Release(); }
+        }
     }
 
     /// <summary>The visitor looked at the Sites page: the quiet requests are seen.</summary>

@@ -342,7 +342,7 @@ public static class HotkeyRules
             return $"{hotkey} is a shortcut that Windows and most programs use (copy, paste, close and the like). Choose another combination.";
 
         if (other is { } sharedWith && sharedWith == hotkey)
-            return $"{hotkey} is already the hotkey of {(feature == EverywhereFeature.ClipboardClarify ? "dictation" : "the check of selected text")}. Each needs its own.";
+            return $"{hotkey} is already the hotkey of {(feature == EverywhereFeature.Check ? "dictation" : "the check of selected text")}. Each needs its own.";
 
         return null;
     }
@@ -351,13 +351,13 @@ public static class HotkeyRules
     public static string TakenMessage(Hotkey hotkey, EverywhereFeature feature, HotkeyProbeResult probe)
     {
         // The Windows detail is appended only when the probe gave a non-blank one.
-        var other = feature == EverywhereFeature.ClipboardClarify
+        var other = feature == EverywhereFeature.Check
             ? "another program"
             : "another program (a dictation program such as Handy, for example)";
 
         return
             $"{hotkey} is already used by {other}, so the wallet would fight with it. "
-            + $"Choose another combination for {(feature == EverywhereFeature.ClipboardClarify ? "the check" : "dictation")}, "
+            + $"Choose another combination for {(feature == EverywhereFeature.Check ? "the check" : "dictation")}, "
             + "or change the hotkey in that program."
             + (string.IsNullOrWhiteSpace(probe.Detail) ? "" : $" (Windows said: {probe.Detail})");
     }

@@ -129,7 +129,7 @@ public sealed class EverywhereService : IDisposable
         if (!on) return new FeatureStatus(FeatureState.Off);
 
         var validated = HotkeyRules.Validate(text, feature, otherText, _probe);
-        if (validated.Hotkey is not { } hotkey) return new FeatureStatus(FeatureState.Problem, validated.Error);
+        if (validated.Hotkey is not { } hotkey) return new FeatureStatus(FeatureState.Problem, validated.Problem);
 
         bindings[feature] = hotkey;
         return new FeatureStatus(FeatureState.On);

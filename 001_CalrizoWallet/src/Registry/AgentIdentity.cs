@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using Calrizo.Wallet.Sources;
 
 namespace Calrizo.Wallet.Registry;
 
@@ -64,10 +65,8 @@ public sealed record AgentIdentity(string Id, string Name, string? ObservedParen
     public static AgentIdentity From(string? helloName, ObservedAgentProcess? observed)
     {
         var parent = observed?.ParentPath;
-        var cleaned = new string((helloName ?? "").Where(c => !char.IsControl(c)).ToArray()).Trim();
-        if (cleaned.Length > 60) cleaned = cleaned[..60].TrimEnd() + "…";
-        var name = cleaned.Length > 0 ? cleaned
-            : parent is null ? "An unknown agent" : Path.GetFileNameWithoutExtension(parent.Replace('\\', '/'));
+        var name = SourceLabels.Clean(helloName)
+            ?? (parent is null ? "An unknown agent" : Path.GetFileNameWithoutExtension(parent.Replace('\\', '/')));
         var key = parent is null ? "unknown:" + name : "parent:" + (OperatingSystem.IsWindows() ? parent.ToLowerInvariant() : parent);
         var id = "agent-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16].ToLowerInvariant();
         return new AgentIdentity(id, name, parent, observed?.ImagePath, observed?.ProcessId);

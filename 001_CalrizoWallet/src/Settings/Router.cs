@@ -85,11 +85,6 @@ public static class Router
             settings.Chains.Add(chain);
             changed = true;
         }
-        if (settings.Everywhere.Actions.Count == 0)
-        {
-            settings.Everywhere.Actions = EverywhereSettings.DefaultActions();
-            changed = true;
-        }
         return changed;
     }
 
