@@ -12,12 +12,11 @@ using Calrizo.Wallet.Everywhere;
 namespace Calrizo.Wallet.Desktop;
 
 /// <summary>
-/// A small notice window shown while an Everywhere job runs: listening, revising, or a short
+/// A small notice window shown while an Everywhere job runs: listening, writing, or a short
 /// result. It never takes focus (ShowActivated is false and the window gets WS_EX_NOACTIVATE), and
 /// as a tool window it stays out of Alt+Tab. Errors stay up for eight seconds, other notices for
 /// three and a half.
 /// </summary>
-[SupportedOSPlatform("windows")]
 internal sealed class EverywhereIndicator : IIndicator
 {
     static readonly TimeSpan NoticeFor = TimeSpan.FromSeconds(3.5);
@@ -56,9 +55,9 @@ internal sealed class EverywhereIndicator : IIndicator
                 window.Draw(kind, text);
             }
 
-            // Error closes after 8 s and Cancelled after 3.5 s. Every other kind stays up until
+            // Error closes after 8 s and Notice after 3.5 s. Listening and Writing stay up until
             // Hide or the next Show.
-            if (kind is IndicatorKind.Error or IndicatorKind.Cancelled)
+            if (kind is IndicatorKind.Error or IndicatorKind.Notice)
             {
                 DispatcherTimer.RunOnce(
                     () =>
@@ -94,10 +93,10 @@ internal sealed class EverywhereIndicator : IIndicator
         private const int WsExNoActivate = 0x08000000;
         private const int WsExToolWindow = 0x00000080;
 
-        [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
+        [DllImport("user32.dll", EntryPoint = "GetWindowLongW"), SupportedOSPlatform("windows")]
         private static extern int GetWindowLong(nint window, int index);
 
-        [DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
+        [DllImport("user32.dll", EntryPoint = "SetWindowLongW"), SupportedOSPlatform("windows")]
         private static extern int SetWindowLong(nint window, int index, int value);
 
         private readonly Border _card;
@@ -121,9 +120,10 @@ internal sealed class EverywhereIndicator : IIndicator
             {
                 // The native handle exists only once the window is open. OR-ing keeps the existing
                 // style bits: WS_EX_NOACTIVATE stops clicks from taking focus, and
-                // WS_EX_TOOLWINDOW keeps the window off the taskbar and Alt+Tab.
+                // WS_EX_TOOLWINDOW keeps the window off the taskbar and Alt+Tab. Other systems have
+                // no user32, and ShowActivated alone keeps the focus where it is.
                 var handle = TryGetPlatformHandle();
-                if (handle is not null)
+                if (OperatingSystem.IsWindows() && handle is not null)
                 {
                     var style = GetWindowLong(handle.Handle, GwlExStyle);
                     SetWindowLong(handle.Handle, GwlExStyle, style | WsExNoActivate | WsExToolWindow);
@@ -133,12 +133,12 @@ internal sealed class EverywhereIndicator : IIndicator
 
         public void Draw(IndicatorKind kind, string text)
         {
-            // Cancelled and any other kind fall to the last arm. Only Listening and Revising carry
-            // the "Esc cancels" hint.
+            // Notice falls to the last arm. Only Listening and Writing carry the "Esc cancels" hint:
+            // Esc stops a recording and a write alike.
             var (icon, tone, hint) = kind switch
             {
                 IndicatorKind.Listening => ("M12,3 A3,3 0 0 1 15,6 L15,12 A3,3 0 0 1 9,12 L9,6 A3,3 0 0 1 12,3 Z M6,11 A6,6 0 0 0 18,11 M12,17 L12,21", "SignalDeep", "Esc cancels"),
-                IndicatorKind.Revising => ("M5,6 L19,6 M5,12 L19,12 M5,18 L14,18", "Sign", "Esc cancels"),
+                IndicatorKind.Writing => ("M5,6 L19,6 M5,12 L19,12 M5,18 L14,18", "Sign", "Esc cancels"),
                 IndicatorKind.Error => ("M6,6 L18,18 M18,6 L6,18", "SignalDeep", ""),
                 _ => ("M5,12 L10,17 L19,7", "Sign", "")
             };

@@ -246,7 +246,7 @@ internal sealed partial class SettingsWindow : Window
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
             _w.Ui.ShowInfo(new InfoModel("Updates",
-                "Could not open the browser. Go to https://downloads.example/wallet yourself."));
+                "Could not open the browser. Go to https://downloads.example/wallet yourself.", null, null));
         }
     }
 

@@ -24,7 +24,7 @@ internal sealed partial class SettingsWindow : Window
     /// </summary>
     private static Control ActivityDot(DateTimeOffset? last, out string when)
     {
-        var ago = last == null ? null : DateTimeOffset.Now - last.Value;
+        var ago = last == null ? (TimeSpan?)null : DateTimeOffset.Now - last.Value;
         var (color, state) = ago switch
         {
             { } a when a <= TimeSpan.FromMinutes(3) => ("#2e9d57", "active now"),
@@ -127,7 +127,7 @@ internal sealed partial class SettingsWindow : Window
                     Ui.Text(Vocabulary.SkillName(skill), "strong"),
                     Ui.Text(skill, "mono")));
             var openSessions = _w.Engine.ActiveSessions(site.Origin);
-            panel.Children.Add(Ui.Wrap($"Up to {Money.Show(Money.Parse(site.Budget))} per session · "
+            panel.Children.Add(Ui.Wrap($"Up to {Money.Show(Money.Parse(site.Budget, 0.20m))} per session · "
                 + $"paid fallback: {(site.PaidAllowed ? "allowed without asking" : "asks first")}"
                 + (openSessions > 0 ? $" · {openSessions.ToString(CultureInfo.InvariantCulture)} open session{(openSessions == 1 ? "" : "s")}" : ""), "muted"));
             // The block shows when the site is directly connected, paired, or both. The text then
@@ -258,7 +258,7 @@ internal sealed partial class SettingsWindow : Window
         Head(page, "My models", "The programs that run your models, and your keys. The site never learns which one answered, and a key goes only to its own provider. "
             + Secrets.SecretProtectors.StorageSentence
             + " Add a model that runs on this PC (or on a home server), or one behind your own key: a short wizard tests it before it changes your route. Your own AI agents are on My agents.");
-        page.Children.Add(GetStartedCard());
+        page.Children.Add(GetStartedCard(sites: false));
 
         page.Children.Add(Ui.Button("Add a model", "allow", "AddModel", () => { _w.Ui.OpenAddModel(); }, "small"));
 

@@ -324,8 +324,8 @@ internal sealed partial class SettingsWindow : Window
                 // all speech sources.
                 var who = chain.Skill == "text.generate"
                     ? Router.ExplainText(Router.PlanText(ask,
-                        _w.Sources.Text, id => settings.Source(id).Enabled, language))
-                    : Router.Explain(Router.Plan(ask, _w.Sources.All, id => settings.Source(id).Enabled, language), language);
+                        _w.Sources.Text, settings.IsOn, language))
+                    : Router.Explain(Router.Plan(ask, _w.Sources.All, settings.IsOn, language), language);
                 manager.Children.Add(Ui.Wrap(label + ": " + who, "small"));
             }
             page.Children.Add(Ui.Box("manager", manager));

@@ -6,11 +6,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Calrizo.Wallet.Engine;
-using Calrizo.Wallet.Equipment;
 using Calrizo.Wallet.Registry;
 using Calrizo.Wallet.Settings;
 using Calrizo.Wallet.Sources;
-using Calrizo.Wallet.Voices;
 using Velopack;
 using Velopack.Sources;
 using Color = Avalonia.Media.Color;
@@ -185,7 +183,7 @@ internal sealed partial class SettingsWindow : Window
 				v => _w.Store.Update(s => s.Limits.SiteCallsPerDay = v), "LimitSiteCalls"))));
 
 		page.Children.Add(Section("Text, every site: size, length, wait"));
-		page.Children.Add(TextLimitsCard());
+		page.Children.Add(TextLimitsCard(null));
 		foreach (var site in withBudget)
 			SiteLimits(page, site, settings, now, false);
 	}

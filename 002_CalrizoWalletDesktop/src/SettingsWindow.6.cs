@@ -458,12 +458,12 @@ internal sealed partial class SettingsWindow
     /// <summary>Whether the feature is listening, and why not if it is not.</summary>
     private Control StatusLine(FeatureStatus status, string hotkey, string listening, string id)
     {
-        // Any state other than Listening or Unavailable is shown as starting. An Unavailable state
-        // with no message falls back to a fixed text.
+        // Any state other than On or Problem is shown as starting. A Problem state with no message
+        // falls back to a fixed text.
         var (message, tone) = status.State switch
         {
-            FeatureState.Listening => (hotkey + ": " + listening + ".", "muted"),
-            FeatureState.Unavailable => (status.Message ?? "The hotkey cannot be used.", "strong"),
+            FeatureState.On => (hotkey + ": " + listening + ".", "muted"),
+            FeatureState.Problem => (status.Message ?? "The hotkey cannot be used.", "strong"),
             _ => ("Starting…", "muted"),
         };
         var line = Ui.Wrap(message, tone, "small");
@@ -499,20 +499,19 @@ internal sealed partial class SettingsWindow
             // The box shows the text being checked, so a captured combination appears in it even
             // when it is rejected.
             box.Text = text;
-            var check = EverywhereSettings.CheckHotkey(text, other);
-            // A null Reason means the hotkey is accepted. The saved value is trimmed, and it is
-            // saved at once, without a separate save step.
-            if (check.Reason is null)
+            var check = HotkeyRules.Validate(text ?? "", feature, other, _w.HotkeyProbe);
+            // A hotkey means it is accepted. It is saved at once, written the wallet's way
+            // ("Shift+Ctrl+k" as "Ctrl+Shift+K"), without a separate save step.
+            if (check.Hotkey is { } hotkey)
             {
-                // This relies on CheckHotkey giving a Reason whenever the text is null.
-                save(text!.Trim());
-                message.Text = "Saved: " + text!.Trim() + ".";
+                save(hotkey.ToString());
+                message.Text = "Saved: " + hotkey + ".";
                 message.Classes.Remove("strong");
                 message.Classes.Add("muted");
             }
             else
             {
-                message.Text = check.Reason;
+                message.Text = check.Problem;
                 message.Classes.Remove("muted");
                 message.Classes.Add("strong");
             }

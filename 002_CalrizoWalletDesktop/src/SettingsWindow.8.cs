@@ -4,16 +4,13 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Calrizo.Wallet.Brokering;
 using Calrizo.Wallet.Engine;
-using Calrizo.Wallet.Formats;
 using Calrizo.Wallet.Guard;
 using Calrizo.Wallet.Providers;
 using Calrizo.Wallet.Registry;
 using Calrizo.Wallet.Secrets;
 using Calrizo.Wallet.Settings;
 using Calrizo.Wallet.Sources;
-using Calrizo.Wallet.Upgrades;
 using AutomationProperties = Avalonia.Automation.AutomationProperties;
 
 namespace Calrizo.Wallet.Desktop;

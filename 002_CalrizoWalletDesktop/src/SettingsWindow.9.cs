@@ -182,7 +182,7 @@ internal sealed partial class SettingsWindow : Window
         var snap = _w.Store.Snapshot();
         // Effective limits: the site's own where set, the shared ones otherwise. The site record
         // is read fresh from the snapshot, not taken from the argument.
-        var shown = TextLimits.ForSite(snap.Limits, site is null ? null : snap.Site(site.Origin));
+        var shown = TextLimits.For(site is null ? null : snap.Site(site.Origin), snap.Limits);
         // Automation ids differ between the shared card and each site's card.
         var scope = site is null ? "Text" : "SiteText-" + Host(site);
 
@@ -257,7 +257,7 @@ internal sealed partial class SettingsWindow : Window
         {
             // Only the fields Beyond returns set are offered. A null result means no
             // recommendation row.
-            var beyond = TextLimits.Beyond(shown, new RequestedLimits(
+            var beyond = Beyond(shown, new RequestedLimits(
                 request.InputChars,
                 request.AnswerTokens,
                 request.CallSeconds,
@@ -274,7 +274,7 @@ internal sealed partial class SettingsWindow : Window
                 if (beyond.CallsPerMinute is { } wantedRate) bits.Add(N(wantedRate) + " questions a minute");
 
                 var use = Ui.Button("Use these", "allow", "UseSiteLimits-" + Host(site),
-                    () => EditLimits(site, b => TextLimits.Take(b, beyond)), "small");
+                    () => EditLimits(site, b => Take(b, beyond)), "small");
 
                 var recommended = Ui.Wrap("The site recommends: " + string.Join(", ", bits) + ".", "strong");
                 AutomationProperties.SetAutomationId(recommended, "SiteRecommends-" + Host(site));
@@ -286,7 +286,7 @@ internal sealed partial class SettingsWindow : Window
             "Back to the defaults",
             "deny",
             "SiteTextLimitsReset-" + Host(site),
-            () => EditLimits(site, b => TextLimits.Clear(b)),
+            () => EditLimits(site, Clear),
             "small"));
 
         return Ui.Box("card", Ui.Column(10, rows.ToArray()));
@@ -323,7 +323,7 @@ internal sealed partial class SettingsWindow : Window
 
             // Choosing replaces the site's whole list for this skill.
             section.Children.Add(SiteModelGroup(offered, picked, chosen =>
-                _w.Store.Update(s => s.SiteRecord(site.Origin).Models[skill] = new SiteModels { SourceIds = chosen })));
+                _w.Engine.SetSiteModels(site.Origin, skill, chosen)));
 
             panel.Children.Add(section);
             shown = true;
@@ -343,7 +343,7 @@ internal sealed partial class SettingsWindow : Window
         var names = new CheckBox { Content = "The site sees the names of its models", IsChecked = site.ShowModelNames };
         AutomationProperties.SetAutomationId(names, "SiteShowNames-" + host);
         // Stored per site on each tick or untick.
-        names.IsCheckedChanged += (_, _) => _w.Store.Update(s => s.SiteRecord(site.Origin).ShowModelNames = names.IsChecked == true);
+        names.IsCheckedChanged += (_, _) => _w.Store.Update(s => s.Site(site.Origin)!.ShowModelNames = names.IsChecked == true);
 
         panel.Children.Add(names);
 
@@ -500,9 +500,9 @@ internal sealed partial class SettingsWindow : Window
     }
     private void WatchUpdates()
     {
-        _w.Updater.Changed += OnUpdateChanged;
+        _w.Updater.Changed += OnUpdaterChanged;
         // Unsubscribe on close, so the updater's event no longer holds or calls into this window.
-        Closed += (_, _) => _w.Updater.Changed -= OnUpdateChanged;
+        Closed += (_, _) => _w.Updater.Changed -= OnUpdaterChanged;
 
         // Render once now, since Changed reports only later changes.
         RenderUpdates();

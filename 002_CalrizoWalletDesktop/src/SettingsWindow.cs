@@ -73,7 +73,8 @@ internal sealed partial class SettingsWindow : Window
 
     // The features whose plain-words explanation is currently shown, one card per feature.
     private readonly HashSet<EverywhereFeature> _explaining = new();
-    private List<RegistryRuntimeInfo> _getStartedRuntimes = [];
+    // Null until the scan of this computer has answered; LocalSection starts the scan while it is null.
+    private List<RegistryRuntimeInfo>? _getStartedRuntimes;
     private bool _getStartedScanning;
     private int _getStartedScanNumber;
     private string? _getStartedNote;
@@ -267,7 +268,7 @@ internal sealed partial class SettingsWindow : Window
         // The offset is kept across a repaint of the same page: a background refresh should not
         // throw away where the person had scrolled.
         var spentToday = _w.Activity.Today(DateTimeOffset.UtcNow).Item1;
-        var limit = Money.Parse(_w.Store.Read(s => s.Limits.WalletPerDay));
+        var limit = Money.Parse(_w.Store.Read(s => s.Limits.WalletPerDay), 1.00m);
         _todayText.Text = Money.Show(spentToday) + " of " + Money.Show(limit);
         // A limit of zero shows an empty bar, because decimal division by zero throws. Spending
         // over the limit fills the bar and no further, e.g. 6 of 5 gives 1.
@@ -419,7 +420,7 @@ internal sealed partial class SettingsWindow : Window
         // A wallet with no path to a model gives every asking site the same answer; so the page
         // says so and puts the way into plain words first.
         if (!GetStarted.HasTextModel(_w.Store.Snapshot()))
-            page.Children.Add(GetStartedCard(initiallyOpen: true));
+            page.Children.Add(GetStartedCard(sites: true));
         page.Children.Add(ConnectByLinkRow());
         var sites = _w.Store.Snapshot().Sites
             .OrderByDescending(s => _w.Engine.LastSeen(s) ?? DateTimeOffset.MinValue)

@@ -20,6 +20,7 @@ public class RegistryTests : IDisposable
     private readonly ActivityLog _activity;
     private readonly SecretStore _secrets;
     private readonly Visitor _visitor = new();
+    private readonly RegistryPlatformService _registry;
     private readonly AgentPipeServer _server;
 
     public RegistryTests()
@@ -27,7 +28,7 @@ public class RegistryTests : IDisposable
         _store = new SettingsStore(_home);
         _activity = new ActivityLog(_home);
         _secrets = new SecretStore(Path.Combine(_home, "secrets.dat"), new LinuxSecretProtector(null, new MemoryKey()));
-        var registry = new RegistryPlatformService(_store, _secrets, _activity, new NoRuntimes(), () => [], () => [],
+        var registry = _registry = new RegistryPlatformService(_store, _secrets, _activity, new NoRuntimes(), () => [], () => [],
             (_, _) => null, _ => null, (host, _) => Task.FromResult(host == "models.example" ? new[] { IPAddress.Parse("192.168.1.20") } : []));
         _server = new AgentPipeServer(registry, _store, _activity, null, new Peer(), _visitor, _visitor, _visitor, Path.Combine(_home, "mcp.sock"));
         _server.Start();
@@ -94,6 +95,23 @@ public class RegistryTests : IDisposable
         Assert.Equal(confirmed, saved is { EndpointConfirmed: true, ConfirmedAddressClass: "private" });
         if (confirmed) Assert.True(EndpointPolicy.IsAllowedAtUse(IPAddress.Parse("192.168.1.30"), saved.ConfirmedAddressClass, saved.ConfirmedAddresses));
         if (confirmed) Assert.False(EndpointPolicy.IsAllowedAtUse(IPAddress.Loopback, saved.ConfirmedAddressClass, saved.ConfirmedAddresses));
+    }
+
+    [Fact]
+    public async Task TheVisitorsNewAddressForAnAgentsSourceBecomesTheirsAndKeepsItsPlaceInTheRoute()
+    {
+        _visitor.Answer = AgentConsentDecision.Allow;
+        var (_, call) = await ConnectAsync();
+        var id = (string)(await call("add_source", new() { ["kind"] = "lmstudio", ["model"] = "qwen3-8b" }))["source_id"];
+        Assert.True(_registry.SetOrder("text.generate", "en-GB", [id], RegistryPlatformService.Visitor).Ok);
+
+        var moved = _registry.UpdateSource(id, new(Endpoint: "http://192.168.1.9:1234/v1"), RegistryPlatformService.Visitor);
+
+        Assert.True(moved.Ok, moved.Message);
+        var source = _store.Snapshot().Source(moved.Id);
+        Assert.Equal((false, true, null), (source.AddedByAgent, source.EndpointConfirmed, source.ConfirmedAddressClass));
+        Assert.Equal([moved.Id], _registry.ListChains("text.generate").Single(c => c.Language == "en").OrderedSourceIds);
+        Assert.Empty(_visitor.Endpoints);
     }
 
     [Theory]

@@ -14,7 +14,7 @@ namespace Calrizo.Wallet.Engine;
 
 /// <summary>The prompt shown to the person holding the microphone when a site's request needs their say.</summary>
 public sealed record GuardPrompt(string Origin, string? Host, bool ForPurpose, string? Purpose,
-    string Request, IReadOnlyList<GuardFinding> Findings, string? Agent);
+    string? Request, IReadOnlyList<GuardFinding> Findings, string? Agent);
 
 public sealed partial class WalletEngine
 {

@@ -8,8 +8,6 @@ using Calrizo.Wallet.Guard;
 using Calrizo.Wallet.Protocol;
 using Calrizo.Wallet.Settings;
 using Calrizo.Wallet.Sources;
-using Gate = TalneBex.Gate;
-using Decision = TalneBex.Decision;
 
 namespace Calrizo.Wallet.Engine;
 
@@ -38,9 +36,10 @@ public sealed partial class WalletEngine
                 _ui.OpenSettings(Str(payload["page"]));
                 return new JsonObject { ["ok"] = true };
             case "request":
-                // Past the request rate the site gets its answer but nothing is written down.
-                return await BySiteAsync(message.Origin, Str(payload["via"]), message.UserActivation, Bool(payload["handed"]),
-                           Bool(payload["renewal"]), payload, ct, Str(payload["linkSession"])).ConfigureAwait(false)
+                // A page's own request never comes by a link: links reach BySiteAsync from the wallet's link
+                // handler. Past the request rate the site gets its answer but nothing is written down.
+                return await BySiteAsync(message.Origin, null, message.UserActivation, false, Bool(payload["renewal"]), payload, ct)
+                           .ConfigureAwait(false)
                        ?? new JsonObject { ["ok"] = false, ["error"] = "limit", ["message"] = "too many requests" };
             case "call":
                 return await CallAsync(message.Origin, payload, ct, pictures).ConfigureAwait(false);
@@ -90,7 +89,14 @@ public sealed partial class WalletEngine
         }
         try
         {
-            _store.Update(s => { if (s.Site(origin) is { } r) r.LastRequest = Now; });
+            // Use keeps a site from being paused as unused; written at most once a minute.
+            var now = Now;
+            _store.UpdateIfChanged(s =>
+            {
+                if (s.Site(origin) is not { } r || now - r.LastRequest < TimeSpan.FromMinutes(1)) return false;
+                r.LastRequest = now;
+                return true;
+            });
             return skill switch
             {
                 "text.generate" => await TextCallAsync(entry, session, site, payload, started, ct).ConfigureAwait(false),

@@ -232,17 +232,6 @@ public sealed partial class WalletEngine
         return ModelFit.Evaluate(facts, ModelIdOf(setting), skill, spec).Offered(ModelFit.DropsOnMismatch(spec, facts));
     }
 
-    private static string Place(ITextSource source) => source switch
-    {
-        IAgentTextSource => "your agent",
-        _ => source.ProviderKind switch
-        {
-            "local-model" => "this PC",
-            "home-server" => "your home server",
-            _ => "an API key",
-        },
-    };
-
     /// <summary>Where a speech source runs, in the settings' words.</summary>
     public static string Where(ISpeechSource source) => source.ProviderKind switch
     {

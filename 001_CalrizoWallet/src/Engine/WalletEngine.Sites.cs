@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Calrizo.Wallet.Activity;
 using Calrizo.Wallet.Direct;
+using Calrizo.Wallet.Guard;
 using Calrizo.Wallet.Registry;
 using Calrizo.Wallet.Settings;
 using Calrizo.Wallet.Sources;
@@ -200,17 +201,49 @@ public sealed partial class WalletEngine : ISiteAdministration
         var answer = await _ui.ShowConsentAsync(model, ct).ConfigureAwait(false);
         if (!answer.Allow || model.CheckRequired && !answer.CheckConfirmed)
         {
-            if (!ct.IsCancellationRequested) _store.Update(s => Site(s, origin).Status = SiteStatus.Declined);
+            // Saying no to what an allowed site asks anew leaves what it was allowed before.
+            if (!ct.IsCancellationRequested && site.Status != SiteStatus.Allowed) _store.Update(s => Site(s, origin).Status = SiteStatus.Declined);
             SitesChanged?.Invoke();
             return Done(entry, ct.IsCancellationRequested ? "closed" : "declined", answer.Allow ? "the check code was not confirmed" : null);
         }
 
         var skills = Fold(origin, asked, model, answer);
+        await AgentPurposeAsync(origin, host, asked, ct).ConfigureAwait(false);
         var grant = Grant(origin, asked, skills, answer.Budget);
         SitesChanged?.Invoke();
         if (grant is null) return Done(entry, "declined", "nothing asked was allowed");
         var warmed = await WarmBeforeResolveAsync(grant, host, true, ct).ConfigureAwait(false);
         return Done(entry, "allowed", "allowed " + string.Join(", ", grant.Skills.Order(StringComparer.Ordinal)) + Ready(warmed), grant.ToResult());
+    }
+
+    /// <summary>
+    /// A site that states a goal for the visitor's own agent gets the agent once the guard read the goal
+    /// and found nothing, or the visitor said yes to what it found; otherwise the agent is taken off the site.
+    /// </summary>
+    private async Task AgentPurposeAsync(string origin, string host, RequestedManifest asked, CancellationToken ct)
+    {
+        var settings = _store.Snapshot();
+        var site = settings.Site(origin);
+        var agents = site?.Models.SelectMany(m => m.SourceIds).Where(id => settings.Source(id)?.Kind == "agent").Distinct().ToList() ?? [];
+        if (asked.Goal is not { } goal || agents.Count == 0 || site!.AgentPurposeOk == true) return;
+        var (ok, trust) = (true, false);
+        if (_guard != null)
+        {
+            var verdict = await _guard.CheckPurposeAsync(origin, goal, string.Join(", ", AgentProfile.Abilities), ct).ConfigureAwait(false);
+            if (verdict.Outcome == GuardOutcome.Hold || verdict.Outcome == GuardOutcome.Unavailable && settings.Guard.StopWhenUnavailable)
+            {
+                var agent = _textSources.FirstOrDefault(t => t.Id == agents[0])?.Name ?? settings.Source(agents[0])?.Label ?? agents[0];
+                var answer = await _ui.AskGuardAsync(new GuardPrompt(origin, host, true, goal, null, verdict.Tripped, agent), ct).ConfigureAwait(false);
+                (ok, trust) = (answer is GuardAnswer.Allow or GuardAnswer.Trust, answer == GuardAnswer.Trust);
+            }
+        }
+        _store.Update(s =>
+        {
+            var r = Site(s, origin);
+            r.AgentPurposeOk = ok;
+            r.TrustAgentRequests |= trust;
+            if (!ok) r.Models.ForEach(m => m.SourceIds.RemoveAll(agents.Contains));
+        });
     }
 
     /// <summary>The visitor's answer into the site's record; the skills it may use now.</summary>
@@ -237,12 +270,14 @@ public sealed partial class WalletEngine : ISiteAdministration
             foreach (var (skill, ids) in answer.Models ?? new Dictionary<string, IReadOnlyList<string>>())
             {
                 if (!r.Skills.Contains(skill)) continue;
+                // A model found in OpenRouter's list on the panel joins My models now.
+                foreach (var id in ids.Where(id => id.StartsWith("openrouter:", StringComparison.Ordinal) && s.Source(id) == null))
+                    s.Sources.Add(new SourceSetting { Id = id, Kind = "openrouter", Model = id["openrouter:".Length..], Skills = [skill] });
+                Router.EnsureTextChainFromSettings(s);
                 var m = r.ModelsFor(skill);
                 if (m == null) r.Models.Add(m = new SiteModels { Skill = skill });
                 m.SourceIds = ids.Where(id => s.Source(id) != null).Distinct().ToList();
             }
-            if (asked.Goal != null && r.Models.SelectMany(m => m.SourceIds).Any(id => s.Source(id)?.Kind == "agent"))
-                r.AgentPurposeOk = true;
             if (asked.Limits is { } wanted)
             {
                 r.Asked = new AskedLimits

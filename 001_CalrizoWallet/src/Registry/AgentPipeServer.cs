@@ -150,8 +150,8 @@ public sealed class AgentPipeServer : IDisposable
             var access = Access(agent.Id);
             var answer = access is null
                 ? AgentPipeProtocol.Error("The visitor took back this agent's access to the wallet. Ask them to allow it again.")
-                : await HandleAsync(agent, Text(request, "operation") ?? "", request["arguments"] as JsonObject ?? [], access.Value, ct)
-                    .ConfigureAwait(false);
+                : await WhileConnectedAsync(pipe, ct, gone =>
+                    HandleAsync(agent, Text(request, "operation") ?? "", request["arguments"] as JsonObject ?? [], access.Value, gone)).ConfigureAwait(false);
             answer["id"] = requestId;
             await Framing.WriteAsync(pipe, AgentPipeProtocol.Serialize(answer), ct).ConfigureAwait(false);
             if (access is null) return;
@@ -161,6 +161,30 @@ public sealed class AgentPipeServer : IDisposable
                 _store.Update(s => { if (s.Agents.FirstOrDefault(a => a.Id == agent.Id) is { } r) r.LastUsed = lastUsed; });
             }
         }
+    }
+
+    /// <summary>
+    /// Runs work that may wait for the visitor. The bridge sends nothing while it waits for an
+    /// answer, so a read that ends means it left (or broke the protocol): the work's token is
+    /// cancelled, which closes any window it opened, and the connection is closed after it.
+    /// </summary>
+    private static async Task<T> WhileConnectedAsync<T>(Stream pipe, CancellationToken ct, Func<CancellationToken, Task<T>> work)
+    {
+        using var gone = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var watch = pipe.ReadAsync(new byte[1], gone.Token).AsTask();
+        _ = watch.ContinueWith(_ => { try { gone.Cancel(); } catch (ObjectDisposedException) { } }, TaskScheduler.Default);
+        T result;
+        try { result = await work(gone.Token).ConfigureAwait(false); }
+        finally
+        {
+            var left = watch.IsCompleted;
+            gone.Cancel();
+            var read = 0;
+            try { read = await watch.ConfigureAwait(false); }
+            catch (OperationCanceledException) { }
+            if (left || read != 0) throw new EndOfStreamException("The bridge left before the wallet answered.");
+        }
+        return result;
     }
 
     /// <summary>Null while the agent may not act; else whether it has Full access now.</summary>
@@ -182,25 +206,13 @@ public sealed class AgentPipeServer : IDisposable
             return null;
         }
 
-        // The bridge sends nothing until it has its answer, so a read that ends means it left
-        // (or broke the protocol): the question is closed and so is the connection.
         AgentConsentAnswer answer;
-        using (var gone = CancellationTokenSource.CreateLinkedTokenSource(ct))
+        try
         {
-            var watch = pipe.ReadAsync(new byte[1], gone.Token).AsTask();
-            _ = watch.ContinueWith(_ => { try { gone.Cancel(); } catch (ObjectDisposedException) { } }, TaskScheduler.Default);
-            try
-            {
-                answer = await _consent.AskAgentAsync(new AgentConsentModel(agent, false, !agent.ParentIsInterpreter), gone.Token).ConfigureAwait(false);
-            }
-            catch (RegistryPromptBusyException busy) { answer = new AgentConsentAnswer(AgentConsentDecision.Denied, false) { Error = busy.Message }; }
-            var left = watch.IsCompleted;
-            gone.Cancel();
-            var read = 0;
-            try { read = await watch.ConfigureAwait(false); }
-            catch (OperationCanceledException) { }
-            if (left || read != 0) throw new EndOfStreamException("The bridge left before the visitor answered.");
+            answer = await WhileConnectedAsync(pipe, ct, gone =>
+                _consent.AskAgentAsync(new AgentConsentModel(agent, false, !agent.ParentIsInterpreter), gone)).ConfigureAwait(false);
         }
+        catch (RegistryPromptBusyException busy) { answer = new AgentConsentAnswer(AgentConsentDecision.Denied, false) { Error = busy.Message }; }
 
         switch (answer.Decision)
         {
@@ -286,7 +298,7 @@ public sealed class AgentPipeServer : IDisposable
                 {
                     var id = Required(args, "source_id");
                     var key = Required(args, "key");
-                    if (false)
+                    if (!full)
                         return AgentPipeProtocol.Error("set_api_key needs Full access. Use request_api_key_entry instead: the visitor types the key in the wallet.");
                     return Result(await _registry.SetApiKeyAsync(id, key, actor, true).ConfigureAwait(false));
                 }

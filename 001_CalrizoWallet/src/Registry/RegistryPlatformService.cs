@@ -235,8 +235,7 @@ public sealed class RegistryPlatformService
                 foreach (var models in site.Models) models.SourceIds.Remove(id);
         });
         var keyGone = deleteSecret && SecretName(setting) is { } name && _secrets.Remove(name);
-        var name2 = setting.Label ?? setting.Model ?? id;
-        return Done(actor, "removed", "Removed " + name2 + (keyGone ? " and its saved key" : ""), id);
+        return Done(actor, "removed", "Removed " + (setting.Label ?? setting.Model ?? id) + (keyGone ? " and its saved key" : ""), id);
     }
 
     /// <summary>Turns a source on or off; a built-in one keeps its switch in a setting without a Kind.</summary>
