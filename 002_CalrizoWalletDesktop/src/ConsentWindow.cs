@@ -234,7 +234,7 @@ internal sealed class ConsentWindow : CornerWindow
         // Where the screen position of the pointer cannot be read,
         // it is worked out from the position in the window instead.
         int AtX(PointerEventArgs e) => ScreenArea.CursorX()
-            ?? PointToScreen(e.GetPosition(this)).X;
+            ?? this.PointToScreen(e.GetPosition(this)).X;
         grip.PointerPressed += (_, e) =>
         {
             // Only the left button starts a resize.
@@ -1528,8 +1528,9 @@ internal sealed class ConsentWindow : CornerWindow
     }
 
     /// <summary>
-    /// Whether the ticked models would satisfy the section, the same
-    /// way the planner decides it (ModelPlanner.Satisfies).
+    /// Whether the ticked models would satisfy the section: every model
+    /// the site requires is met by a ticked one, matched by name the way
+    /// the engine finds a required model missing.
     /// </summary>
     private static bool Satisfied(ModelPick pick)
     {
@@ -1537,7 +1538,8 @@ internal sealed class ConsentWindow : CornerWindow
         // from Known.
         var ids = pick.Order.Select(k => pick.Known[k].ModelId).ToList();
         // At least Min models must be ticked before the planner's rule is asked at all.
-        return pick.Order.Count >= pick.Section.Spec.Min && ModelPlanner.Satisfies(pick.Section.Spec, ids);
+        return pick.Order.Count >= pick.Section.Spec.Min
+            && pick.Section.Spec.Require.All(w => w.AnyOf.Any(name => ids.Any(id => ModelNames.Matches(name, id))));
     }
 
     /// <summary>

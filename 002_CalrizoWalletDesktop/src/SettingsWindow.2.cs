@@ -38,7 +38,7 @@ internal sealed partial class SettingsWindow : Window
             { TotalMinutes: < 60 } a => $"last used {((int)a.TotalMinutes).ToString(CultureInfo.InvariantCulture)} min ago",
             { TotalHours: < 24 } a => $"last used {((int)a.TotalHours).ToString(CultureInfo.InvariantCulture)} h ago",
             { TotalDays: < 2 } => "last used yesterday",
-            var a => $"last used {((int)a.TotalDays).ToString(CultureInfo.InvariantCulture)} days ago",
+            TimeSpan a => $"last used {((int)a.TotalDays).ToString(CultureInfo.InvariantCulture)} days ago",
         };
         var dot = new Avalonia.Controls.Shapes.Ellipse
         {

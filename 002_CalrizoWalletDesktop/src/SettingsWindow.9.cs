@@ -286,7 +286,7 @@ internal sealed partial class SettingsWindow : Window
             "Back to the defaults",
             "deny",
             "SiteTextLimitsReset-" + Host(site),
-            () => EditLimits(site, Clear),
+            () => EditLimits(site, b => Clear(b)),
             "small"));
 
         return Ui.Box("card", Ui.Column(10, rows.ToArray()));

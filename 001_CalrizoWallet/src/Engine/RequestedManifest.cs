@@ -143,7 +143,7 @@ public sealed record ModelSection(
     IReadOnlyList<string> MissingRequired,
     string? Shortfall);
 
-/// <summary>One model to tick: Key is its source id; Where and Cost are the words shown beside it.</summary>
+/// <summary>One model to tick: Key is its source id, ModelId the model a site's names are matched against; Where and Cost are the words shown beside it.</summary>
 public sealed record ModelChoice(
     string Key,
     string Name,
@@ -154,4 +154,5 @@ public sealed record ModelChoice(
     string? Note,
     bool Ready,
     ModelRole Role,
-    bool Checked);
+    bool Checked,
+    string? ModelId = null);

@@ -84,7 +84,7 @@ public sealed partial class WalletEngine : IOwnCalls
             choices.Add(new ModelChoice(key, ModelNames.Display(model.Id, model.Name), ModelFit.Place(null),
                 model.Free ? "free" : model.TypicalAnswerCost is { } cost ? "about " + Money.Show(cost) + " an answer" : "paid",
                 fit.Fits && role != ModelRole.Optional ? FitState.Perfect : fit.State, ModelFit.Marks(fit),
-                ready ? "added to My models when you allow" : "needs your OpenRouter key", ready, role, false));
+                ready ? "added to My models when you allow" : "needs your OpenRouter key", ready, role, false, model.Canonical));
         }
         return choices;
     }

@@ -385,7 +385,7 @@ public sealed partial class WalletEngine : ISiteAdministration
             facts.Agent ? "your agent" : ModelFit.Place(facts.Runs),
             source?.Paid ?? setting.Kind is "openrouter" or "api" ? "paid" : "free",
             state, ModelFit.Marks(fit), source?.State is { } s2 and not SourceState.Ready ? source.StateText : null,
-            source?.State == SourceState.Ready, role, false);
+            source?.State == SourceState.Ready, role, false, modelId);
     }
 
     // ---- Site administration (the Sites page) ----------------------------------------
