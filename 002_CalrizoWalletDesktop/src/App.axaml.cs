@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Presenters;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -953,6 +954,25 @@ public partial class App : Application
                     new CornerRadius(3)),
             }
         });
+    }
+
+    /// <summary>
+    /// Starts the wallet: its services, the pipes and the tray. The settings window opens unless
+    /// the start asked for the background, and always where no tray shows (it is then the only way
+    /// in). A link given on the command line is followed once everything runs.
+    /// </summary>
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            var services = new WalletServices(() => Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown()));
+            desktop.Exit += (_, _) => services.Dispose();
+            services.Start(this);
+            if (!Program.Background || !LinuxDesktop.ShowTrayIcon) services.Ui.OpenSettings("sites");
+            if (Program.LinkArgument is { } link)
+                services.OpenLink(link, !Environment.GetCommandLineArgs().Contains("--no-user-activation"), handed: false);
+        }
+        base.OnFrameworkInitializationCompleted();
     }
 
     // ---- Theme factories ----------------------------------------------

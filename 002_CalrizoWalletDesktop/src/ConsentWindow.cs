@@ -234,7 +234,7 @@ internal sealed class ConsentWindow : CornerWindow
         // Where the screen position of the pointer cannot be read,
         // it is worked out from the position in the window instead.
         int AtX(PointerEventArgs e) => ScreenArea.CursorX()
-            ?? this.PointToScreen(e.GetPosition(this)).X;
+            ?? PointToScreen(e.GetPosition(this)).X;
         grip.PointerPressed += (_, e) =>
         {
             // Only the left button starts a resize.

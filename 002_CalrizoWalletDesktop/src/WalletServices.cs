@@ -1,7 +1,10 @@
+using System.Text.Json.Nodes;
 using Calrizo.Wallet.Activity;
+using Calrizo.Wallet.Direct;
 using Calrizo.Wallet.Engine;
 using Calrizo.Wallet.Everywhere;
 using Calrizo.Wallet.Guard;
+using Calrizo.Wallet.Protocol;
 using Calrizo.Wallet.Providers;
 using Calrizo.Wallet.Registry;
 using Calrizo.Wallet.Secrets;
@@ -10,33 +13,114 @@ using Calrizo.Wallet.Settings;
 namespace Calrizo.Wallet.Desktop;
 
 /// <summary>
-/// Everything the windows reach: the wallet's stores, its engine and services, and the desktop
-/// host. App builds it once at start; the windows only read it.
+/// Everything the windows reach: the wallet's stores in its home, the sources, the engine and its
+/// services, and the desktop host. App builds it once at start, Start opens the pipes and the
+/// tray, Dispose closes them.
 /// </summary>
-internal sealed class WalletServices
+internal sealed class WalletServices : IDisposable
 {
-    public required SettingsStore Store { get; init; }
-    public required ActivityLog Activity { get; init; }
-    public required SecretStore Secrets { get; init; }
-    public required HttpClient Http { get; init; }
-    public required SourceSet Sources { get; init; }
-    public required GuardLedger GuardLedger { get; init; }
-    public required WalletEngine Engine { get; init; }
-    public required RegistryPlatformService Registry { get; init; }
-    public required DesktopUi Ui { get; init; }
-    public required Updater Updater { get; init; }
-    public required DirectConnections Direct { get; init; }
-    public required Pairings Pairings { get; init; }
+    private readonly List<IDisposable> _running = [];
+
+    public WalletServices(Action quit)
+    {
+        var home = WalletPaths.Home;
+        Quit = quit;
+        Store = new SettingsStore(home);
+        Activity = new ActivityLog(home);
+        Secrets = new SecretStore(Path.Combine(home, "secrets.dat"));
+        Http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
+        Sources = new SourceSet(Store, Secrets, Http, catalogPath: Path.Combine(home, "openrouter-models.json"));
+        GuardLedger = new GuardLedger(Path.Combine(home, "guard-ledger.json"));
+        // The host is made before the engine, which answers through it; it only keeps this object.
+        Ui = new DesktopUi(this);
+        var guard = new GuardService(Store, GuardLedger, new NoJev(), judgeClient: Sources.Judge);
+        Engine = new WalletEngine(Store, Activity, Ui, () => Sources.All, () => Sources.Text, Secrets, guard, Sources.Catalog);
+        Registry = new RegistryPlatformService(Store, Secrets, Activity, new LocalRuntimeScanner(LocalEndpoints),
+            () => Sources.Text, () => Sources.All, Sources.CreateTextSource, Sources.CreateSpeechSource);
+        Pairings = new Pairings(home);
+        Direct = new DirectConnections(Engine, Pairings);
+        Updater = new Updater(Updater.ForThisPlatform(), quit);
+        LinuxRegistration = LinuxRegistration.ForThisUser();
+        Registration = OperatingSystem.IsWindows() && !WalletPaths.IsCustomHome ? new WindowsRegistration(new UserRegistry()) : null;
+    }
+
+    public Action Quit { get; }
+    public SettingsStore Store { get; }
+    public ActivityLog Activity { get; }
+    public SecretStore Secrets { get; }
+    public HttpClient Http { get; }
+    public SourceSet Sources { get; }
+    public GuardLedger GuardLedger { get; }
+    public WalletEngine Engine { get; }
+    public RegistryPlatformService Registry { get; }
+    public DesktopUi Ui { get; }
+    public Updater Updater { get; }
+    public DirectConnections Direct { get; }
+    public Pairings Pairings { get; }
 
     /// <summary>The Everywhere layer, where the system has one (Windows); null elsewhere.</summary>
-    public EverywhereService? Everywhere { get; init; }
+    public EverywhereService? Everywhere { get; }
 
-    /// <summary>Tells whether a hotkey is free, beside the Everywhere layer.</summary>
-    public IHotkeyProbe? HotkeyProbe { get; init; }
+    /// <summary>Tells whether a hotkey is free, beside the Everywhere layer; null without it.</summary>
+    public IHotkeyProbe? HotkeyProbe { get; }
 
-    /// <summary>Windows' start-with-Windows and link registration; null elsewhere.</summary>
-    public WindowsRegistration? Registration { get; init; }
+    /// <summary>Windows' start-with-Windows and link registration; null elsewhere and for a custom home.</summary>
+    public WindowsRegistration? Registration { get; }
 
     /// <summary>The Linux desktop registration; null elsewhere and for a custom home.</summary>
-    public LinuxRegistration? LinuxRegistration { get; init; }
+    public LinuxRegistration? LinuxRegistration { get; }
+
+    /// <summary>
+    /// Opens the browser's pipe (with the links it hands over), the agents' pipe where the peer
+    /// program can be read (Linux, macOS), the paired sites and the tray.
+    /// </summary>
+    public void Start(Avalonia.Application app)
+    {
+        var pipe = new PipeServer(Engine, (link, userActivation) => OpenLink(link, userActivation, handed: false));
+        pipe.Start();
+        _running.Add(pipe);
+        IAgentProcessInfo? processes = OperatingSystem.IsLinux() ? new LinuxAgentProcessInfo()
+            : OperatingSystem.IsMacOS() ? new MacAgentProcessInfo() : null;
+        if (processes is not null)
+        {
+            var agents = new AgentPipeServer(Registry, Store, Activity, Engine, processes, Ui, Ui, Ui,
+                log: error => ErrorLog.Write(WalletPaths.Home, error));
+            agents.Start();
+            _running.Add(agents);
+        }
+        Direct.Start();
+        _running.Add(Direct);
+        _running.Add(Sources);
+        MacBundle.RegisterBrowsers();
+        Ui.CreateTray(app, Quit);
+    }
+
+    /// <summary>A link from the browser or the command line; a refused one is shown with the reason.</summary>
+    public void OpenLink(string? link, bool userActivation, bool handed)
+    {
+        if (Direct.Open(link, userActivation, handed, out var why) is null)
+            Ui.ShowInfo(new InfoModel("Link from a site", why, null, null));
+    }
+
+    public void Dispose()
+    {
+        foreach (var part in _running) part.Dispose();
+    }
+
+    /// <summary>Only the sources' own addresses on this computer are worth a runtime scan.</summary>
+    private IReadOnlyList<string> LocalEndpoints() => Store.Read(s => s.Sources
+        .Where(x => x.Endpoint is { Length: > 0 } e && Uri.TryCreate(e, UriKind.Absolute, out var uri) && uri.IsLoopback)
+        .Select(x => x.Endpoint!).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
+
+    /// <summary>
+    /// Jev, the wallet's own decision model, has no client in this code: the guard reports it as
+    /// without a key, and the visitor picks one of their own models as the judge instead.
+    /// </summary>
+    private sealed class NoJev : IDecisionClient
+    {
+        public bool HasKey => false;
+
+        public Task<DecisionAnswer> AskAsync(JsonObject state, IReadOnlyDictionary<string, string> statements, CancellationToken ct) =>
+            throw new DecisionException("Jev cannot be reached from this wallet; pick one of your own models as the judge");
+    }
 }

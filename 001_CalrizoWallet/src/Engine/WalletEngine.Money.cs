@@ -245,7 +245,7 @@ public sealed partial class WalletEngine
             }
 
             var siteOver = siteToday + cost > sitePerDay;
-            var raised = await AskRaiseAsync(session, siteOver ? "this site's" : "your wallet's", "money per day",
+            var raised = await AskRaiseAsync(session, siteOver ? "site" : "wallet", "money per day",
                 siteOver ? sitePerDay : walletPerDay, (siteOver ? siteToday : walletToday) + cost, ct).ConfigureAwait(false);
             if (raised is not { } value)
             {
@@ -268,7 +268,7 @@ public sealed partial class WalletEngine
     /// <summary>Offers to raise the session budget when a call would pass it; a raise holds for the site's next sessions too.</summary>
     private async Task<bool> RaiseAsync(GrantSession session, SiteRecord site, string kind, decimal now, decimal needed, CancellationToken ct)
     {
-        var raised = await AskRaiseAsync(session, "this site's", kind == "budget" ? "budget per session" : kind, now, needed, ct).ConfigureAwait(false);
+        var raised = await AskRaiseAsync(session, "site", kind == "budget" ? "budget per session" : kind, now, needed, ct).ConfigureAwait(false);
         if (raised is not { } value || value <= now) return false;
         await session.Gate.WaitAsync(ct).ConfigureAwait(false);
         try { session.Budget = Math.Max(session.Budget, value); }

@@ -109,11 +109,12 @@ public sealed class AgentPipeServer : IDisposable
             _ = Task.Run(async () =>
             {
                 try { await ServeAsync(pipe, _stop.Token).ConfigureAwait(false); }
-                catch (Exception error) when (error is not OutOfMemoryException and not OperationCanceledException and not TimeoutException
-                    and not IOException and not InvalidDataException and not ObjectDisposedException)
+                catch (Exception error) when (error is OperationCanceledException or TimeoutException or IOException
+                    or InvalidDataException or ObjectDisposedException)
                 {
-                    _log?.Invoke(error);
+                    // The bridge left, went quiet or sent what is no frame: only its connection ends.
                 }
+                catch (Exception error) when (error is not OutOfMemoryException) { _log?.Invoke(error); }
                 finally { await pipe.DisposeAsync().ConfigureAwait(false); }
             });
         }
