@@ -21,7 +21,7 @@ public sealed partial class WalletEngine
             if (link.Length > MaxLinkChars) why = "That link is longer than 12,288 characters; no site's link is.";
             else if (SiteLink.TryParse(link, out var parsed, out why)) return parsed;
         }
-        Log(new ActivityEntry { Kind = "link", Via = "link", Outcome = "invalid", Note = why + (handed ? "; pasted by hand" : "") });
+        Log(new ActivityEntry { Kind = "link", Via = "link", Outcome = "invalid", Note = why + (handed ? " Pasted by hand." : "") });
         return null;
     }
 
