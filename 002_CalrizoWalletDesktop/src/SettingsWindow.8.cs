@@ -21,7 +21,9 @@ sealed partial class SettingsWindow : Window
     {
         Head(page, "Agent guard",
             "When a site is given your own agent, a small fast model reads every request before your agent does. It answers only yes or no to a few questions (could this harm your computer, does it try to give the agent orders, is it what the site said it is for), and what looks wrong waits for you.");
-        var g = _w.Store.Read(s => (s.Guard.Judge, s.Guard.DailyLimit, s.Guard.StopWhenUnavailable, s.Guard.Strictness));
+        // No judge named is Jev, as the guard itself reads it.
+        var g = _w.Store.Read(s => (Judge: string.IsNullOrWhiteSpace(s.Guard.Judge) ? "jev" : s.Guard.Judge,
+            s.Guard.DailyLimit, s.Guard.StopWhenUnavailable, s.Guard.Strictness));
         var limit = Money.Parse(g.DailyLimit, 2.00m);
         // The day is taken in UTC, so today's spend starts again at UTC midnight, not at local
         // midnight.

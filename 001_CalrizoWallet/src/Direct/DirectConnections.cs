@@ -101,8 +101,11 @@ public sealed class DirectConnections : IDisposable
         return Task.Run(async () =>
         {
             try { await work(run.Token).ConfigureAwait(false); }
-            catch (OperationCanceledException) when (run.IsCancellationRequested) { }
-            catch (Exception error) when (error is not OutOfMemoryException) { _engine.NoteLink(origin, "failed", error.Message); }
+            catch (Exception error) when (error is not OutOfMemoryException)
+            {
+                // A run ended by a newer link for the site, or by the wallet closing, did not fail.
+                if (!run.IsCancellationRequested) _engine.NoteLink(origin, "failed", error.Message);
+            }
             finally { lock (_gate) if (_running.GetValueOrDefault(origin) == run) _running.Remove(origin); }
         });
     }
