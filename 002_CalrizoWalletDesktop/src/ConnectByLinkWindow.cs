@@ -41,7 +41,7 @@ internal sealed class ConnectByLinkWindow : Window
 
     private void Connect()
     {
-        // The link handler cleans and checks the link again, and says why it refused one.
+        // The link handler cleans and checks the link, and says why it refused one.
         if (_w.Direct.Open(_link.Text, userActivation: true, handed: true, out var why) is null) { _why.Text = why; return; }
         Close();
     }

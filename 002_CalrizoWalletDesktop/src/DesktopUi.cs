@@ -366,6 +366,9 @@ internal sealed class DesktopUi : IWalletUi, IAgentConsentUi, IEndpointConfirmat
             MacActivation.BringToFront();
         });
 
+    /// <summary>Marks the open settings window for drawing again, as a change of the settings does.</summary>
+    public void Refresh() => _settings?.Invalidate();
+
     public void OpenHelp(string? topic = null) =>
         PostSafe(() =>
         {

@@ -70,7 +70,7 @@ internal sealed partial class SettingsWindow : Window
             ? new[] { "text.generate" }
             : source.Skills.ToArray());
         var routeText = (info?.StateText ?? "configured") + " · " + string.Join(", ", route) +
-                        (source.Languages.Count == 0
+                        (source.Languages is not { Count: > 0 }
                             ? " · any language"
                             : " · " + string.Join(", ", source.Languages));
         routeText += source.LabelFromAgent ? " · label supplied by agent" : "";

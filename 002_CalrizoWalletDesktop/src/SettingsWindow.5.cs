@@ -208,17 +208,17 @@ internal sealed partial class SettingsWindow : Window
                 // The old page index has no meaning at the new size, so paging restarts at the
                 // newest entries.
                 _activityPage = 0;
-                Render();
+                _w.Ui.Refresh();
             };
             var showSize = Ui.Row(8, Ui.Text("Show", "muted"), size, Ui.Text("per page", "muted"));
             DockPanel.SetDock(showSize, Dock.Left);
             bar.Children.Add(showSize);
         }
 
-        var newest = Ui.Button("« Newest", "deny", "ActivityNewest" + where, () => { _activityPage = 0; Render(); }, "small");
-        var newer = Ui.Button("‹ Newer", "deny", "ActivityNewer" + where, () => { _activityPage--; Render(); }, "small");
-        var older = Ui.Button("Older ›", "deny", "ActivityOlder" + where, () => { _activityPage++; Render(); }, "small");
-        var oldest = Ui.Button("Oldest »", "deny", "ActivityOldest" + where, () => { _activityPage = pages - 1; Render(); }, "small");
+        var newest = Ui.Button("« Newest", "deny", "ActivityNewest" + where, () => { _activityPage = 0; _w.Ui.Refresh(); }, "small");
+        var newer = Ui.Button("‹ Newer", "deny", "ActivityNewer" + where, () => { _activityPage--; _w.Ui.Refresh(); }, "small");
+        var older = Ui.Button("Older ›", "deny", "ActivityOlder" + where, () => { _activityPage++; _w.Ui.Refresh(); }, "small");
+        var oldest = Ui.Button("Oldest »", "deny", "ActivityOldest" + where, () => { _activityPage = pages - 1; _w.Ui.Refresh(); }, "small");
         // Disabling at the ends keeps the arrow steps from leaving the valid page range.
         newest.IsEnabled = newer.IsEnabled = _activityPage > 0;
         older.IsEnabled = oldest.IsEnabled = _activityPage < pages - 1;
