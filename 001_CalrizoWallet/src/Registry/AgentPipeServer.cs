@@ -480,7 +480,7 @@ public sealed class AgentPipeServer : IDisposable
             case "allow": return AgentPipeProtocol.Error("Only the visitor can allow a site, in the window the site opens when it asks.");
             default: return AgentPipeProtocol.Error("action must be one of revoke, block, unblock, pause, resume.");
         }
-        _activity.Add(new ActivityEntry { Origin = origin, Kind = "site", Outcome = action, Actor = actor, Change = action + " " + origin });
+        _activity.Add(new ActivityEntry { Origin = origin, Kind = "change", Outcome = action, Actor = actor, Change = action + " " + origin });
         return new JsonObject { ["ok"] = true, ["message"] = "Done: " + action + " " + origin + "." };
     }
 
@@ -517,7 +517,7 @@ public sealed class AgentPipeServer : IDisposable
         });
         _sites.LimitsChanged(origin is not null && walletPerDay is null && sitePerDay is null && sessionBudget is null && siteCalls is null ? origin : null);
         var words = "Limits" + (origin is null ? "" : " of " + origin) + ": " + string.Join(", ", changes);
-        _activity.Add(new ActivityEntry { Origin = origin ?? "wallet", Kind = "limits", Outcome = "changed", Actor = actor, Change = words });
+        _activity.Add(new ActivityEntry { Origin = origin ?? "wallet", Kind = "change", Outcome = "changed", Actor = actor, Change = words });
         return new JsonObject { ["ok"] = true, ["message"] = words + "." };
     }
 

@@ -601,7 +601,7 @@ public sealed class RegistryPlatformService
 
     private RegistryOperationResult Done(string actor, string outcome, string change, string? id = null)
     {
-        _activity.Add(new ActivityEntry { Origin = "wallet", Kind = "source", Outcome = outcome, Actor = actor, Change = change });
+        _activity.Add(new ActivityEntry { Origin = "wallet", Kind = "change", Outcome = outcome, Actor = actor, Change = change });
         Changed?.Invoke(change);
         return RegistryOperationResult.Success(change + ".", id);
     }
