@@ -61,7 +61,8 @@ internal sealed class GuardWindow : Window
 
         var body = new List<Control>
         {
-            Ui.Row(12, Ui.Tile("M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20", 38, "Sign"), headline),
+            // A grid column bounds the headline, so it wraps instead of running past the window's edge.
+            Ui.Columns("Auto,12,*", Ui.Tile("M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20", 38, "Sign"), new Panel(), headline),
             question
         };
         var request = model.Request;
@@ -115,7 +116,8 @@ internal sealed class GuardWindow : Window
         {
             var takeAway = Ui.Link("Refuse and take my agent away from this site", "GuardTakeAway", () => Answer(GuardAnswer.TakeAway));
             takeAway.HorizontalAlignment = HorizontalAlignment.Right;
-            actions = Ui.Columns("Auto,*,Auto", Ui.Row(8, allow, refuse), takeAway);
+            // The link gets a line of its own: beside the buttons it ran past the window's edge.
+            actions = Ui.Column(10, Ui.Row(8, allow, refuse), takeAway);
         }
 
         actions.Margin = new Thickness(26, 0, 26, 22);

@@ -308,6 +308,9 @@ internal sealed partial class SettingsWindow : Window
                         stops.Children.Add(TextStopRow(chain.Skill, chain.Language, i, chain.Stops.Count, stop, text));
                 }
             }
+            // An empty route says so rather than showing an empty card.
+            if (stops.Children.Count == 0)
+                stops.Children.Add(Ui.Wrap("No model on this route yet: add one on My models.", "muted", "small"));
             page.Children.Add(Ui.Box("card", stops));
             var manager = new StackPanel { Spacing = 6 };
             manager.Children.Add(Ui.Text("Manager suggests", "label"));

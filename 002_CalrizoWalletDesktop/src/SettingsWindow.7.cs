@@ -452,10 +452,12 @@ internal sealed partial class SettingsWindow : Window
                 AutomationProperties.SetName(add, "Add the free demo model of " + preset.Name);
                 TextBlock title = Ui.Text(preset.Name, "strong");
                 title.VerticalAlignment = VerticalAlignment.Center;
+                title.Margin = new Thickness(0, 0, 8, 0);
                 TextBlock detail = Ui.Text(model + " · a few requests a minute", "muted", "small");
                 detail.VerticalAlignment = VerticalAlignment.Center;
+                // The detail goes under the name where both do not fit beside the button.
                 column.Children.Add(Ui.Columns("*,Auto",
-                    Ui.Row(8, title, detail),
+                    new WrapPanel { Children = { title, detail } },
                     add));
             }
         }

@@ -120,7 +120,9 @@ internal sealed class ToastWindow : CornerWindow
         var always = Ui.Button("Always for this site", "deny", "PaidAlways", () => toast.Answer("always"), "small");
         var no = Ui.Link("No", "PaidNo", () => toast.Answer("no"));
         no.HorizontalAlignment = HorizontalAlignment.Right;
-        toast._body.Children.Add(Ui.Columns("Auto,*", Ui.Row(8, once, always), no));
+        // "No" gets a line of its own: beside the two buttons it ran past the toast's edge.
+        toast._body.Children.Add(Ui.Row(8, once, always));
+        toast._body.Children.Add(no);
         return toast;
     }
 

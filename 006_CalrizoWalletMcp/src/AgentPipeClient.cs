@@ -61,7 +61,7 @@ internal sealed class AgentPipeClient : IDisposable
         // not leave this subprocess waiting for the pipe server forever.
         var pipe = new NamedPipeClientStream(
             ".",
-            WalletPaths.McpPipeName(),
+            options.PipeName ?? WalletPaths.McpPipeName(),
             PipeDirection.InOut,
             PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
 
@@ -209,6 +209,8 @@ internal sealed class AgentPipeClient : IDisposable
                     && text == requestId)
                 {
                     Interlocked.Exchange(ref _successfulCalls, 1);
+                    // The id only matched the answer to its request; the agent does not see it.
+                    response.Remove("id");
                     return (response, PipeCallFailure.None);
                 }
             }

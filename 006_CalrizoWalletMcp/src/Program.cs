@@ -13,11 +13,13 @@ internal static class Program
     }
 }
 
+/// <param name="PipeName">The wallet's agent pipe; WalletPaths.McpPipeName() unless given.</param>
 internal sealed record McpConnectionOptions(
     TimeSpan ConnectTimeout,
     TimeSpan HelloTimeout,
     TimeSpan ToolConnectionTimeout,
-    TimeSpan CallTimeout)
+    TimeSpan CallTimeout,
+    string? PipeName = null)
 {
     public static McpConnectionOptions Default { get; } = new(
         ConnectTimeout: TimeSpan.FromSeconds(10),
@@ -293,6 +295,9 @@ internal sealed class StdioMcpServer
                 }
             }
         }
+        // A call cancelled in the wallet is answered as a cancelled request, as one cancelled while
+        // connecting is.
+        ct.ThrowIfCancellationRequested();
         return ToolResponse(id, result);
     }
 

@@ -9,7 +9,8 @@ using Xunit;
 namespace Calrizo.Wallet.Tests;
 
 // The desktop program's own rules that run without a display: the Linux updater (check, download,
-// verify, unpack, switch) and the Linux registration written into a temporary root.
+// verify, unpack, switch) with the sidebar's Updater over it, and the Linux registration written
+// into a temporary root.
 public class DesktopTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("calrizo-desktop-").FullName;
@@ -72,6 +73,24 @@ public class DesktopTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => engine.DownloadAsync(_ => { }, default));
         Assert.Throws<InvalidOperationException>(engine.ApplyAndRestart);
         Assert.EndsWith(Path.Combine("versions", "1.0.0"), new DirectoryInfo(Path.Combine(_root, "AgentWallet", "current")).LinkTarget);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task CheckForUpdatesOffersTheFeedsVersionAndAnInstallQuitsOrSaysWhyNot(bool damaged)
+    {
+        var package = Package();
+        var quits = 0;
+        var updater = new Updater(Engine("1.0.0", Feed("1.1.0", "wallet.tar.gz", Sha(damaged ? [.. package, 1] : package), package.Length, package), []), () => quits++);
+
+        await updater.CheckAsync();
+        Assert.Equal((UpdateState.Available, "1.1.0"), (updater.State, updater.NewVersion));
+        await updater.InstallAsync();
+
+        Assert.Equal(damaged ? 0 : 1, quits);
+        Assert.Equal(damaged ? UpdateState.Failed : UpdateState.Downloading, updater.State);
+        if (damaged) Assert.StartsWith("The update did not work: ", updater.Error);
     }
 
     [Fact]

@@ -22,7 +22,9 @@ public class McpTests
             """{"jsonrpc":"1.0","id":7,"method":"ping"}""",
             "not json");
         var output = new StringWriter();
-        var options = new McpConnectionOptions(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
+        // A pipe of its own that no wallet holds: status waits for a wallet until it is cancelled.
+        var options = new McpConnectionOptions(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5),
+            Path.Combine(Path.GetTempPath(), "calrizo-mcp-" + Guid.NewGuid().ToString("N"), "mcp.sock"));
         await new StdioMcpServer(new StringReader(lines), output, options).RunAsync().WaitAsync(TimeSpan.FromSeconds(30));
 
         // Requests run side by side, so the answers are matched by id, not by order.

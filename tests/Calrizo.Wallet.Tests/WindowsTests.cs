@@ -11,6 +11,9 @@ using Calrizo.Wallet.Engine;
 using Calrizo.Wallet.Registry;
 using Xunit;
 
+// One headless session for the whole assembly: its UI thread runs the window tests one at a time.
+[assembly: AvaloniaTestApplication(typeof(Calrizo.Wallet.Tests.WindowsTests))]
+
 namespace Calrizo.Wallet.Tests;
 
 // The desktop's prompts without a display: the consent window on Avalonia's headless platform, the
@@ -24,7 +27,7 @@ public class WindowsTests
     [InlineData(false)]
     public async Task ConsentAllowsOnlyWithTheModelTheSiteRequiresTicked(bool requiredTicked)
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowsTests));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(WindowsTests).Assembly);
         var answer = await session.Dispatch(() =>
         {
             var spec = new RequestedModels("model", 1, 2, false, [new ModelWish(["llama3"])], [], null, null, [], null, null);

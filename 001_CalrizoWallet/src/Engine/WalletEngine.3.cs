@@ -36,7 +36,8 @@ public sealed partial class WalletEngine
         // Blocked and declined sites return before the badge and panel steps, so the visitor is
         // not told.
         if (site.Status == SiteStatus.Blocked) return Done(entry, "blocked", "blocked site: no notice");
-        if (site.Status == SiteStatus.Declined) return Done(entry, "declined", "declined site: no notice");
+        // A declined site may ask again after the visitor's next click (Help: Sites).
+        if (site.Status == SiteStatus.Declined && !userActivation) return Done(entry, "declined", "declined site: no notice");
 
         var (skills, models, goalChanged) = Difference(site, asked);
         var snap = _store.Snapshot();
@@ -92,11 +93,10 @@ public sealed partial class WalletEngine
             ask.Waiters += 1;
         }
         int left = 0;
-        using var unregister = ct.Register(() =>
+        Action gone = () =>
         {
-            // Set by Leave once this caller has stopped waiting, so a cancel that arrives
-            // afterwards does not count this caller a second time.
-            if (Volatile.Read(ref left) == 1) return;   // a panel that ended on its own is not the origin closing
+            // Set by Leave or the cancel, whichever comes first, so this caller is counted out once.
+            if (Interlocked.Exchange(ref left, 1) == 1) return;   // a panel that ended on its own is not the origin closing
             lock (_askGate) if (ask.Waiters > 0 && --ask.Waiters == 0)
             {
                 if (via == null && _asking.TryGetValue(origin, out var cur) && ReferenceEquals(cur, ask))
@@ -105,11 +105,13 @@ public sealed partial class WalletEngine
                 // stop waiting through WaitAsync.
                 ask.Cancel.Cancel();   // nobody is still waiting on it: such a panel has no one to answer
             }
-        });
+        };
+        using var unregister = ct.Register(gone);
 
         // WaitAsync lets this caller stop at ct without ending the shared task that other callers
         // are waiting on.
         try { return await ask.Answer.WaitAsync(ct).ConfigureAwait(false); }
-        finally { Leave(ask, ref left); }
+        // The cancelled wait can end, and the using drop the callback, before the callback ran: then it is counted here.
+        finally { if (ct.IsCancellationRequested) gone(); Leave(ask, ref left); }
     }
 }

@@ -167,7 +167,7 @@ public sealed partial class WalletEngine : ISiteAdministration
     /// <summary>This caller stopped waiting on a shared panel; the cancel callback counts a caller that left by cancelling.</summary>
     private void Leave(SharedAsk ask, ref int left)
     {
-        Volatile.Write(ref left, 1);
+        if (Interlocked.Exchange(ref left, 1) == 1) return;
         lock (_askGate)
             if (ask.Answer.IsCompleted && ask.Waiters > 0) ask.Waiters--;
     }

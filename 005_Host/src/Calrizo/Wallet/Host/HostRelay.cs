@@ -52,6 +52,8 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
         // Waits for every forward still in flight before returning, even after the extension
         // closes.
         await Task.WhenAll(forwards).ConfigureAwait(false);
+        // Nobody is left to read the answers: hanging up lets the wallet cancel what still runs (and close its windows).
+        if (_wallet is { } wallet) Drop(wallet);
     }
 
     private async Task ForwardAsync(byte[] frame, JsonNode? id, string type, CancellationToken ct)
