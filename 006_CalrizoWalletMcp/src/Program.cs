@@ -388,7 +388,10 @@ internal sealed class StdioMcpServer
         structured.Remove("ok");
         if (structured.Count == 1 && structured["message"] is JsonValue structuredMessage && structuredMessage.TryGetValue<string>(out var text))
             return text;
-        return structured.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+        // Relaxed escaping keeps names such as "Stand-in · this computer" readable; the line that
+        // carries the text escapes it again.
+        return structured.ToJsonString(new System.Text.Json.JsonSerializerOptions
+            { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
     }
 
     private async Task WriteAsync(JsonObject message)

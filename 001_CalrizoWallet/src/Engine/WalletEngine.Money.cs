@@ -285,7 +285,7 @@ public sealed partial class WalletEngine
         if (raises.Count == 0) raises.Add(Math.Ceiling(needed * 100) / 100);
         Origins.TryParse(session.Origin, out var host, out _);
         return _ui.AskRaiseAsync(new RaiseModel(session.Origin, host.Length > 0 ? host : "The wallet", whose, name, Money.Show(now),
-            raises.Select(r => new RaiseChoice("Raise to " + Money.Show(r), Money.ToSpec(r), r)).ToList(), "limits"), ct);
+            raises.Select(r => new RaiseChoice(Money.Show(now), Money.Show(r), r)).ToList(), "limits"), ct);
     }
 
     /// <summary>Tells the visitor, once a session for each limit, that a limit stopped the site's call.</summary>
