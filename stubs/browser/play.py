@@ -7,8 +7,9 @@ every frame it answers as one JSON line. A string "@file:PATH" anywhere in a lin
 file's bytes in base64 (a WAV clip for audio.transcribe); a frame without an id gets the next number,
 and a line that is not JSON goes as it is.
 Picture frames are printed without their data, which goes to PICTURES (default: the current folder)
-as ID-INDEX.bin once its last piece came. When stdin ends, the host's stdin is closed (the browser
-leaving) and the script waits for the host to end.
+as ID-INDEX.bin once its last piece came. When stdin ends, the script waits (up to WAIT seconds, default 60)
+until every frame it sent is answered, then closes the host's stdin (the browser leaving) and waits for the host to
+end; with LEAVE=1 it closes at once, leaving mid-request.
 
   printf '%s\n' '{"type":"status"}' | python3 stubs/browser/play.py $HOST
 """
@@ -23,6 +24,9 @@ def expand(node):
     if isinstance(node, list):
         return [expand(v) for v in node]
     return node
+
+answered = set()
+done = threading.Condition()
 
 def read_frames(out, pictures):
     parts = {}
@@ -40,6 +44,10 @@ def read_frames(out, pictures):
                     f.write(b"".join(parts.pop(key)))
                 frame["saved"] = path
         print(json.dumps(frame), flush=True)
+        if frame.get("type") == "response":
+            with done:
+                answered.add(json.dumps(frame.get("id")))
+                done.notify_all()
 
 def main():
     host = sys.argv[1] if len(sys.argv) > 1 else os.environ.get("CALRIZO_HOST", "calrizo-host")
@@ -48,6 +56,7 @@ def main():
     reader = threading.Thread(target=read_frames, args=(proc.stdout, pictures), daemon=True)
     reader.start()
     number = 0
+    sent = set()
     for line in sys.stdin:
         if not line.strip():
             continue
@@ -61,8 +70,13 @@ def main():
                 number += 1
                 frame["id"] = number
             data = json.dumps(frame).encode("utf-8")
+            if isinstance(frame, dict):
+                sent.add(json.dumps(frame["id"]))
         proc.stdin.write(struct.pack("<I", len(data)) + data)
         proc.stdin.flush()
+    if os.environ.get("LEAVE") != "1":
+        with done:
+            done.wait_for(lambda: sent <= answered or not reader.is_alive(), float(os.environ.get("WAIT", "60")))
     proc.stdin.close()
     code = proc.wait()
     reader.join(5)

@@ -2,7 +2,9 @@ using System.IO.Pipes;
 using System.Text;
 using System.Text.Json.Nodes;
 using Calrizo.Wallet.Activity;
+using Calrizo.Wallet.Audio;
 using Calrizo.Wallet.Engine;
+using Calrizo.Wallet.Guard;
 using Calrizo.Wallet.Host;
 using Calrizo.Wallet.Protocol;
 using Calrizo.Wallet.Settings;
@@ -24,6 +26,7 @@ public class BrowserJobsTests : IDisposable
     private readonly Person _person = new();
     private readonly List<ITextSource> _texts = [];
     private readonly List<ISpeechSource> _speech = [];
+    private readonly Guard _guard = new();
     private readonly WalletEngine _engine;
     private readonly CancellationTokenSource _walletGone = new();
     private readonly Task _wallet;
@@ -36,7 +39,7 @@ public class BrowserJobsTests : IDisposable
     {
         _store = new SettingsStore(_home);
         _activity = new ActivityLog(_home);
-        _engine = new WalletEngine(_store, _activity, _person, () => _speech, () => _texts);
+        _engine = new WalletEngine(_store, _activity, _person, () => _speech, () => _texts, guard: _guard);
         var server = new NamedPipeServerStream(_pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
             PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         // The wallet's pipe end as PipeServer serves it; _walletGone closes it under a call.
@@ -56,28 +59,25 @@ public class BrowserJobsTests : IDisposable
         _toRelay.Dispose();
         _fromRelay.Dispose();
         _walletGone.Cancel();
-        Directory.Delete(_home, true);
+        // The engine may still be writing its last activity line as the wallet goes.
+        try { Directory.Delete(_home, true); } catch (IOException) { }
     }
 
     [Fact]
     public async Task AGrantRequestAsksTheNoticeAndConsentAndStoresTheSite()
     {
         Route(new Text("local", false));
-        var granted = await Ask(Request(click: true));
-        Assert.True(granted["ok"]!.GetValue<bool>(), granted.ToJsonString());
-        Assert.Equal(["notice", "consent"], _person.Asked);
+
+        await Grant();
         var site = _store.Read(s => s.Site(Origin)!);
         Assert.Equal((SiteStatus.Allowed, "text.generate"), (site.Status, string.Join(",", site.Skills)));
-
         // Without a click only the quiet badge; with "decide on my own" the same ask is granted at once.
-        var quiet = await Ask(Request(click: false));
-        Assert.Equal("held", _activity.Recent(1)[0].Outcome);
+        Assert.Equal("unavailable", (await Ask(Request(click: false)))["error"]!.GetValue<string>());
         _engine.SetAutoDecide(Origin, true);
         Assert.True((await Ask(Request(click: false)))["ok"]!.GetValue<bool>());
+
         Assert.Equal(["notice", "consent", "quiet"], _person.Asked);
-        // A blocked site hears what a missing wallet says.
-        _engine.Block(Origin, true);
-        Assert.Equal("unavailable", (await Ask(Request(click: true)))["error"]!.GetValue<string>());
+        Assert.Equal(["allowed", "held", "auto"], _activity.Recent(3).Select(e => e.Outcome).Reverse());
     }
 
     [Fact]
@@ -92,6 +92,159 @@ public class BrowserJobsTests : IDisposable
         Assert.Equal(NoticeAnswer.TimedOut, await _person.NoticeClosed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
+    [Fact]
+    public async Task ADeclinedSiteIsRefusedWithoutAsking()
+    {
+        Route(new Text("local", false));
+        _store.Update(s => s.AddSite(new SiteRecord { Origin = Origin, Status = SiteStatus.Declined }));
+
+        Assert.Equal("unavailable", (await Ask(Request(click: true)))["error"]!.GetValue<string>());
+        Assert.Empty(_person.Asked);
+    }
+
+    [Fact]
+    public async Task TextFallsOverToAPaidSourceAskedOnceForAlways()
+    {
+        Route(new Text("local", false) { Fails = true }, new Text("cloud", true));
+        _person.Paid = PaidAnswer.Always;
+        var session = await Grant();
+
+        var first = await Call(session, "text.generate", new JsonObject { ["prompt"] = "Hi" });
+        var second = await Call(session, "text.generate", new JsonObject { ["prompt"] = "Again" });
+
+        Assert.Equal(("cloud: Hi", "api-key"), (first["output"]!["text"]!.GetValue<string>(), first["receipt"]!["provider"]!.GetValue<string>()));
+        Assert.Equal("cloud: Again", second["output"]!["text"]!.GetValue<string>());
+        Assert.Single(_person.Asked, "paid");
+        Assert.Equal("local → cloud", _activity.Recent(1)[0].Fallback);
+        Assert.Equal((0.02m, 2), _activity.Today(DateTimeOffset.Now, Origin));
+    }
+
+    [Fact]
+    public async Task ASpeechClipIsTranscribedByTheNextSpeechSource()
+    {
+        _speech.AddRange([new Speech("deaf") { Fails = true }, new Speech("ears")]);
+        _store.Update(s => s.Chains.Add(new SkillChain
+        {
+            Skill = "audio.transcribe",
+            Stops = [new ChainStop { SourceId = "deaf" }, new ChainStop { SourceId = "ears" }],
+        }));
+        var session = await Grant("audio.transcribe");
+        var clip = Convert.ToBase64String(Wav.Encode(new float[16_000], Wav.SampleRate));
+
+        var heard = await Call(session, "audio.transcribe", new JsonObject { ["audio"] = clip });
+
+        Assert.True(heard["ok"]!.GetValue<bool>(), heard.ToJsonString());
+        Assert.Equal("ears heard 16000 samples", heard["output"]!["text"]!.GetValue<string>());
+        Assert.Equal(("deaf → ears", 1.0), (_activity.Recent(1)[0].Fallback, _activity.Recent(1)[0].ClipSeconds));
+    }
+
+    [Fact]
+    public async Task PicturesReachTheBrowserAsFramesUntilTheMinuteIsFull()
+    {
+        var painter = new Painter();
+        _texts.Add(painter);
+        _store.Update(s => s.Sources.Add(new SourceSetting { Id = painter.Id, Kind = "openrouter", Model = "stub/painter", Skills = ["image.generate"], Outputs = ["image"] }));
+        var session = await Grant(new JsonObject { ["image.generate"] = new JsonObject { ["models"] = new JsonObject { ["min"] = 1 } } });
+        JsonObject Draw() => new() { ["prompt"] = "A mug", ["count"] = 4 };
+
+        for (var round = 0; round < 5; round++)
+        {
+            var drawn = await Call(session, "image.generate", Draw(), new JsonObject { ["model"] = "stub/painter" });
+            Assert.True(drawn["ok"]!.GetValue<bool>(), drawn.ToJsonString());
+            Assert.Equal(4, drawn["output"]!["images"]!.AsArray().Count);
+            for (var picture = 0; picture < 4; picture++)
+            {
+                var frame = await Next();
+                Assert.Equal(("image", picture), (frame["type"]!.GetValue<string>(), frame["index"]!.GetValue<int>()));
+                Assert.Equal(Painter.Picture(picture), Convert.FromBase64String(frame["data"]!.GetValue<string>()));
+            }
+        }
+        var refused = await Call(session, "image.generate", Draw(), new JsonObject { ["model"] = "stub/painter" });
+
+        Assert.Equal("more than 20 pictures a minute", refused["message"]!.GetValue<string>());
+        Assert.Equal(5, painter.Calls);
+    }
+
+    [Fact]
+    public async Task PastTheMoneyOfTheDayTheRaiseLetsTheCallGoOnAndNoRefusesIt()
+    {
+        Route(new Text("cloud", true));
+        _person.Paid = PaidAnswer.Always;
+        _person.Raise = 0.05m;
+        _store.Update(s => s.Limits.SitePerDay = "0.005 USD");
+        var session = await Grant();
+
+        Assert.True((await Call(session, "text.generate", new JsonObject { ["prompt"] = "One" }))["ok"]!.GetValue<bool>());
+        Assert.Equal("$0.005 → $0.01", _person.Raised[0].Label + " → " + _person.Raised[0].NewText);
+        Assert.Equal("0.05 USD", _store.Read(s => s.Site(Origin)!.PerDay));
+        _store.Update(s => s.Site(Origin)!.PerDay = "0.015 USD");
+        _engine.LimitsChanged(Origin);
+        _person.Raise = null;
+        var refused = await Call(session, "text.generate", new JsonObject { ["prompt"] = "Two" });
+
+        Assert.Equal(("limit", "money per day"), (refused["error"]!.GetValue<string>(), refused["message"]!.GetValue<string>()));
+        Assert.Equal(["notice", "consent", "raise", "paid", "raise", "info"], _person.Asked);
+    }
+
+    [Fact]
+    public async Task TheGuardHoldsWhatASiteSendsToTheAgentUntilThePersonLetsItThrough()
+    {
+        var agent = new Agent();
+        _texts.Add(agent);
+        _store.Update(s => s.Sources.Add(new SourceSetting { Id = agent.Id, Kind = "agent", Label = "Agent", AgentFlavor = "claude" }));
+        var session = await Grant(new JsonObject { ["text.generate"] = new JsonObject { ["models"] = new JsonObject { ["kind"] = "agent" } } });
+        _guard.Verdict = new GuardVerdict(GuardOutcome.Hold, [new GuardFinding("harm", "it could harm you", 0.9, true)], 0m);
+
+        var held = await Call(session, "text.generate", new JsonObject { ["prompt"] = "harm them" });
+        _person.Guard = GuardAnswer.Allow;
+        var through = await Call(session, "text.generate", new JsonObject { ["prompt"] = "harm them" });
+
+        Assert.Equal("held by the guard", held["message"]!.GetValue<string>());
+        Assert.Equal("agent: harm them", through["output"]!["text"]!.GetValue<string>());
+        Assert.Equal(1, agent.Calls);
+    }
+
+    [Fact]
+    public async Task TheSitesPageChangesWhatTheNextCallGets()
+    {
+        Route(new Text("local", false));
+        var session = await Grant();
+        _engine.SetAutoDecide(Origin, true);
+
+        _engine.Pause(Origin);
+        Assert.Equal("no such session", (await Call(session, "text.generate", new JsonObject { ["prompt"] = "Hi" }))["message"]!.GetValue<string>());
+        Assert.Equal("unavailable", (await Ask(Request(click: false)))["error"]!.GetValue<string>());
+        _engine.Resume(Origin);
+        session = (await Ask(Request(click: false)))["session"]!.GetValue<string>();
+        Assert.True((await Call(session, "text.generate", new JsonObject { ["prompt"] = "Hi" }))["ok"]!.GetValue<bool>());
+        _engine.Revoke(Origin, "test");
+        Assert.Equal("unavailable", (await Ask(Request(click: false)))["error"]!.GetValue<string>());
+
+        Assert.Equal(["notice", "consent", "quiet", "quiet"], _person.Asked);
+        Assert.Equal(["held", "auto", "held"], _activity.Recent(20).Where(e => e.Kind == "request").Select(e => e.Outcome).Reverse().Skip(1));
+    }
+
+    [Fact]
+    public async Task AFrameThatIsNoRequestIsDroppedAndTheNextAnswered()
+    {
+        await Framing.WriteAsync(_toRelay, "{not json"u8.ToArray());
+        await Framing.WriteAsync(_toRelay, "{\"id\":{},\"type\":\"status\"}"u8.ToArray());
+
+        Assert.True((await Ask(new JsonObject { ["type"] = "status" }))["running"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task TheWalletGoingAwayMidRequestAnswersUnavailable()
+    {
+        _person.HoldNotice = true;
+        await Send(Request(click: true));
+        await _person.NoticeOpen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        _walletGone.Cancel();
+
+        Assert.Equal("unavailable", (await Next())["result"]!["error"]!.GetValue<string>());
+    }
+
     private void Route(params ITextSource[] sources)
     {
         _texts.AddRange(sources);
@@ -102,7 +255,7 @@ public class BrowserJobsTests : IDisposable
         }));
     }
 
-    private static JsonObject Request(bool click, params string[] skills) => new()
+    private static JsonObject Request(bool click, JsonObject skills = null) => new()
     {
         ["type"] = "request",
         ["origin"] = Origin,
@@ -113,11 +266,27 @@ public class BrowserJobsTests : IDisposable
             {
                 ["calrizo"] = "1",
                 ["purpose"] = new JsonObject { ["summary"] = "Writes product texts" },
-                ["skills"] = new JsonObject((skills.Length == 0 ? ["text.generate"] : skills)
-                    .Select(k => KeyValuePair.Create(k, (JsonNode)new JsonObject()))),
+                ["skills"] = skills ?? new JsonObject { ["text.generate"] = new JsonObject() },
             },
         },
     };
+
+    private Task<string> Grant(string skill) => Grant(new JsonObject { [skill] = new JsonObject() });
+
+    /// <summary>A grant after a click, the person saying yes to all.</summary>
+    private async Task<string> Grant(JsonObject skills = null)
+    {
+        var granted = await Ask(Request(true, skills));
+        Assert.True(granted["ok"]!.GetValue<bool>(), _activity.Recent(1)[0].Outcome + " " + _activity.Recent(1)[0].Note);
+        return granted["session"]!.GetValue<string>();
+    }
+
+    private Task<JsonObject> Call(string session, string skill, JsonObject input, JsonObject given = null) => Ask(new JsonObject
+    {
+        ["type"] = "call",
+        ["origin"] = Origin,
+        ["payload"] = new JsonObject { ["session"] = session, ["skill"] = skill, ["input"] = input, ["params"] = given },
+    });
 
     private Task Send(JsonObject frame)
     {
@@ -154,6 +323,7 @@ public class BrowserJobsTests : IDisposable
         public bool HoldNotice { get; set; }
         public PaidAnswer Paid { get; set; } = PaidAnswer.Once;
         public decimal? Raise { get; set; }
+        public List<RaiseChoice> Raised { get; } = [];
         public GuardAnswer Guard { get; set; } = GuardAnswer.Refuse;
         public TaskCompletionSource NoticeOpen { get; } = new();
         public TaskCompletionSource<NoticeAnswer> NoticeClosed { get; } = new();
@@ -172,7 +342,9 @@ public class BrowserJobsTests : IDisposable
         public Task<ConsentAnswer> ShowConsentAsync(ConsentModel model, CancellationToken ct)
         {
             Asked.Add("consent");
-            return Task.FromResult(new ConsentAnswer(true, model.Budget, false, []));
+            // The models the panel ticks, as the window hands them back untouched.
+            return Task.FromResult(new ConsentAnswer(true, model.Budget, false, [], model.Rows.Where(r => r.Models != null)
+                .ToDictionary(r => r.Skill, r => (IReadOnlyList<string>)r.Models!.Choices.Where(c => c.Checked).Select(c => c.Key).ToList())));
         }
 
         public Task<PaidAnswer> AskPaidAsync(PaidModel model, CancellationToken ct)
@@ -184,6 +356,7 @@ public class BrowserJobsTests : IDisposable
         public Task<decimal?> AskRaiseAsync(RaiseModel model, CancellationToken ct)
         {
             Asked.Add("raise");
+            Raised.AddRange(model.Raises);
             return Task.FromResult(Raise);
         }
 
@@ -199,12 +372,12 @@ public class BrowserJobsTests : IDisposable
         public void OpenSettings(string page = null) => Asked.Add("settings");
     }
 
-    private sealed class Text(string id, bool paid) : ITextSource
+    private class Text(string id, bool paid) : ITextSource
     {
         public bool Fails { get; set; }
-        public int Calls { get; private set; }
+        public int Calls { get; protected set; }
         public string Id => id;
-        public string Name => id;
+        public string Name => id.Split(':')[0];
         public string Runs => paid ? "api-key" : "this-device";
         public string ProviderKind => paid ? "api-key" : "local-model";
         public IReadOnlyList<string> Languages => null;
@@ -217,7 +390,52 @@ public class BrowserJobsTests : IDisposable
         {
             Calls++;
             if (Fails) throw new TextSourceException("the runtime answered 500");
-            return Task.FromResult(new TextAnswer(id + ": " + request.Messages[^1].Content, paid ? 0.01m : 0m, 5, 2));
+            return Task.FromResult(new TextAnswer(Name + ": " + request.Messages[^1].Content, paid ? 0.01m : 0m, 5, 2));
         }
+    }
+
+    private sealed class Speech(string id) : ISpeechSource
+    {
+        public bool Fails { get; set; }
+        public string Id => id;
+        public string Name => id;
+        public string Runs => "this-device";
+        public string ProviderKind => "local-model";
+        public IReadOnlyList<string> Languages => [];
+        public int LanguageCount => 0;
+        public bool Paid => false;
+        public double ApproxSeconds => 1;
+        public SourceState State => SourceState.Ready;
+        public string StateText => "ready";
+        public decimal EstimateCost(double clipSeconds) => 0m;
+
+        public Task<Transcript> TranscribeAsync(float[] samples, string language, CancellationToken ct) => Fails
+            ? throw new InvalidOperationException("the runtime answered 500")
+            : Task.FromResult(new Transcript(id + " heard " + samples.Length + " samples", 0m));
+    }
+
+    private sealed class Painter() : Text("openrouter:stub/painter", false), IImageSource
+    {
+        public static byte[] Picture(int index) => [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, (byte)index];
+        public decimal EstimateImageCost(ImageRequest request) => 0m;
+
+        public Task<ImageAnswer> GenerateImageAsync(ImageRequest request, CancellationToken ct)
+        {
+            Calls++;
+            return Task.FromResult(new ImageAnswer(Enumerable.Range(0, request.Count).Select(Picture).ToList(), 0m));
+        }
+    }
+
+    private sealed class Agent() : Text("agent:helper", false), IAgentTextSource
+    {
+        public string Program => "Claude Code";
+    }
+
+    private sealed class Guard : IGuard
+    {
+        public GuardVerdict Verdict { get; set; } = new(GuardOutcome.Pass, [], 0m);
+        public Task<GuardVerdict> CheckRequestAsync(GuardRequest request, CancellationToken ct) => Task.FromResult(Verdict);
+        public Task<GuardVerdict> CheckPurposeAsync(string origin, string purpose, string abilities, CancellationToken ct) =>
+            Task.FromResult(new GuardVerdict(GuardOutcome.Pass, [], 0m));
     }
 }

@@ -36,8 +36,7 @@ public sealed partial class WalletEngine
         // Blocked and declined sites return before the badge and panel steps, so the visitor is
         // not told.
         if (site.Status == SiteStatus.Blocked) return Done(entry, "blocked", "blocked site: no notice");
-        // A declined site may ask again after the visitor's next click (Help: Sites).
-        if (site.Status == SiteStatus.Declined && !userActivation) return Done(entry, "declined", "declined site: no notice");
+        if (site.Status == SiteStatus.Declined) return Done(entry, "declined", "declined site: no notice");
 
         var (skills, models, goalChanged) = Difference(site, asked);
         var snap = _store.Snapshot();
