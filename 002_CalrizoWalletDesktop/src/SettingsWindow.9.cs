@@ -305,8 +305,9 @@ internal sealed partial class SettingsWindow : Window
     {
         var host = Host(site);
 
-        // Only text sources are offered here: user-added ones, plus built-ins that have a Kind.
-        var offered = _w.Registry.ListSources("text.generate")
+        // User-added sources are offered here, plus built-ins that have a Kind; each list gets
+        // only those that serve its skill.
+        var offered = _w.Registry.ListSources()
             .Where(s => !s.BuiltIn || s.Kind is not null)
             .ToList();
 
@@ -322,7 +323,8 @@ internal sealed partial class SettingsWindow : Window
                 "h2"));
 
             // Choosing replaces the site's whole list for this skill.
-            section.Children.Add(SiteModelGroup(offered, picked, chosen =>
+            section.Children.Add(SiteModelGroup(offered.Where(s => skill == "image.generate"
+                ? _w.Engine.ServesPictures(s.Id) : _w.Engine.ServesText(s.Id)).ToList(), picked, chosen =>
                 _w.Engine.SetSiteModels(site.Origin, skill, chosen)));
 
             panel.Children.Add(section);

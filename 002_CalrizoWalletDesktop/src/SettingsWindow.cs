@@ -143,7 +143,8 @@ internal sealed partial class SettingsWindow : Window
         // A page is no wider than the window: text wraps at the right edge.
         _content.SizeChanged += (_, _) => ResizePageToViewport();
 
-        _todayText = new TextBlock { FontFamily = Ui.SignFace, FontWeight = FontWeight.Bold, FontSize = 17 };
+        // Wraps after "of" when a long amount would not fit the sidebar.
+        _todayText = new TextBlock { FontFamily = Ui.SignFace, FontWeight = FontWeight.Bold, FontSize = 17, TextWrapping = TextWrapping.Wrap };
         _todayBar = new ProgressBar { Minimum = 0, Maximum = 1 };
         _todayBar.Classes.Add("meter");
         var account = Ui.Column(4,

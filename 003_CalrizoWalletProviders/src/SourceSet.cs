@@ -310,6 +310,19 @@ public sealed class SourceSet : IDisposable
                 // The lists are published before the last-good maps and the invalid list are
                 // updated. For a moment, readers can see new sources alongside the old invalid
                 // list.
+                // A rebuilt local source keeps what the last scan saw: its own state, or for a new
+                // model the runtime's up or down, so its row does not wait for the next scan.
+                lock (_sourceGate)
+                {
+                    foreach (var fresh in list.OfType<OpenAiCompatibleSource>())
+                        if (_lastGood.Values.OfType<OpenAiCompatibleSource>().OrderBy(o => o.Id != fresh.Id)
+                                .FirstOrDefault(o => o.Endpoint == fresh.Endpoint && o.Up != null) is { } seen)
+                            (fresh.Up, fresh.Listed) = (seen.Up, seen.Id == fresh.Id ? seen.Listed : null);
+                    foreach (var fresh in speechList.OfType<OpenAiCompatibleSpeechSource>())
+                        if (_lastGoodSpeech.Values.OfType<OpenAiCompatibleSpeechSource>().OrderBy(o => o.Id != fresh.Id)
+                                .FirstOrDefault(o => o.Endpoint == fresh.Endpoint && o.Up != null) is { } seen)
+                            (fresh.Up, fresh.Listed) = (seen.Up, seen.Id == fresh.Id ? seen.Listed : null);
+                }
                 _text.Replace(list);
                 _speech.Replace(speechList);
                 lock (_sourceGate)

@@ -55,6 +55,10 @@ public sealed class ProvidersTests
         Assert.Equal(plain.Text, string.Concat(pieces));
         Assert.True(pieces.Count > 1);
         Assert.Equal((true, true), (local.Up, local.Listed));
+        // A rebuild keeps what the scan saw, and a new model on a seen runtime takes the runtime's up.
+        store.Update(s => s.Sources.Add(new SourceSetting { Id = "c", Kind = "lmstudio", Model = "stub/chat:free", Endpoint = Stub.Address + "v1" }));
+        var rebuilt = sources.Text.OfType<OpenAiCompatibleSource>().ToDictionary(s => s.Model);
+        Assert.Equal((true, true, true), (rebuilt["stub/chat"].Up, rebuilt["stub/chat"].Listed, rebuilt["stub/chat:free"].Up));
         // A runtime that does not accept the connection leaves its source unavailable.
         var gone = sources.Text.OfType<OpenAiCompatibleSource>().Single(s => s.Model == "gone");
         await Assert.ThrowsAsync<HttpRequestException>(() => gone.GenerateAsync(Ask("hi"), default));

@@ -106,6 +106,7 @@ public class RegistryTests : IDisposable
         var added = await call("add_source", new() { ["kind"] = "openai-compatible", ["model"] = "m", ["endpoint"] = "http://models.example:8080/v1" });
 
         var asked = Assert.Single(_visitor.Endpoints);
+        Assert.Equal("Test agent", asked.AgentName);
         Assert.False(asked.IsLoopback);
         Assert.Equal(["192.168.1.20"], asked.ResolvedAddresses);
         Assert.Equal(confirmed, (bool)added["ok"]);

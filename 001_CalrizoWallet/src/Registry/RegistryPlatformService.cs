@@ -542,7 +542,9 @@ public sealed class RegistryPlatformService
         if (!assessment.Allowed) return assessment.Message;
         if (assessment.NeedsConfirmation)
         {
-            var request = new EndpointConfirmationRequest(actor, Effective(setting), setting.Model ?? "", setting.Label ?? setting.Model ?? "")
+            // The log's actor is "NAME (agent)"; the window names the agent alone.
+            var agent = actor.EndsWith(" (agent)", StringComparison.Ordinal) ? actor[..^" (agent)".Length] : actor;
+            var request = new EndpointConfirmationRequest(agent, Effective(setting), setting.Model ?? "", setting.Label ?? setting.Model ?? "")
             {
                 CanonicalEndpoint = assessment.CanonicalEndpoint ?? Effective(setting),
                 Warning = assessment.Warning,
