@@ -8,7 +8,7 @@ file's bytes in base64 (a WAV clip for audio.transcribe); a frame without an id 
 and a line that is not JSON goes as it is.
 Picture frames are printed without their data, which goes to PICTURES (default: the current folder)
 as ID-INDEX.bin once its last piece came. When stdin ends, the script waits (up to WAIT seconds, default 60)
-until every frame it sent is answered, then closes the host's stdin (the browser leaving) and waits for the host to
+until every frame it sent is answered, with the pictures its answer lists, then closes the host's stdin (the browser leaving) and waits for the host to
 end; with LEAVE=1 it closes at once, leaving mid-request.
 
   printf '%s\n' '{"type":"status"}' | python3 stubs/browser/play.py $HOST
@@ -26,6 +26,7 @@ def expand(node):
     return node
 
 answered = set()
+waiting = {}  # id -> pictures still to come after its response
 done = threading.Condition()
 
 def read_frames(out, pictures):
@@ -43,10 +44,20 @@ def read_frames(out, pictures):
                 with open(path, "wb") as f:
                     f.write(b"".join(parts.pop(key)))
                 frame["saved"] = path
+                with done:
+                    waiting[key[0]] = waiting.get(key[0], 1) - 1
+                    if waiting[key[0]] <= 0:
+                        answered.add(json.dumps(frame.get("id")))
+                    done.notify_all()
         print(json.dumps(frame), flush=True)
         if frame.get("type") == "response":
+            # A reply counts as answered once the pictures its result lists have come too.
+            images = ((frame.get("result") or {}).get("output") or {}).get("images") if isinstance(frame.get("result"), dict) else None
             with done:
-                answered.add(json.dumps(frame.get("id")))
+                key = str(frame.get("id"))
+                waiting[key] = waiting.get(key, 0) + (len(images) if isinstance(images, list) else 0)
+                if waiting[key] <= 0:
+                    answered.add(json.dumps(frame.get("id")))
                 done.notify_all()
 
 def main():
