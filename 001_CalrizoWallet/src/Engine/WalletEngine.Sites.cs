@@ -329,18 +329,21 @@ public sealed partial class WalletEngine : ISiteAdministration
             ShowModelNames: site.ShowModelNames);
     }
 
+    /// <summary>How the consent panel names where a route runs: "API key" for a service reached by a key, else "This device".</summary>
+    private static string RunsBy(string? providerKind) => providerKind is "local-model" or "home-server" ? "This device" : "API key";
+
     /// <summary>The sources that would serve a skill with no models asked, in route order.</summary>
     private IReadOnlyList<RouteLine> RoutesFor(string skill, WalletSettings settings)
     {
         var chain = settings.Chains.FirstOrDefault(c => c.Skill == skill && c.Language == null) ?? new SkillChain { Skill = skill };
         if (skill == Router.SpeechSkill)
             return Router.Plan(chain, _sources, settings.IsOn, null).Steps
-                .Select(s => new RouteLine("", s.Source.Name, Where(s.Source), s.Source.Paid, true)).ToList();
+                .Select(s => new RouteLine("", s.Source.Name, RunsBy(s.Source.ProviderKind), s.Source.Paid, true)).ToList();
         if (skill == "image.generate")
             chain = new SkillChain { Skill = skill, Stops = _textSources.OfType<IImageSource>().Select(s => new ChainStop { SourceId = s.Id }).ToList() };
         return Router.PlanText(chain, _textSources, settings.IsOn, null, skill == "image.generate").Steps
             .Where(s => skill != "image.generate" || s.Source is IImageSource)
-            .Select(s => new RouteLine("", s.Source.Name, Where(s.Source), s.Source.Paid, true)).ToList();
+            .Select(s => new RouteLine("", s.Source.Name, RunsBy(s.Source.ProviderKind), s.Source.Paid, true)).ToList();
     }
 
     /// <summary>
