@@ -124,15 +124,16 @@ internal sealed partial class SettingsWindow
 
     /// <summary>
     /// What a site asked above the limits in force, field by field; null when it asked nothing
-    /// above them. Asking 50,000 characters against 20,000 gives 50,000; asking 10,000 gives null.
+    /// above them (RequestedLimits.Above, as the consent panel decides it). Asking 50,000
+    /// characters against 20,000 gives 50,000; asking 10,000 gives null.
     /// </summary>
     private static RequestedLimits? Beyond(TextLimitSet shown, RequestedLimits asked)
     {
+        if (!asked.Above(shown)) return null;
         static int? Above(int? wanted, int now) => wanted > now ? wanted : null;
-        var beyond = new RequestedLimits(Above(asked.InputChars, shown.InputChars),
+        return new RequestedLimits(Above(asked.InputChars, shown.InputChars),
             Above(asked.AnswerTokens, shown.AnswerTokens), Above(asked.CallSeconds, shown.CallSeconds),
             Above(asked.ParallelCalls, shown.ParallelCalls), Above(asked.CallsPerMinute, shown.CallsPerMinute));
-        return beyond == new RequestedLimits(null, null, null, null, null) ? null : beyond;
     }
 
     /// <summary>Takes the fields the site asked beyond; the others keep their value.</summary>

@@ -58,10 +58,13 @@ internal sealed class WalletServices : IDisposable
     public DirectConnections Direct { get; }
     public Pairings Pairings { get; }
 
-    /// <summary>The Everywhere layer, where the system has one (Windows); null elsewhere.</summary>
+    /// <summary>
+    /// The Everywhere layer; always null, since this code has no operating-system side for it
+    /// (keyboard hook, clipboard, microphone: see stubs/Everywhere).
+    /// </summary>
     public EverywhereService? Everywhere { get; }
 
-    /// <summary>Tells whether a hotkey is free, beside the Everywhere layer; null without it.</summary>
+    /// <summary>Tells whether a hotkey is free, beside the Everywhere layer; null like it.</summary>
     public IHotkeyProbe? HotkeyProbe { get; }
 
     /// <summary>Windows' start-with-Windows and link registration; null elsewhere and for a custom home.</summary>

@@ -9,7 +9,7 @@ namespace Calrizo.Wallet.Providers;
 /// Looks at the local runtimes the settings name: whether each answers, and which models it
 /// lists. The probes go through the source set's client, so they keep to the same address rules as
 /// a call. Endpoints come in the shape SourceSet.ScannerEndpoint gives: LM Studio and ollama
-/// without their /v1, any other server as written.
+/// without their /v1, any other server as written; kinds come trimmed and in lower case.
 /// </summary>
 public sealed class RuntimeScanner : IRuntimeScanner
 {
@@ -27,11 +27,7 @@ public sealed class RuntimeScanner : IRuntimeScanner
     /// <summary>One entry per distinct kind and address, all probed at once.</summary>
     public async Task<IReadOnlyList<RuntimeInfo>> ScanAsync(CancellationToken ct)
     {
-        var targets = _endpoints()
-            .Where(e => e.Endpoint.Length > 0)
-            .Select(e => (Kind: e.Kind.Trim().ToLowerInvariant(), e.Endpoint))
-            .Distinct()
-            .ToArray();
+        var targets = _endpoints().Where(e => e.Endpoint.Length > 0).Distinct().ToArray();
         return await Task.WhenAll(targets.Select(t => ProbeAsync(t.Kind, t.Endpoint, ct))).ConfigureAwait(false);
     }
 

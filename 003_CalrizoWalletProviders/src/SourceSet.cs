@@ -43,6 +43,7 @@ public sealed class SourceSet : IDisposable
     private Dictionary<string, ITextSource> _lastGood = new(StringComparer.Ordinal);
     private Dictionary<string, ISpeechSource> _lastGoodSpeech = new(StringComparer.Ordinal);
     private IReadOnlyList<InvalidTextSource> _invalid = [];
+    private IReadOnlyList<RuntimeInfo> _lastScan = [];
     private Task? _scanLoop;
     private readonly Func<string, CancellationToken, Task<IPAddress[]>> _resolveEndpoint;
     private readonly CancellationTokenSource _scans = new();
@@ -310,19 +311,9 @@ public sealed class SourceSet : IDisposable
                 // The lists are published before the last-good maps and the invalid list are
                 // updated. For a moment, readers can see new sources alongside the old invalid
                 // list.
-                // A rebuilt local source keeps what the last scan saw: its own state, or for a new
-                // model the runtime's up or down, so its row does not wait for the next scan.
-                lock (_sourceGate)
-                {
-                    foreach (var fresh in list.OfType<OpenAiCompatibleSource>())
-                        if (_lastGood.Values.OfType<OpenAiCompatibleSource>().OrderBy(o => o.Id != fresh.Id)
-                                .FirstOrDefault(o => o.Endpoint == fresh.Endpoint && o.Up != null) is { } seen)
-                            (fresh.Up, fresh.Listed) = (seen.Up, seen.Id == fresh.Id ? seen.Listed : null);
-                    foreach (var fresh in speechList.OfType<OpenAiCompatibleSpeechSource>())
-                        if (_lastGoodSpeech.Values.OfType<OpenAiCompatibleSpeechSource>().OrderBy(o => o.Id != fresh.Id)
-                                .FirstOrDefault(o => o.Endpoint == fresh.Endpoint && o.Up != null) is { } seen)
-                            (fresh.Up, fresh.Listed) = (seen.Up, seen.Id == fresh.Id ? seen.Listed : null);
-                }
+                // A rebuilt local source keeps what the last scan saw, so its row does not wait for
+                // the next scan.
+                ApplyScan(_lastScan, list, speechList);
                 _text.Replace(list);
                 _speech.Replace(speechList);
                 lock (_sourceGate)
@@ -532,10 +523,29 @@ public sealed class SourceSet : IDisposable
 
     public async Task RefreshAsync(CancellationToken ct)
     {
-        IReadOnlyList<RuntimeInfo> runtimes = await Scanner.ScanAsync(ct).ConfigureAwait(false);
+        IReadOnlyList<RuntimeInfo> runtimes = _lastScan = await Scanner.ScanAsync(ct).ConfigureAwait(false);
         // Only a catalog kept on disk is refreshed; one made without a cache path is never fetched.
         if (_refreshCatalog)
             await Catalog.RefreshAsync(ct, false).ConfigureAwait(false);
+        ApplyScan(runtimes, _text, _speech);
+        // Price priming is best effort. Failures are swallowed, but cancellation still propagates
+        // to stop the loop.
+        Task[] primes = _text.OfType<OpenRouterTextSource>().Select(source => source.PrimePricesAsync(ct)).ToArray();
+        if (primes.Length != 0)
+        {
+            try
+            {
+                await Task.WhenAll(primes).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException)
+            {
+            }
+        }
+    }
+
+    /// <summary>Sets each local source's up and listed from a scan.</summary>
+    private void ApplyScan(IReadOnlyList<RuntimeInfo> runtimes, IEnumerable<ITextSource> texts, IEnumerable<ISpeechSource> speeches)
+    {
         foreach (SourceSetting setting in _store.Snapshot().Sources)
         {
             if (setting is null || !setting.Enabled || setting.Kind is null || string.IsNullOrEmpty(setting.Model))
@@ -553,7 +563,7 @@ public sealed class SourceSet : IDisposable
             bool? listed = running ? runtime!.Models.Any(m => m.Id == setting.Model) : null;
             if (SkillOf(setting) == "audio.transcribe")
             {
-                if (_speech.FirstOrDefault(s => s.Id == sourceId || s.Id == setting.Id) is OpenAiCompatibleSpeechSource speech)
+                if (speeches.FirstOrDefault(s => s.Id == sourceId || s.Id == setting.Id) is OpenAiCompatibleSpeechSource speech)
                 {
                     speech.Up = up;
                     speech.Listed = listed;
@@ -561,24 +571,11 @@ public sealed class SourceSet : IDisposable
             }
             else
             {
-                if (_text.FirstOrDefault(s => s.Id == sourceId || s.Id == setting.Id) is OpenAiCompatibleSource text)
+                if (texts.FirstOrDefault(s => s.Id == sourceId || s.Id == setting.Id) is OpenAiCompatibleSource text)
                 {
                     text.Up = up;
                     text.Listed = listed;
                 }
-            }
-        }
-        // Price priming is best effort. Failures are swallowed, but cancellation still propagates
-        // to stop the loop.
-        Task[] primes = _text.OfType<OpenRouterTextSource>().Select(source => source.PrimePricesAsync(ct)).ToArray();
-        if (primes.Length != 0)
-        {
-            try
-            {
-                await Task.WhenAll(primes).ConfigureAwait(false);
-            }
-            catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException)
-            {
             }
         }
     }

@@ -66,7 +66,7 @@ public class BrowserJobsTests : IDisposable
     [Fact]
     public async Task AGrantRequestAsksTheNoticeAndConsentAndStoresTheSite()
     {
-        Route(new Text("local", false));
+        Route(new FakeText("local", false));
 
         await Grant();
         var site = _store.Read(s => s.Site(Origin)!);
@@ -95,7 +95,7 @@ public class BrowserJobsTests : IDisposable
     [Fact]
     public async Task ADeclinedSiteIsRefusedWithoutAsking()
     {
-        Route(new Text("local", false));
+        Route(new FakeText("local", false));
         _store.Update(s => s.AddSite(new SiteRecord { Origin = Origin, Status = SiteStatus.Declined }));
 
         Assert.Equal("unavailable", (await Ask(Request(click: true)))["error"]!.GetValue<string>());
@@ -105,7 +105,7 @@ public class BrowserJobsTests : IDisposable
     [Fact]
     public async Task TextFallsOverToAPaidSourceAskedOnceForAlways()
     {
-        Route(new Text("local", false) { Fails = true }, new Text("cloud", true));
+        Route(new FakeText("local", false) { Fails = true }, new FakeText("cloud", true));
         _person.Paid = PaidAnswer.Always;
         var session = await Grant();
 
@@ -168,7 +168,7 @@ public class BrowserJobsTests : IDisposable
     [Fact]
     public async Task PastTheMoneyOfTheDayTheRaiseLetsTheCallGoOnAndNoRefusesIt()
     {
-        Route(new Text("cloud", true));
+        Route(new FakeText("cloud", true));
         _person.Paid = PaidAnswer.Always;
         _person.Raise = 0.05m;
         _store.Update(s => s.Limits.SitePerDay = "0.005 USD");
@@ -189,7 +189,7 @@ public class BrowserJobsTests : IDisposable
     [Fact]
     public async Task TheGuardHoldsWhatASiteSendsToTheAgentUntilThePersonLetsItThrough()
     {
-        var agent = new Agent();
+        var agent = new FakeAgent();
         _texts.Add(agent);
         _store.Update(s => s.Sources.Add(new SourceSetting { Id = agent.Id, Kind = "agent", Label = "Agent", AgentFlavor = "claude" }));
         var session = await Grant(new JsonObject { ["text.generate"] = new JsonObject { ["models"] = new JsonObject { ["kind"] = "agent" } } });
@@ -207,7 +207,7 @@ public class BrowserJobsTests : IDisposable
     [Fact]
     public async Task TheSitesPageChangesWhatTheNextCallGets()
     {
-        Route(new Text("local", false));
+        Route(new FakeText("local", false));
         var session = await Grant();
         _engine.SetAutoDecide(Origin, true);
 
@@ -306,94 +306,6 @@ public class BrowserJobsTests : IDisposable
         return reply["result"]!.AsObject();
     }
 
-    private sealed class Connector(string pipe) : IWalletConnector
-    {
-        public async Task<Stream> ConnectAsync(bool startIfNeeded, CancellationToken ct)
-        {
-            var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-            await client.ConnectAsync(5000, ct);
-            return client;
-        }
-    }
-
-    // The person at the wallet's windows, with scripted answers.
-    private sealed class Person : IWalletUi
-    {
-        public List<string> Asked { get; } = [];
-        public bool HoldNotice { get; set; }
-        public PaidAnswer Paid { get; set; } = PaidAnswer.Once;
-        public decimal? Raise { get; set; }
-        public List<RaiseChoice> Raised { get; } = [];
-        public GuardAnswer Guard { get; set; } = GuardAnswer.Refuse;
-        public TaskCompletionSource NoticeOpen { get; } = new();
-        public TaskCompletionSource<NoticeAnswer> NoticeClosed { get; } = new();
-
-        public async Task<NoticeAnswer> ShowNoticeAsync(NoticeModel model, CancellationToken ct)
-        {
-            Asked.Add("notice");
-            if (!HoldNotice) return NoticeAnswer.Show;
-            NoticeOpen.SetResult();
-            // The toast stays until its token closes it, as DesktopUi's CloseOn does.
-            try { await Task.Delay(Timeout.Infinite, ct); }
-            catch (OperationCanceledException) { NoticeClosed.SetResult(NoticeAnswer.TimedOut); }
-            return NoticeAnswer.TimedOut;
-        }
-
-        public Task<ConsentAnswer> ShowConsentAsync(ConsentModel model, CancellationToken ct)
-        {
-            Asked.Add("consent");
-            // The models the panel ticks, as the window hands them back untouched.
-            return Task.FromResult(new ConsentAnswer(true, model.Budget, false, [], model.Rows.Where(r => r.Models != null)
-                .ToDictionary(r => r.Skill, r => (IReadOnlyList<string>)r.Models!.Choices.Where(c => c.Checked).Select(c => c.Key).ToList())));
-        }
-
-        public Task<PaidAnswer> AskPaidAsync(PaidModel model, CancellationToken ct)
-        {
-            Asked.Add("paid");
-            return Task.FromResult(Paid);
-        }
-
-        public Task<decimal?> AskRaiseAsync(RaiseModel model, CancellationToken ct)
-        {
-            Asked.Add("raise");
-            Raised.AddRange(model.Raises);
-            return Task.FromResult(Raise);
-        }
-
-        public Task<GuardAnswer> AskGuardAsync(GuardPrompt model, CancellationToken ct)
-        {
-            Asked.Add("guard");
-            return Task.FromResult(Guard);
-        }
-
-        public void ShowInfo(InfoModel model) => Asked.Add("info");
-        public IDisposable ShowPreparing(PreparingModel model) => null;
-        public void QuietRequest(string origin) => Asked.Add("quiet");
-        public void OpenSettings(string page = null) => Asked.Add("settings");
-    }
-
-    private class Text(string id, bool paid) : ITextSource
-    {
-        public bool Fails { get; set; }
-        public int Calls { get; protected set; }
-        public string Id => id;
-        public string Name => id.Split(':')[0];
-        public string Runs => paid ? "api-key" : "this-device";
-        public string ProviderKind => paid ? "api-key" : "local-model";
-        public IReadOnlyList<string> Languages => null;
-        public bool Paid => paid;
-        public SourceState State => SourceState.Ready;
-        public string StateText => "ready";
-        public decimal EstimateCost(TextRequest request) => paid ? 0.01m : 0m;
-
-        public Task<TextAnswer> GenerateAsync(TextRequest request, CancellationToken ct)
-        {
-            Calls++;
-            if (Fails) throw new TextSourceException("the runtime answered 500");
-            return Task.FromResult(new TextAnswer(Name + ": " + request.Messages[^1].Content, paid ? 0.01m : 0m, 5, 2));
-        }
-    }
-
     private sealed class Speech(string id) : ISpeechSource
     {
         public bool Fails { get; set; }
@@ -414,7 +326,7 @@ public class BrowserJobsTests : IDisposable
             : Task.FromResult(new Transcript(id + " heard " + samples.Length + " samples", 0m));
     }
 
-    private sealed class Painter() : Text("openrouter:stub/painter", false), IImageSource
+    private sealed class Painter() : FakeText("openrouter:stub/painter", false), IImageSource
     {
         public static byte[] Picture(int index) => [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, (byte)index];
         public decimal EstimateImageCost(ImageRequest request) => 0m;
@@ -424,11 +336,6 @@ public class BrowserJobsTests : IDisposable
             Calls++;
             return Task.FromResult(new ImageAnswer(Enumerable.Range(0, request.Count).Select(Picture).ToList(), 0m));
         }
-    }
-
-    private sealed class Agent() : Text("agent:helper", false), IAgentTextSource
-    {
-        public string Program => "Claude Code";
     }
 
     private sealed class Guard : IGuard

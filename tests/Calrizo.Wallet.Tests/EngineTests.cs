@@ -3,7 +3,6 @@ using Calrizo.Wallet.Activity;
 using Calrizo.Wallet.Engine;
 using Calrizo.Wallet.Protocol;
 using Calrizo.Wallet.Settings;
-using Calrizo.Wallet.Sources;
 using Xunit;
 
 namespace Calrizo.Wallet.Tests;
@@ -15,7 +14,7 @@ public class EngineTests : IDisposable
     private readonly string _home = Directory.CreateTempSubdirectory("calrizo-engine-").FullName;
     private readonly SettingsStore _store;
     private readonly ActivityLog _activity;
-    private readonly Ui _ui = new();
+    private readonly Person _ui = new();
     private readonly List<FakeText> _sources = [];
     private readonly WalletEngine _engine;
 
@@ -31,7 +30,7 @@ public class EngineTests : IDisposable
     [Fact]
     public async Task AGrantedSiteGetsTheAnswerWithAReceiptAndAnActivityEntry()
     {
-        Route(new FakeText("local", "Local", false) { Answer = "Bonjour" });
+        Route(new FakeText("local", false, "Local") { Answer = "Bonjour" });
 
         var session = await GrantAsync();
         var answer = await CallAsync(session);
@@ -49,7 +48,7 @@ public class EngineTests : IDisposable
     [Fact]
     public async Task TheSecondSourceTakesOverWhenTheFirstFails()
     {
-        Route(new FakeText("a", "A", false) { Fails = true }, new FakeText("b", "B", false) { Answer = "from B" });
+        Route(new FakeText("a", false, "A") { Fails = true }, new FakeText("b", false, "B") { Answer = "from B" });
 
         var answer = await CallAsync(await GrantAsync());
 
@@ -60,7 +59,7 @@ public class EngineTests : IDisposable
     [Fact]
     public async Task PastTheCallsOfTheDayTheCallIsRefusedWithItsReason()
     {
-        Route(new FakeText("local", "Local", false) { Answer = "ok" });
+        Route(new FakeText("local", false, "Local") { Answer = "ok" });
         _store.Update(s => s.Limits.SiteCallsPerDay = 1);
         var session = await GrantAsync();
 
@@ -87,7 +86,7 @@ public class EngineTests : IDisposable
     [Fact]
     public async Task SayingNoToAPaidSourceRefusesTheCallWithoutAskingIt()
     {
-        Route(new FakeText("paid", "Paid", true) { Answer = "costly" });
+        Route(new FakeText("paid", true, "Paid") { Answer = "costly" });
         _ui.Paid = PaidAnswer.Refuse;
 
         var answer = await CallAsync(await GrantAsync());
@@ -130,56 +129,4 @@ public class EngineTests : IDisposable
         ["skill"] = "text.generate",
         ["input"] = new JsonObject { ["prompt"] = "Say hello" },
     }), default);
-
-    private sealed class Ui : IWalletUi
-    {
-        public List<string> Asked { get; } = [];
-        public PaidAnswer Paid { get; set; } = PaidAnswer.Once;
-
-        public Task<NoticeAnswer> ShowNoticeAsync(NoticeModel model, CancellationToken ct)
-        {
-            Asked.Add("notice");
-            return Task.FromResult(NoticeAnswer.Show);
-        }
-
-        public Task<ConsentAnswer> ShowConsentAsync(ConsentModel model, CancellationToken ct)
-        {
-            Asked.Add("consent");
-            return Task.FromResult(new ConsentAnswer(true, model.Budget, false, []));
-        }
-
-        public Task<PaidAnswer> AskPaidAsync(PaidModel model, CancellationToken ct)
-        {
-            Asked.Add("paid");
-            return Task.FromResult(Paid);
-        }
-
-        public void ShowInfo(InfoModel model) => Asked.Add("info");
-        public IDisposable ShowPreparing(PreparingModel model) => null;
-        public void QuietRequest(string origin) => Asked.Add("quiet");
-        public void OpenSettings(string page = null) => Asked.Add("settings");
-    }
-
-    private sealed class FakeText(string id, string name, bool paid) : ITextSource
-    {
-        public string Answer { get; init; } = "";
-        public bool Fails { get; init; }
-        public int Calls { get; private set; }
-        public string Id => id;
-        public string Name => name;
-        public string Runs => paid ? "api-key" : "this-device";
-        public string ProviderKind => paid ? "api-key" : "local-model";
-        public IReadOnlyList<string> Languages => null;
-        public bool Paid => paid;
-        public SourceState State => SourceState.Ready;
-        public string StateText => "ready";
-        public decimal EstimateCost(TextRequest request) => paid ? 0.01m : 0m;
-
-        public Task<TextAnswer> GenerateAsync(TextRequest request, CancellationToken ct)
-        {
-            Calls++;
-            if (Fails) throw new TextSourceException("the runtime answered 500");
-            return Task.FromResult(new TextAnswer(Answer, paid ? 0.01m : 0m, 5, 2));
-        }
-    }
 }

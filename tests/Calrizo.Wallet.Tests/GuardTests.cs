@@ -4,7 +4,6 @@ using Calrizo.Wallet.Engine;
 using Calrizo.Wallet.Guard;
 using Calrizo.Wallet.Protocol;
 using Calrizo.Wallet.Settings;
-using Calrizo.Wallet.Sources;
 using Xunit;
 
 namespace Calrizo.Wallet.Tests;
@@ -104,9 +103,9 @@ public sealed class GuardTests : IDisposable
             s.Guard.StopWhenUnavailable = stop;
             s.Chains.Add(new SkillChain { Skill = "text.generate", Stops = [new ChainStop { SourceId = "agent:claude" }] });
         });
-        var agent = new Agent();
+        var agent = new FakeAgent("agent:claude");
         var guard = new GuardService(store, new GuardLedger(null), new Judge(() => Says(1, 0, 0), hasKey: false));
-        var engine = new WalletEngine(store, new ActivityLog(_home), new Owner(), () => [], () => [agent], guard: guard);
+        var engine = new WalletEngine(store, new ActivityLog(_home), new Person(), () => [], () => [agent], guard: guard);
         const string site = "https://quiz.example";
         var manifest = new JsonObject
         {
@@ -124,39 +123,5 @@ public sealed class GuardTests : IDisposable
 
         Assert.Equal(answered, answer["ok"]!.GetValue<bool>());
         Assert.Equal(answered ? 1 : 0, agent.Calls);
-    }
-
-    private sealed class Agent : IAgentTextSource
-    {
-        public int Calls;
-        public string Id => "agent:claude";
-        public string Name => "Claude (your agent)";
-        public string Program => "Claude Code";
-        public string Runs => "this-device";
-        public string ProviderKind => "subscription";
-        public IReadOnlyList<string> Languages => null;
-        public bool Paid => false;
-        public SourceState State => SourceState.Ready;
-        public string StateText => "ready";
-        public decimal EstimateCost(TextRequest request) => 0m;
-
-        public Task<TextAnswer> GenerateAsync(TextRequest request, CancellationToken ct)
-        {
-            Calls++;
-            return Task.FromResult(new TextAnswer("Paris", 0m, 5, 1));
-        }
-    }
-
-    // Says yes to the grant; the guard's question keeps its default answer, Refuse.
-    private sealed class Owner : IWalletUi
-    {
-        public Task<NoticeAnswer> ShowNoticeAsync(NoticeModel model, CancellationToken ct) => Task.FromResult(NoticeAnswer.Show);
-        public Task<ConsentAnswer> ShowConsentAsync(ConsentModel model, CancellationToken ct) =>
-            Task.FromResult(new ConsentAnswer(true, model.Budget, false, []));
-        public Task<PaidAnswer> AskPaidAsync(PaidModel model, CancellationToken ct) => Task.FromResult(PaidAnswer.Once);
-        public void ShowInfo(InfoModel model) { }
-        public IDisposable ShowPreparing(PreparingModel model) => null;
-        public void QuietRequest(string origin) { }
-        public void OpenSettings(string page = null) { }
     }
 }

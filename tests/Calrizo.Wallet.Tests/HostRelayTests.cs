@@ -10,21 +10,6 @@ namespace Calrizo.Wallet.Tests;
 // calrizo-host relays the browser's frames to the wallet's pipe and every frame of the reply back.
 public class HostRelayTests
 {
-    // The wallet's pipe as the test names it, or none at all.
-    private sealed class Connector(string? pipe) : IWalletConnector
-    {
-        public int Asked;
-
-        public async Task<Stream?> ConnectAsync(bool startIfNeeded, CancellationToken ct)
-        {
-            Interlocked.Increment(ref Asked);
-            if (pipe is null) return null;
-            var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-            await client.ConnectAsync(5000, ct);
-            return client;
-        }
-    }
-
     // The browser's side: frames into the relay's stdin, frames out of its stdout.
     private sealed class Browser : IDisposable
     {

@@ -6,7 +6,6 @@ using Calrizo.Wallet.Direct;
 using Calrizo.Wallet.Engine;
 using Calrizo.Wallet.Protocol;
 using Calrizo.Wallet.Settings;
-using Calrizo.Wallet.Sources;
 using Xunit;
 
 namespace Calrizo.Wallet.Tests;
@@ -29,7 +28,7 @@ public class LinkTests : IDisposable
         var store = new SettingsStore(_home);
         store.Update(s => s.Chains.Add(new SkillChain { Skill = "text.generate", Stops = [new ChainStop { SourceId = "local" }] }));
         _activity = new ActivityLog(_home);
-        _engine = new WalletEngine(store, _activity, _ui, () => [], () => [new Local()]);
+        _engine = new WalletEngine(store, _activity, _ui, () => [], () => [new FakeText("local", false, "Local") { Answer = "Bonjour" }]);
         _pairings = new Pairings(_home);
         _direct = new DirectConnections(_engine, _pairings) { RetryAfter = TimeSpan.FromMilliseconds(100) };
     }
@@ -170,19 +169,5 @@ public class LinkTests : IDisposable
         public IDisposable ShowPreparing(PreparingModel model) => null;
         public void QuietRequest(string origin) { }
         public void OpenSettings(string page = null) { }
-    }
-
-    private sealed class Local : ITextSource
-    {
-        public string Id => "local";
-        public string Name => "Local";
-        public string Runs => "this-device";
-        public string ProviderKind => "local-model";
-        public IReadOnlyList<string> Languages => null;
-        public bool Paid => false;
-        public SourceState State => SourceState.Ready;
-        public string StateText => "ready";
-        public decimal EstimateCost(TextRequest request) => 0m;
-        public Task<TextAnswer> GenerateAsync(TextRequest request, CancellationToken ct) => Task.FromResult(new TextAnswer("Bonjour", 0m, 5, 2));
     }
 }

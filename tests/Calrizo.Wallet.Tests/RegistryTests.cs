@@ -370,11 +370,4 @@ public class RegistryTests : IDisposable
         public ObservedAgentProcess Describe(int pid) =>
             new((OperatingSystem.IsLinux() ? LinuxAgentProcessInfo.ImagePath(pid) : null) ?? "/opt/calrizo/calrizo-mcp", "/usr/local/bin/claude", (uint)pid, null);
     }
-
-    private sealed class MemoryKey : ISecretKeyItem
-    {
-        private byte[] _value;
-        public byte[] Get() => _value;
-        public void Set(byte[] value) => _value = value.ToArray();
-    }
 }

@@ -15,14 +15,6 @@ public class SecretStoreTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    // A key item held in memory, in place of a keyring or a key file.
-    private sealed class MemoryKey : ISecretKeyItem
-    {
-        public byte[] Value;
-        public byte[] Get() => Value;
-        public void Set(byte[] value) => Value = value.ToArray();
-    }
-
     private SecretStore Store(MemoryKey key, MemoryKey service = null) =>
         new(File_, new LinuxSecretProtector(service, key));
 

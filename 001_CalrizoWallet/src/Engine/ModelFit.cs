@@ -162,6 +162,11 @@ public static class ModelFit
         spec.Require.Any(wish => wish.AnyOf.Any(name => ModelNames.Matches(name, modelId)))
         || spec.Recommend.Any(name => ModelNames.Matches(name, modelId));
 
+    /// <summary>What the site said of a model: required, recommended, or neither.</summary>
+    public static ModelRole Role(RequestedModels spec, string? modelId) =>
+        spec.Require.Any(wish => wish.AnyOf.Any(name => ModelNames.Matches(name, modelId))) ? ModelRole.Required
+        : spec.Recommend.Any(name => ModelNames.Matches(name, modelId)) ? ModelRole.Recommended : ModelRole.Optional;
+
     // The lock's "wants" line: what a protected action calls for, in plain words.
     public static IReadOnlyList<string> NeedsWords(RequestedModels spec)
     {

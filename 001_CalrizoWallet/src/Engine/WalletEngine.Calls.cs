@@ -148,8 +148,17 @@ public sealed partial class WalletEngine
         }
         else chain = ChainFor(settings, "text.generate", request.Language);
 
-        var (sitePerDay, callsPerDay, walletPerDay) = (Money.Parse(site.PerDay ?? settings.Limits.SitePerDay, 0.20m),
-            site.CallsPerDay ?? settings.Limits.SiteCallsPerDay, Money.Parse(settings.Limits.WalletPerDay, 1.00m));
+        return await WithinDayAsync(entry, session, site, async (hold, callsPerDay, day) =>
+            await RouteTextAsync(entry, session, site, request, chain, granted, callsPerDay, day, hold, started, ct).ConfigureAwait(false))
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>A site's call within its day: one of its calls per day held while it runs, under its money per day and the wallet's.</summary>
+    private async Task<JsonNode> WithinDayAsync(ActivityEntry entry, GrantSession session, SiteRecord site,
+        Func<DailyHold, int, DayLimits, Task<JsonNode>> call)
+    {
+        var (sitePerDay, callsPerDay, walletPerDay) = _store.Read(s => (Money.Parse(site.PerDay ?? s.Limits.SitePerDay, 0.20m),
+            site.CallsPerDay ?? s.Limits.SiteCallsPerDay, Money.Parse(s.Limits.WalletPerDay, 1.00m)));
         var hold = new DailyHold(session.Origin);
         if (!HoldCall(hold, callsPerDay))
         {
@@ -158,8 +167,7 @@ public sealed partial class WalletEngine
         }
         try
         {
-            return await RouteTextAsync(entry, session, site, request, chain, granted, callsPerDay,
-                new DayLimits(sitePerDay, walletPerDay), hold, started, ct).ConfigureAwait(false);
+            return await call(hold, callsPerDay, new DayLimits(sitePerDay, walletPerDay)).ConfigureAwait(false);
         }
         finally { ReleaseDaily(hold); }
     }
@@ -341,21 +349,9 @@ public sealed partial class WalletEngine
             return Failed(entry, "invalid", "the audio is not a 16 kHz mono 16-bit WAV in base64");
         var language = Str(input["language"]);
         (entry.ClipSeconds, entry.Language) = (Math.Round(clip.Seconds, 1), language);
-        var settings = _store.Snapshot();
-        var (sitePerDay, callsPerDay, walletPerDay) = (Money.Parse(site.PerDay ?? settings.Limits.SitePerDay, 0.20m),
-            site.CallsPerDay ?? settings.Limits.SiteCallsPerDay, Money.Parse(settings.Limits.WalletPerDay, 1.00m));
-        var hold = new DailyHold(session.Origin);
-        if (!HoldCall(hold, callsPerDay))
-        {
-            TellLimit(session, site, "calls per day", callsPerDay + " calls a day for this site");
-            return Failed(entry, "limit", "calls per day for this site");
-        }
-        try
-        {
-            return await TranscribeAsync(session, Router.SpeechSkill, clip, clip.Seconds, site, hold, sitePerDay, walletPerDay,
-                entry, started, ct, language).ConfigureAwait(false);
-        }
-        finally { ReleaseDaily(hold); }
+        return await WithinDayAsync(entry, session, site, (hold, _, day) =>
+            TranscribeAsync(session, Router.SpeechSkill, clip, clip.Seconds, site, hold, day.SitePerDay, day.WalletPerDay,
+                entry, started, ct, language)).ConfigureAwait(false);
     }
 
     /// <summary>The samples of a 16 kHz mono 16-bit PCM WAV, or null for anything else.</summary>

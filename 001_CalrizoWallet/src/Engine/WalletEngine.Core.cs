@@ -233,23 +233,17 @@ public sealed partial class WalletEngine
     }
 
     /// <summary>Where a speech source runs, in the settings' words.</summary>
-    public static string Where(ISpeechSource source) => source.ProviderKind switch
+    public static string Where(ISpeechSource source) => Where(source.ProviderKind, source.Paid);
+
+    /// <summary>Where a text source runs, in the settings' words.</summary>
+    public static string Where(ITextSource source) =>
+        source is IAgentTextSource agent ? "your agent (" + agent.Program + ")" : Where(source.ProviderKind, source.Paid);
+
+    private static string Where(string providerKind, bool paid) => providerKind switch
     {
         "local-model" => "on this computer",
         "home-server" => "on your home server",
-        _ => source.Paid ? "online, paid" : "online",
-    };
-
-    /// <summary>Where a text source runs, in the settings' words.</summary>
-    public static string Where(ITextSource source) => source switch
-    {
-        IAgentTextSource agent => "your agent (" + agent.Program + ")",
-        _ => source.ProviderKind switch
-        {
-            "local-model" => "on this computer",
-            "home-server" => "on your home server",
-            _ => source.Paid ? "online, paid" : "online",
-        },
+        _ => paid ? "online, paid" : "online",
     };
 
     /// <summary>Hours as the pause setting shows them: "12 hours", "1 day", "2 weeks", or "never" for 0.</summary>

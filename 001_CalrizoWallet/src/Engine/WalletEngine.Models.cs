@@ -79,8 +79,7 @@ public sealed partial class WalletEngine : IOwnCalls
                 model.ContextLength > 0 ? model.ContextLength / 1000 : null, null, OpenRouter: true);
             var fit = ModelFit.Evaluate(facts, model.Canonical, skill, spec);
             if (!fit.Offered(ModelFit.DropsOnMismatch(spec, facts))) continue;
-            var role = spec.Require.Any(w => w.AnyOf.Any(n => ModelNames.Matches(n, model.Canonical))) ? ModelRole.Required
-                : spec.Recommend.Any(n => ModelNames.Matches(n, model.Canonical)) ? ModelRole.Recommended : ModelRole.Optional;
+            var role = ModelFit.Role(spec, model.Canonical);
             choices.Add(new ModelChoice(key, ModelNames.Display(model.Id, model.Name), ModelFit.Place(null),
                 model.Free ? "free" : model.TypicalAnswerCost is { } cost ? "about " + Money.Show(cost) + " an answer" : "paid",
                 fit.Fits && role != ModelRole.Optional ? FitState.Perfect : fit.State, ModelFit.Marks(fit),

@@ -283,8 +283,7 @@ public sealed partial class WalletEngine
     {
         var raises = Money.Steps.Where(s => s >= needed && s > now).Take(3).ToList();
         if (raises.Count == 0) raises.Add(Math.Ceiling(needed * 100) / 100);
-        Origins.TryParse(session.Origin, out var host, out _);
-        return _ui.AskRaiseAsync(new RaiseModel(session.Origin, host.Length > 0 ? host : "The wallet", whose, name, Money.Show(now),
+        return _ui.AskRaiseAsync(new RaiseModel(session.Origin, Shown(session.Origin), whose, name, Money.Show(now),
             raises.Select(r => new RaiseChoice(Money.Show(now), Money.Show(r), r)).ToList(), "limits"), ct);
     }
 
@@ -293,17 +292,18 @@ public sealed partial class WalletEngine
     {
         lock (session.Told)
             if (!session.Told.Add(kind)) return;
-        Origins.TryParse(session.Origin, out var host, out _);
-        _ui.ShowInfo(new InfoModel("Limit reached", (host.Length > 0 ? host : "The wallet") + " reached " + what + ". The wallet answered it with a refusal.",
+        _ui.ShowInfo(new InfoModel("Limit reached", Shown(session.Origin) + " reached " + what + ". The wallet answered it with a refusal.",
             "Limits", "limits"));
     }
+
+    /// <summary>The site's host as the visitor reads it; "The wallet" for the wallet's own calls.</summary>
+    private static string Shown(string origin) => Origins.TryParse(origin, out var host, out _) ? host : "The wallet";
 
     /// <summary>Asks before a paid source runs for a site.</summary>
     private Task<PaidAnswer> AskPaidAsync(GrantSession session, SiteRecord site, string sourceName, decimal cost, IReadOnlyList<string> tried,
         CancellationToken ct)
     {
-        Origins.TryParse(session.Origin, out var host, out _);
         var why = tried.Count > 0 ? "Tried first: " + string.Join("; ", tried) + "." : "It is the first model this site may use.";
-        return _ui.AskPaidAsync(new PaidModel(session.Origin, host.Length > 0 ? host : "The wallet", sourceName, cost, why), ct);
+        return _ui.AskPaidAsync(new PaidModel(session.Origin, Shown(session.Origin), sourceName, cost, why), ct);
     }
 }

@@ -377,8 +377,7 @@ public sealed partial class WalletEngine : ISiteAdministration
         var facts = FactsOf(setting, source);
         var modelId = ModelIdOf(setting);
         var fit = ModelFit.Evaluate(facts, modelId, skill, spec);
-        var role = spec.Require.Any(w => w.AnyOf.Any(n => ModelNames.Matches(n, modelId))) ? ModelRole.Required
-            : spec.Recommend.Any(n => ModelNames.Matches(n, modelId)) ? ModelRole.Recommended : ModelRole.Optional;
+        var role = ModelFit.Role(spec, modelId);
         var state = fit.State switch
         {
             FitState.Fits => role == ModelRole.Optional ? FitState.Fits : FitState.Perfect,

@@ -16,9 +16,8 @@ public static class Framing
     /// longer than <paramref name="maxBytes"/> throws InvalidDataException without being read; a
     /// stream that ends inside a frame throws EndOfStreamException.
     /// </summary>
-    public static async Task<byte[]?> ReadAsync(Stream stream, int maxBytes = default, CancellationToken ct = default)
+    public static async Task<byte[]?> ReadAsync(Stream stream, int maxBytes = DefaultMaxBytes, CancellationToken ct = default)
     {
-        if (maxBytes <= 0) maxBytes = DefaultMaxBytes;
         var header = new byte[4];
         var got = 0;
         while (got < header.Length)

@@ -267,11 +267,11 @@ public sealed class AgentPipeServer : IDisposable
                 case "add_source":
                     return Result(await _registry.AddSourceAsync(new SourceDraft(Required(args, "kind"), Required(args, "model"),
                         Optional(args, "endpoint"), List(args, "skills"), List(args, "languages"), Optional(args, "label")),
-                        actor, _endpoints, ct).ConfigureAwait(false));
+                        actor, agent.Name, _endpoints, ct).ConfigureAwait(false));
                 case "update_source":
                     return Result(await _registry.UpdateSourceAsync(Required(args, "source_id"), new SourceUpdate(Optional(args, "kind"),
                         Optional(args, "model"), Optional(args, "endpoint"), List(args, "skills"), List(args, "languages"), Optional(args, "label")),
-                        actor, _endpoints, ct).ConfigureAwait(false));
+                        actor, agent.Name, _endpoints, ct).ConfigureAwait(false));
                 case "remove_source":
                     return await RemoveAsync(Required(args, "source_id"), actor, full, ct).ConfigureAwait(false);
                 case "enable_source":

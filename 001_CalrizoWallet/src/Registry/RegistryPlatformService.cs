@@ -164,8 +164,9 @@ public sealed class RegistryPlatformService
     /// <summary>
     /// An agent adds a source. Another computer, or this one on a port that is not a standard
     /// runtime's, is shown to the visitor first; nothing is saved or contacted before they confirm.
+    /// The log names the actor; the window, the agent.
     /// </summary>
-    public async Task<RegistryOperationResult> AddSourceAsync(SourceDraft draft, string actor, IEndpointConfirmationUi confirm, CancellationToken ct)
+    public async Task<RegistryOperationResult> AddSourceAsync(SourceDraft draft, string actor, string agent, IEndpointConfirmationUi confirm, CancellationToken ct)
     {
         var setting = FromDraft(draft);
         if (Shape(setting, true) is { } problem) return RegistryOperationResult.Failure(problem);
@@ -173,7 +174,7 @@ public sealed class RegistryPlatformService
             return RegistryOperationResult.Failure("The wallet already has this source: " + setting.Id + ".");
         setting.AddedByAgent = true;
         setting.LabelFromAgent = setting.Label is not null;
-        if (await ConfirmEndpointAsync(setting, actor, confirm, ct).ConfigureAwait(false) is { } refused)
+        if (await ConfirmEndpointAsync(setting, agent, confirm, ct).ConfigureAwait(false) is { } refused)
             return RegistryOperationResult.Failure(refused + " The source was not added.");
         return Insert(setting, actor);
     }
@@ -197,7 +198,7 @@ public sealed class RegistryPlatformService
     }
 
     /// <summary>An agent edits an added source; a changed address asks the visitor as adding does.</summary>
-    public async Task<RegistryOperationResult> UpdateSourceAsync(string id, SourceUpdate update, string actor, IEndpointConfirmationUi confirm, CancellationToken ct)
+    public async Task<RegistryOperationResult> UpdateSourceAsync(string id, SourceUpdate update, string actor, string agent, IEndpointConfirmationUi confirm, CancellationToken ct)
     {
         if (Editable(id, out var before) is { } problem) return RegistryOperationResult.Failure(problem);
         var next = Apply(before!, update);
@@ -209,7 +210,7 @@ public sealed class RegistryPlatformService
             next.EndpointConfirmed = false;
             next.ConfirmedAddresses = null;
             next.ConfirmedAddressClass = null;
-            if (await ConfirmEndpointAsync(next, actor, confirm, ct).ConfigureAwait(false) is { } refused)
+            if (await ConfirmEndpointAsync(next, agent, confirm, ct).ConfigureAwait(false) is { } refused)
                 return RegistryOperationResult.Failure(refused + " The source was not changed.");
         }
         return Replace(id, next, actor);
@@ -535,15 +536,13 @@ public sealed class RegistryPlatformService
     /// Asks the visitor when an agent's address needs it and records what they confirmed; returns
     /// why the source may not be saved, or null.
     /// </summary>
-    private async Task<string?> ConfirmEndpointAsync(SourceSetting setting, string actor, IEndpointConfirmationUi confirm, CancellationToken ct)
+    private async Task<string?> ConfirmEndpointAsync(SourceSetting setting, string agent, IEndpointConfirmationUi confirm, CancellationToken ct)
     {
         if (!LocalKinds.Contains(setting.Kind)) return null;
         var assessment = await EndpointPolicy.AssessAsync(Effective(setting), true, _resolve, ct).ConfigureAwait(false);
         if (!assessment.Allowed) return assessment.Message;
         if (assessment.NeedsConfirmation)
         {
-            // The log's actor is "NAME (agent)"; the window names the agent alone.
-            var agent = actor.EndsWith(" (agent)", StringComparison.Ordinal) ? actor[..^" (agent)".Length] : actor;
             var request = new EndpointConfirmationRequest(agent, Effective(setting), setting.Model ?? "", setting.Label ?? setting.Model ?? "")
             {
                 CanonicalEndpoint = assessment.CanonicalEndpoint ?? Effective(setting),

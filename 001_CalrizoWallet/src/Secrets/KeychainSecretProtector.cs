@@ -29,8 +29,6 @@ namespace Calrizo.Wallet.Secrets
         }
 
         /// <summary>Where the key is kept, in words for people.</summary>
-        public string KeyStore => KeyStoreName;
-
         protected virtual string KeyStoreName => "Keychain";
 
         protected virtual byte[]? ReadKey() => _item.Get();

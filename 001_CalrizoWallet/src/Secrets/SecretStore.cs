@@ -99,7 +99,7 @@ namespace Calrizo.Wallet.Secrets
             finally { CryptographicOperations.ZeroMemory(plain); }
         }
 
-        /// <summary>Written to a sibling file that is renamed over it, so a reader never sees half a file.</summary>
+        /// <summary>Written as the key file is: to a sibling file, this user's alone, renamed over it, so a reader never sees half a file.</summary>
         private void Save(Dictionary<string, string> all)
         {
             byte[] plain = JsonSerializer.SerializeToUtf8Bytes(all);
@@ -107,14 +107,7 @@ namespace Calrizo.Wallet.Secrets
             try { sealedData = _protector.Protect(plain); }
             finally { CryptographicOperations.ZeroMemory(plain); }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-            string temporary = _path + ".tmp";
-            var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
-            if (!OperatingSystem.IsWindows())
-                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-            using (var stream = new FileStream(temporary, options))
-                stream.Write(sealedData);
-            File.Move(temporary, _path, overwrite: true);
+            new FileSecretKeyStore(Path.GetFullPath(_path)).Set(sealedData);
         }
     }
 }

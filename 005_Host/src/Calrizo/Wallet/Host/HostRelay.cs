@@ -136,8 +136,11 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
                     if (_pictures.TryGetValue(Key(id), out var left) && reply.Length <= 1024 * 1024)
                     {
                         await WriteBrowserAsync(reply, ct).ConfigureAwait(false);
-                        if (LastPiece(reply) && left <= 1) _pictures.TryRemove(Key(id), out _);
-                        else if (LastPiece(reply)) _pictures[Key(id)] = left - 1;
+                        if (LastPiece(reply))
+                        {
+                            if (left <= 1) _pictures.TryRemove(Key(id), out _);
+                            else _pictures[Key(id)] = left - 1;
+                        }
                     }
                 }
                 // Replies with no matching pending id are discarded.
