@@ -36,3 +36,29 @@ public class ProtocolTests
     public void AgentPipeParseGivesNullForWhatIsNotOneObject(string frame) =>
         Assert.Null(AgentPipeProtocol.Parse(Encoding.UTF8.GetBytes(frame)));
 }
+
+// A fresh account has no ~/.local/share yet; the wallet, the host and the bridge still agree on a home
+// under it. It changes the process's environment, so it runs alone, after the parallel tests.
+[CollectionDefinition(nameof(FreshAccount), DisableParallelization = true)]
+[Collection(nameof(FreshAccount))]
+public class FreshAccount
+{
+    [Fact]
+    public void TheHomeIsMadeUnderTheUsersDataFolder()
+    {
+        string[] names = [WalletPaths.HomeVariable, "HOME", "XDG_DATA_HOME"];
+        var saved = names.Select(Environment.GetEnvironmentVariable).ToArray();
+        var user = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Environment.SetEnvironmentVariable(WalletPaths.HomeVariable, null);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            Environment.SetEnvironmentVariable("HOME", user);
+            Assert.Equal(Path.Combine(user, ".local", "share", "CALRIZO"), WalletPaths.Home);
+        }
+        finally
+        {
+            for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], saved[i]);
+        }
+    }
+}

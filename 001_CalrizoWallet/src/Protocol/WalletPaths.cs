@@ -18,15 +18,15 @@ public static class WalletPaths
     /// <summary>The wallet's own data folder.</summary>
     public static string Home => IsCustomHome
         ? Path.GetFullPath(Environment.GetEnvironmentVariable(HomeVariable)!)
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CALRIZO");
+        : Path.Combine(DataRoot, "CALRIZO");
 
     /// <summary>
     /// The user's data root (~/.local/share on Linux), where installed copies live; a custom home
-    /// keeps them inside itself.
+    /// keeps them inside itself. Made when it does not exist yet, as on a fresh account.
     /// </summary>
     public static string DataRoot => IsCustomHome
         ? Home
-        : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
     /// <summary>The running program's version, without the build's source revision.</summary>
     public static string Version =>
