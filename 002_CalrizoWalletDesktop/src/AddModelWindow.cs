@@ -139,7 +139,7 @@ internal sealed class AddModelWindow : Window
         _endpoint.Text = setting.Endpoint ?? "";
         _label.Text = setting.Label ?? "";
         _knownAs.Text = setting.ModelId ?? "";
-        _languages.Text = string.Join(", ", setting.Languages);
+        _languages.Text = string.Join(", ", setting.Languages ?? []);
         var skill = setting.Skills.FirstOrDefault() ?? "text.generate";
         // Only two skills exist here; anything other than audio.transcribe maps to text
         // generation.

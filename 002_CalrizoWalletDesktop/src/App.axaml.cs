@@ -965,7 +965,7 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var services = new WalletServices(() => Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown()));
+            var services = new WalletServices(() => Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown()), Program.Everywhere);
             desktop.Exit += (_, _) => services.Dispose();
             services.Start(this);
             if (!Program.Background || !LinuxDesktop.ShowTrayIcon) services.Ui.OpenSettings("sites");

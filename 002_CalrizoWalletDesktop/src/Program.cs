@@ -1,4 +1,5 @@
 using Avalonia;
+using Calrizo.Wallet.Everywhere;
 using Calrizo.Wallet.Protocol;
 using Calrizo.Wallet.Secrets;
 using System.Diagnostics;
@@ -14,9 +15,16 @@ internal static class Program
     public static bool Background { get; private set; }
     public static string? LinkArgument { get; private set; }
 
+    /// <summary>The operating system's side of Everywhere from the host that started the program; null runs it without.</summary>
+    public static EverywhereLayer? Everywhere { get; private set; }
+
     [STAThread]
-    public static int Main(string[] args)
+    public static int Main(string[] args) => Run(args);
+
+    /// <summary>Main, with the operating system's side of Everywhere handed in (stubs/Everywhere/Example does).</summary>
+    public static int Run(string[] args, EverywhereLayer? everywhere = null)
     {
+        Everywhere = everywhere;
         // Any other platform exits with code 1.
         if (!OperatingSystem.IsWindows() && !OperatingSystem.IsMacOS() && !OperatingSystem.IsLinux()) return 1;
         if (args.Length != 0 && args[0] == "--version") { Console.WriteLine(WalletPaths.Version); return 0; }

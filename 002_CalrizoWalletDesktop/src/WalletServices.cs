@@ -14,14 +14,14 @@ namespace Calrizo.Wallet.Desktop;
 
 /// <summary>
 /// Everything the windows reach: the wallet's stores in its home, the sources, the engine and its
-/// services, and the desktop host. App builds it once at start, Start opens the pipes and the
-/// tray, Dispose closes them.
+/// services, the desktop host and, over an operating-system layer handed in, Everywhere. App builds
+/// it once at start, Start opens the pipes and the tray, Dispose closes them.
 /// </summary>
 internal sealed class WalletServices : IDisposable
 {
     private readonly List<IDisposable> _running = [];
 
-    public WalletServices(Action quit)
+    public WalletServices(Action quit, EverywhereLayer? everywhere = null)
     {
         var home = WalletPaths.Home;
         Quit = quit;
@@ -42,6 +42,16 @@ internal sealed class WalletServices : IDisposable
         Updater = new Updater(Updater.ForThisPlatform(), quit);
         LinuxRegistration = LinuxRegistration.ForThisUser();
         Registration = OperatingSystem.IsWindows() && !WalletPaths.IsCustomHome ? new WindowsRegistration(new UserRegistry()) : null;
+        if (everywhere is null) return;
+        // Everywhere's two jobs over the same store and engine, with the desktop's notice and popup as their screens.
+        Func<EverywhereSettings> settings = () => Store.Read(s => s.Everywhere);
+        var popup = new CheckPopup();
+        var dictation = new DictationController(everywhere.Microphone, Engine, everywhere.Inserter, new EverywhereIndicator(), settings,
+            onError: error => ErrorLog.Write(home, error));
+        popup.Controller = new SelectionCheckController(new SelectionReader(everywhere.Clipboard, everywhere.Keyboard), Engine,
+            everywhere.Inserter, everywhere.Clipboard, everywhere.Windows, popup, settings, error => ErrorLog.Write(home, error));
+        Everywhere = new EverywhereService(Store, new HotkeyMonitor(everywhere.Hook), dictation, popup.Controller, everywhere.Probe, everywhere.Keyboard);
+        HotkeyProbe = everywhere.Probe;
     }
 
     public Action Quit { get; }
@@ -59,12 +69,12 @@ internal sealed class WalletServices : IDisposable
     public Pairings Pairings { get; }
 
     /// <summary>
-    /// The Everywhere layer; always null, since this code has no operating-system side for it
-    /// (keyboard hook, clipboard, microphone: see stubs/Everywhere).
+    /// Everywhere's hotkeys; null when no operating-system layer was handed in (this code has none
+    /// of its own: see stubs/Everywhere).
     /// </summary>
     public EverywhereService? Everywhere { get; }
 
-    /// <summary>Tells whether a hotkey is free, beside the Everywhere layer; null like it.</summary>
+    /// <summary>Tells whether a hotkey is free, from the operating-system layer; null without one.</summary>
     public IHotkeyProbe? HotkeyProbe { get; }
 
     /// <summary>Windows' start-with-Windows and link registration; null elsewhere and for a custom home.</summary>
@@ -75,7 +85,7 @@ internal sealed class WalletServices : IDisposable
 
     /// <summary>
     /// Opens the browser's pipe (with the links it hands over), the agents' pipe where the peer
-    /// program can be read (Linux, macOS), the paired sites and the tray.
+    /// program can be read (Linux, macOS), the paired sites, Everywhere's hotkeys and the tray.
     /// </summary>
     public void Start(Avalonia.Application app)
     {
@@ -94,6 +104,11 @@ internal sealed class WalletServices : IDisposable
         Direct.Start();
         _running.Add(Direct);
         _running.Add(Sources);
+        if (Everywhere is not null)
+        {
+            Everywhere.Start();
+            _running.Add(Everywhere);
+        }
         MacBundle.RegisterBrowsers();
         Ui.CreateTray(app, Quit);
     }

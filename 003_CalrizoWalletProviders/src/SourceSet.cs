@@ -203,12 +203,21 @@ public sealed class SourceSet : IDisposable
     public ITextSource? FindText(string id) => _text.FirstOrDefault(s => s.Id == id);
     public ISpeechSource? FindSpeech(string id) => _speech.FirstOrDefault(s => s.Id == id);
 
+    /// <summary>The model the "kev-llama" judge asks in the Llama app.</summary>
+    private const string KevModel = "ggml-org/Kev-4B-GGUF";
+
     /// <summary>
-    /// The guard's judge when the visitor picked one of their own text sources (GuardService's
-    /// judge factory): that source asked through ModelDecisionClient. Null when no source has the id.
+    /// The guard's judge for any judge but Jev (GuardService's judge factory), asked through
+    /// ModelDecisionClient: "kev-llama" is Kev in the Llama app on this computer
+    /// (LocalRuntimes.LlamaEndpoint); any other name is the visitor's own text source with that id.
+    /// Null when no source has the id.
     /// </summary>
     public IDecisionClient? Judge(string sourceId, int maxInputChars) =>
-        FindText(sourceId) is { } source ? new ModelDecisionClient(source, maxInputChars) : null;
+        (sourceId.Equals("kev-llama", StringComparison.OrdinalIgnoreCase)
+            ? new OpenAiCompatibleSource("openai-compatible", KevModel, "Kev", LocalRuntimes.LlamaEndpoint, TextHttp)
+            : FindText(sourceId)) is { } source
+            ? new ModelDecisionClient(source, maxInputChars)
+            : null;
 
     /// <summary>Settings this app could not turn into a working source.</summary>
     public IReadOnlyList<InvalidTextSource> InvalidTextSources

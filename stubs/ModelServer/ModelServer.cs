@@ -165,7 +165,7 @@ public sealed class ModelServer : IDisposable
         }
         // What the last user message carries: its text, the samples of any audio, the number of pictures.
         var text = new StringBuilder();
-        var (samples, pictures, prompt) = (-1, 0, 0);
+        var (samples, silent, pictures, prompt) = (-1, false, 0, 0);
         foreach (var message in body!["messages"] as JsonArray ?? [])
         {
             var content = message?["content"];
@@ -178,12 +178,12 @@ public sealed class ModelServer : IDisposable
                 if (Str(message?["role"]) != "user") continue;
                 text.Append(words);
                 if (Str(part?["type"]) == "image_url") pictures++;
-                if (Str(part?["input_audio"]?["data"]) is { } audio) samples = Samples(Convert.FromBase64String(audio));
+                if (Str(part?["input_audio"]?["data"]) is { } audio) samples = Samples(Convert.FromBase64String(audio), out silent);
             }
         }
         var said = text.ToString();
         var draws = body["modalities"] is JsonArray modalities && modalities.Any(m => Str(m) == "image");
-        var answer = Answer(body, said, samples, pictures, draws);
+        var answer = Answer(body, said, silent ? 0 : samples, pictures, draws);
         // An answer longer than max_tokens (four characters a token) is cut and ends with "length".
         var limit = (int?)body["max_tokens"] ?? (int?)body["max_completion_tokens"] ?? int.MaxValue / 4;
         var finish = answer.Length > limit * 4 ? "length" : "stop";
@@ -247,7 +247,8 @@ public sealed class ModelServer : IDisposable
         return answer.ToJsonString();
     }
 
-    private static string Heard(int samples, string? language) =>
+    /// <summary>What was heard; nothing in silence, the way a runtime hears nothing in it.</summary>
+    private static string Heard(int samples, string? language) => samples == 0 ? "" :
         $"heard {samples} samples ({(samples / 16000.0).ToString("0.00", CultureInfo.InvariantCulture)} s)" + (language is null ? "" : " in " + language);
 
     private static async Task StreamAsync(HttpListenerContext context, string model, string answer, JsonArray? images, string finish, JsonObject usage)
@@ -281,18 +282,20 @@ public sealed class ModelServer : IDisposable
             await ErrorAsync(context, 400, "input_audio.data is not a WAV file");
             return;
         }
-        var samples = Samples(wav);
+        var samples = Samples(wav, out var silent);
         // Scribe's price: 0.00004 a started second.
         await JsonAsync(context, 200, new JsonObject
         {
-            ["text"] = Heard(samples, Str(body!["language"])),
+            ["text"] = Heard(silent ? 0 : samples, Str(body!["language"])),
             ["usage"] = new JsonObject { ["cost"] = Math.Ceiling(samples / 16000m) * 0.00004m },
         });
     }
 
-    /// <summary>The sample count of a WAV file, from its fmt and data chunks; zero when it has no data chunk.</summary>
-    private static int Samples(byte[] wav)
+    /// <summary>The sample count of a WAV file, from its fmt and data chunks; zero when it has no data chunk.
+    /// Silent when every sample is zero.</summary>
+    private static int Samples(byte[] wav, out bool silent)
     {
+        silent = true;
         int channels = 1, bits = 16;
         for (var at = 12; at + 8 <= wav.Length;)
         {
@@ -300,7 +303,11 @@ public sealed class ModelServer : IDisposable
             var size = BinaryPrimitives.ReadInt32LittleEndian(wav.AsSpan(at + 4));
             if (id == "fmt " && size >= 16)
                 (channels, bits) = (BinaryPrimitives.ReadInt16LittleEndian(wav.AsSpan(at + 10)), BinaryPrimitives.ReadInt16LittleEndian(wav.AsSpan(at + 22)));
-            if (id == "data") return Math.Min(size, wav.Length - at - 8) / Math.Max(1, channels * bits / 8);
+            if (id == "data")
+            {
+                silent = !wav.AsSpan(at + 8).ContainsAnyExcept((byte)0);
+                return Math.Min(size, wav.Length - at - 8) / Math.Max(1, channels * bits / 8);
+            }
             if (size < 0) break;
             at += 8 + size + (size & 1);
         }

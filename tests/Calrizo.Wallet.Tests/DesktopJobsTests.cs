@@ -35,7 +35,8 @@ internal static class TestHome
 
 // The desktop jobs through the program's own classes on Avalonia's headless platform: the start
 // wires the services and pipes, every settings page renders, a model found by the scan is added,
-// Help shows its topics.
+// Help shows its topics. They share the test process's home with EverywhereTests, one at a time.
+[Collection("the test process's home")]
 public class DesktopJobsTests
 {
     private static readonly ModelServer Stub = new ModelServer().Start();
@@ -118,6 +119,27 @@ public class DesktopJobsTests
         finally { window.Close(); services.Sources.Dispose(); }
 
         Button Button(string id) => window.GetLogicalDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == id);
+    });
+
+    [Fact]
+    public Task ASourceSavedWithoutLanguagesOpensForEditAndKeepsItsNewLabel() => Run(async () =>
+    {
+        var services = new WalletServices(() => { });
+        var id = services.Registry.AddSource(new SourceDraft("lmstudio", "stub/chat", Stub.Address + "v1"), RegistryPlatformService.Visitor).Id!;
+        var window = new AddModelWindow(services, id);
+        try
+        {
+            window.Show();
+            window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark == "optional friendly name").Text = "Desk model";
+            Button("SourceTest").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            await Until(() => Button("SourceSave").IsEnabled);
+            Button("SourceSave").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+            Assert.Equal("Desk model", services.Store.Snapshot().Source(id).Label);
+        }
+        finally { window.Close(); services.Registry.RemoveSource(id, RegistryPlatformService.Visitor); services.Sources.Dispose(); }
+
+        Button Button(string name) => window.GetLogicalDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == name);
     });
 
     [Fact]

@@ -91,6 +91,29 @@ public sealed class GuardTests : IDisposable
         Assert.Equal((GuardOutcome.Unavailable, 0), (keyless.Outcome, noKey.Calls));
     }
 
+    // A goal the guard could not check keeps the agent as the person said, but is checked again on the next request.
+    [Fact]
+    public async Task AnAgentGoalTheGuardCouldNotCheckIsAskedAgain()
+    {
+        var store = new SettingsStore(_home);
+        store.Update(s => s.Sources.Add(new SourceSetting { Id = "agent:helper", Kind = "agent", Label = "Agent", AgentFlavor = "claude" }));
+        var person = new Person { Guard = GuardAnswer.Allow };
+        var guard = new GuardService(store, new GuardLedger(null), new Judge(() => Says(1, 0, 0), hasKey: false));
+        var engine = new WalletEngine(store, new ActivityLog(_home), person, () => [], () => [new FakeAgent()], guard: guard);
+        var manifest = new JsonObject
+        {
+            ["calrizo"] = "1",
+            ["purpose"] = new JsonObject { ["summary"] = "A trivia quiz", ["agentGoal"] = "Ask trivia questions" },
+            ["skills"] = new JsonObject { ["text.generate"] = new JsonObject { ["models"] = new JsonObject { ["kind"] = "agent" } } },
+        };
+        for (var id = 1; id <= 2; id++)
+            Assert.True((await engine.HandleAsync(new WireMessage(id, "request", "https://quiz.example", new JsonObject { ["manifest"] = manifest.DeepClone() }, true), default))["ok"]!.GetValue<bool>());
+
+        var site = store.Read(s => s.Site("https://quiz.example")!);
+        Assert.Equal((null, "agent:helper"), (site.AgentPurposeOk, site.ModelsFor("text.generate")!.SourceIds.Single()));
+        Assert.Equal(2, person.Asked.Count(a => a == "guard"));
+    }
+
     // The guard that cannot look (no key here) stops the agent or lets the request through, as the owner chose.
     [Theory]
     [InlineData(true, false)]

@@ -133,6 +133,25 @@ public class RegistryTests : IDisposable
         Assert.Empty(_visitor.Endpoints);
     }
 
+    [Fact]
+    public async Task AModelAnAgentAddsWhileTheWalletRunsTakesItsStopOnTheRoute()
+    {
+        _visitor.Answer = AgentConsentDecision.Allow;
+        var id = (string)(await Bridge().CallAsync("add_source", new() { ["kind"] = "lmstudio", ["model"] = "qwen3-8b" }))["source_id"];
+
+        Assert.Equal([id], _registry.ListChains("text.generate").Single().OrderedSourceIds);
+    }
+
+    [Fact]
+    public void AnAgentProgramStandsOnNoRouteAfterTheStart()
+    {
+        _store.Update(s => s.Sources.Add(new SourceSetting { Id = "claude", Kind = "agent", Label = "Claude", Skills = ["text.generate"], AgentFlavor = "claude", AgentCommand = "claude" }));
+
+        using var restarted = new SourceSet(_store, _secrets, new HttpClient());
+
+        Assert.Empty(_registry.ListChains("text.generate").Single().OrderedSourceIds);
+    }
+
     [Theory]
     [InlineData(AgentConsentDecision.Block, 1)]
     [InlineData(AgentConsentDecision.NotNow, 2)]

@@ -226,10 +226,12 @@ public sealed partial class WalletEngine : ISiteAdministration
         var site = settings.Site(origin);
         var agents = site?.Models.SelectMany(m => m.SourceIds).Where(id => settings.Source(id)?.Kind == "agent").Distinct().ToList() ?? [];
         if (asked.Goal is not { } goal || agents.Count == 0 || site!.AgentPurposeOk == true) return;
-        var (ok, trust) = (true, false);
+        var (ok, trust, looked) = (true, false, true);
         if (_guard != null)
         {
             var verdict = await _guard.CheckPurposeAsync(origin, goal, string.Join(", ", AgentProfile.Abilities), ct).ConfigureAwait(false);
+            // A goal the guard could not check is not remembered as accepted either way: it is checked again.
+            looked = verdict.Outcome != GuardOutcome.Unavailable;
             if (verdict.Outcome == GuardOutcome.Hold || verdict.Outcome == GuardOutcome.Unavailable && settings.Guard.StopWhenUnavailable)
             {
                 var agent = _textSources.FirstOrDefault(t => t.Id == agents[0])?.Name ?? settings.Source(agents[0])?.Label ?? agents[0];
@@ -240,7 +242,7 @@ public sealed partial class WalletEngine : ISiteAdministration
         _store.Update(s =>
         {
             var r = Site(s, origin);
-            r.AgentPurposeOk = ok;
+            r.AgentPurposeOk = looked ? ok : null;
             r.TrustAgentRequests |= trust;
             if (!ok) r.Models.ForEach(m => m.SourceIds.RemoveAll(agents.Contains));
         });

@@ -115,3 +115,10 @@ public interface IIndicator
 
     void Hide();
 }
+
+/// <summary>
+/// The operating system's side of Everywhere, handed to the desktop program's start by a host that
+/// has one (stubs/Everywhere stands in for it); without it the program runs without Everywhere.
+/// </summary>
+public sealed record EverywhereLayer(IKeyboardHook Hook, IKeyboard Keyboard, IClipboard Clipboard, IMicrophone Microphone,
+    ITargetWindow Windows, ITextInserter Inserter, IHotkeyProbe? Probe = null);

@@ -571,6 +571,9 @@ public sealed class RegistryPlatformService
         {
             if (s.Source(setting.Id) is not null) return false;
             s.Sources.Add(setting);
+            // A new source takes its route stops as the start gives them.
+            Router.EnsureTextChainFromSettings(s);
+            Router.EnsureSpeechChainFromSettings(s);
             return true;
         });
         return added
@@ -578,7 +581,10 @@ public sealed class RegistryPlatformService
             : RegistryOperationResult.Failure("The wallet already has this source: " + setting.Id + ".");
     }
 
-    /// <summary>Puts the edited setting in place of the old one; a new id carries the route stops and site models with it.</summary>
+    /// <summary>
+    /// Puts the edited setting in place of the old one; a new id carries the route stops and site models
+    /// with it, and takes the stops of a route it now serves.
+    /// </summary>
     private RegistryOperationResult Replace(string oldId, SourceSetting next, string actor)
     {
         string? problem = null;
@@ -593,6 +599,8 @@ public sealed class RegistryPlatformService
             foreach (var stop in s.Chains.SelectMany(c => c.Stops).Where(x => x.SourceId == oldId)) stop.SourceId = next.Id;
             foreach (var models in s.Sites.SelectMany(x => x.Models))
                 models.SourceIds = models.SourceIds.Select(x => x == oldId ? next.Id : x).ToList();
+            Router.EnsureTextChainFromSettings(s);
+            Router.EnsureSpeechChainFromSettings(s);
             return true;
         });
         return problem is not null

@@ -88,9 +88,13 @@ public static class Router
         return changed;
     }
 
-    /// <summary>Every added text source has a stop, at the end, in each text route that lacks one.</summary>
+    /// <summary>
+    /// Every added text source has a stop, at the end, in each text route that lacks one. An agent has
+    /// none: a site gets it only through its own models.
+    /// </summary>
     public static bool EnsureTextChainFromSettings(WalletSettings settings) =>
-        EnsureStops(settings, TextSkill, s => s.Skills.Count == 0 || s.Skills.Contains(TextSkill));
+        EnsureStops(settings, TextSkill, s => !string.Equals(s.Kind, "agent", StringComparison.OrdinalIgnoreCase)
+            && (s.Skills.Count == 0 || s.Skills.Contains(TextSkill)));
 
     /// <summary>Every added speech source has a stop in each speech route, before the built-in paid one.</summary>
     public static bool EnsureSpeechChainFromSettings(WalletSettings settings) =>

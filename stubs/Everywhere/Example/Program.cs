@@ -1,15 +1,24 @@
-// Plays the operating system for Everywhere's two jobs, against the real controllers, the wallet's
-// engine and its sources: `calrizo-everywhere-example speech.wav` (16-bit mono WAV at 16 kHz). The
-// dictation keys are pressed while the microphone plays the file, the words go to OpenRouter's
-// Scribe and are typed into the window; text is selected and the check's key pressed, the first
-// action runs on a local runtime, and the answer is copied and put in place; Esc cancels a
-// dictation. The model stand-in is CALRIZO_OPENROUTER_URL's, or one started here. The wallet's home
-// is a temporary folder.
+// Plays the operating system for Everywhere's two jobs, against the desktop program itself, under a
+// display (Xvfb): `calrizo-everywhere-example speech.wav` (16-bit mono WAV at 16 kHz). The stand-ins
+// of stubs/Everywhere are handed to the program's start (Program.Run), which builds Everywhere over
+// its own store, engine and sources. The dictation keys are held while the microphone plays the
+// file, the words go to OpenRouter's Scribe and are typed into the window; text is selected and the
+// check's key pressed, and the program's popup is clicked: the first action (on a local runtime),
+// then Copy and Replace; Esc cancels a dictation. What the program's notice and popup show is
+// printed. The model stand-in is CALRIZO_OPENROUTER_URL's, or one started here; the wallet's home is
+// CALRIZO_WALLET_HOME's, or a temporary folder.
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Calrizo.Stubs;
 using Calrizo.Stubs.Everywhere;
 using Calrizo.Wallet.Activity;
-using Calrizo.Wallet.Engine;
 using Calrizo.Wallet.Everywhere;
+using Calrizo.Wallet.Protocol;
 using Calrizo.Wallet.Providers;
 using Calrizo.Wallet.Secrets;
 using Calrizo.Wallet.Settings;
@@ -23,122 +32,119 @@ if (args.Length != 1 || !File.Exists(args[0]))
 }
 using var server = Environment.GetEnvironmentVariable(OpenRouterAddress.Variable) is { Length: > 0 } ? null : new ModelServer().Start();
 if (server is not null) Environment.SetEnvironmentVariable(OpenRouterAddress.Variable, server.Address.ToString());
-var home = Directory.CreateTempSubdirectory("calrizo-everywhere-").FullName;
+var temporary = !WalletPaths.IsCustomHome;
+if (temporary) Environment.SetEnvironmentVariable(WalletPaths.HomeVariable, Directory.CreateTempSubdirectory("calrizo-everywhere-").FullName);
+var home = WalletPaths.Home;
 Console.WriteLine($"model stand-in {OpenRouterAddress.Root}, wallet home {home}");
 
-// The wallet: dictation in English through Scribe (paid, with a key), the check on a local runtime.
-var store = new SettingsStore(home);
-store.Update(s =>
+// The wallet as its owner set it up: dictation in English through Scribe (paid, with a key), the check on a local runtime.
+new SettingsStore(home).Update(s =>
 {
     s.Everywhere.DictationOn = s.Everywhere.CheckOn = true;
     s.Everywhere.DictationLanguage = "en";
     s.Everywhere.AllowPaid = s.Everywhere.PaidWithoutAsking = true;
+    s.Sources.RemoveAll(x => x.Id == "local");
     s.Sources.Add(new SourceSetting { Id = "local", Kind = "lmstudio", Model = "stub/chat", Endpoint = OpenRouterAddress.Root + "v1" });
 });
-var secrets = new SecretStore(Path.Combine(home, "secrets.json"));
-secrets.Set("openrouter", "sk-or-stand-in");
-using var http = new HttpClient();
-using var sources = new SourceSet(store, secrets, http);
-var engine = new WalletEngine(store, new ActivityLog(home), new Owner(), () => sources.All, () => sources.Text, secrets);
+new SecretStore(Path.Combine(home, "secrets.dat")).Set("openrouter", "sk-or-stand-in");
 
-// The operating system's stand-ins and Everywhere as the desktop program puts it together.
+// The operating system's stand-ins, handed to the program's start; the keys are played beside it.
 var keyboard = new StandInKeyboard();
 var hook = new StandInKeyboardHook(keyboard);
 var clipboard = new StandInClipboard();
 var window = new StandInWindow(clipboard);
 keyboard.Front = window;
 var microphone = new WavMicrophone(Path.GetFullPath(args[0]));
-var popup = new Popup();
-Func<EverywhereSettings> settings = () => store.Read(s => s.Everywhere);
-var dictation = new DictationController(microphone, engine, window, new Indicator(), settings, onError: e => Console.WriteLine("error: " + e));
-var check = new SelectionCheckController(new SelectionReader(clipboard, keyboard), engine, window, clipboard, window, popup, settings,
-    e => Console.WriteLine("error: " + e));
-using var service = new EverywhereService(store, new HotkeyMonitor(hook), dictation, check, keyboard: keyboard);
-service.Start();
-Console.WriteLine($"status: dictation {service.Status.Dictation.State}, check {service.Status.Check.State}");
-
-// E1: hold the dictation keys while the clip plays, then let go.
-window.Text = "Note: ";
-hook.Press(Ctrl);
-hook.Press(Alt);
-hook.Press(Space);
-hook.Release(Space);
-hook.Release(Alt);
-hook.Release(Ctrl);
-await dictation.SettledAsync();
-await Until(() => !dictation.Busy);
-Console.WriteLine($"dictation: window reads \"{window.Text}\"");
-
-// E2: select, press the check's key, run the first action, copy, replace.
-clipboard.SetText("kept on the clipboard", restore: false);
-window.Text = "i has send the report. Bye.";
-window.Select("i has send the report.");
-hook.Stroke(Ctrl, Alt, K);
-await check.SettledAsync();
-Console.WriteLine($"check: clipboard after the read \"{clipboard.GetText()}\"");
-await check.ChooseAsync(0);
-await Until(() => check.Current != CheckPhase.Working);
-await check.CopyAsync();
-Console.WriteLine($"check: clipboard after Copy \"{clipboard.GetText()}\"");
-await check.ReplaceAsync();
-Console.WriteLine($"check: window reads \"{window.Text}\"");
-
-// Esc during a dictation: nothing is typed.
-window.Text = "";
-hook.Press(Ctrl);
-hook.Press(Alt);
-hook.Press(Space);
-await dictation.SettledAsync();
-Console.WriteLine($"esc: taken from the program {hook.Press(Esc)}");
-hook.Release(Esc);
-hook.Release(Space);
-hook.Release(Alt);
-hook.Release(Ctrl);
-await dictation.SettledAsync();
-await Until(() => !dictation.Busy);
-Console.WriteLine($"esc: window reads \"{window.Text}\", recordings dropped {microphone.Cancelled}");
+var play = Task.Run(PlayAsync);
+Calrizo.Wallet.Desktop.Program.Run([], new EverywhereLayer(hook, keyboard, clipboard, microphone, window, window));
+await play;
 
 foreach (var entry in new ActivityLog(home).Recent(10).Reverse())
     Console.WriteLine($"activity: {entry.Skill} {entry.Outcome} via {entry.Source}");
-Directory.Delete(home, true);
+if (temporary) Directory.Delete(home, true);
 return 0;
 
-static async Task Until(Func<bool> done)
+async Task PlayAsync()
 {
-    for (var i = 0; i < 1000 && !done(); i++) await Task.Delay(10);
-}
-
-// The notice of dictation, as lines.
-sealed class Indicator : IIndicator
-{
-    public void Show(IndicatorKind kind, string text) => Console.WriteLine($"indicator: {kind} \"{text}\"");
-
-    public void Hide() => Console.WriteLine("indicator: hidden");
-}
-
-// The check's screen, as lines.
-sealed class Popup : ICheckPopup
-{
-    public void Show(CheckView view) => Console.WriteLine($"popup: {view.Phase} [{string.Join(", ", view.Actions)}]"
-        + (view.Text is null ? "" : $" \"{view.Text}\"") + (view.Status is null ? "" : $" ({view.Status})"));
-
-    public void Close() => Console.WriteLine("popup: closed");
-}
-
-// The wallet's owner at the screen: the own calls ask nobody, so any question here is a fault.
-sealed class Owner : IWalletUi
-{
-    public Task<NoticeAnswer> ShowNoticeAsync(NoticeModel model, CancellationToken ct) => Asked(NoticeAnswer.Decline);
-    public Task<ConsentAnswer> ShowConsentAsync(ConsentModel model, CancellationToken ct) => Asked(new ConsentAnswer(false, 0, false, []));
-    public Task<PaidAnswer> AskPaidAsync(PaidModel model, CancellationToken ct) => Asked(PaidAnswer.Refuse);
-    public void ShowInfo(InfoModel model) => Console.WriteLine("asked: info");
-    public IDisposable? ShowPreparing(PreparingModel model) => null;
-    public void QuietRequest(string origin) { }
-    public void OpenSettings(string? page = null) { }
-
-    private static Task<T> Asked<T>(T answer)
+    try
     {
-        Console.WriteLine("asked: " + typeof(T).Name);
-        return Task.FromResult(answer);
+        for (var i = 0; i < 1000 && !hook.Running; i++) await Task.Delay(10);
+        Console.WriteLine($"the program holds the hotkeys: {hook.Running}");
+
+        // E1: hold the dictation keys while the clip plays, then let go.
+        window.Text = "Note: ";
+        hook.Press(Ctrl);
+        hook.Press(Alt);
+        hook.Press(Space);
+        await Until("EverywhereIndicatorText", shown => shown is not null);
+        hook.Release(Space);
+        hook.Release(Alt);
+        hook.Release(Ctrl);
+        await Until("EverywhereIndicatorText", shown => shown is not ("Listening…" or "Writing…"));
+        Console.WriteLine($"dictation: window reads \"{window.Text}\"");
+
+        // E2: select, press the check's key, run the first action, copy, replace.
+        clipboard.SetText("kept on the clipboard", restore: false);
+        window.Text = "i has send the report. Bye.";
+        window.Select("i has send the report.");
+        hook.Stroke(Ctrl, Alt, K);
+        await Until("CheckPopup", shown => shown is not null);
+        Console.WriteLine($"check: clipboard after the read \"{clipboard.GetText()}\"");
+        await Click("CheckAction-0");
+        await Until("CheckAnswer", shown => shown is not null);
+        // The answer stays up a moment, for whoever watches the screen.
+        await Task.Delay(2000);
+        await Click("CheckCopy");
+        await Until("CheckStatus", shown => shown is not null);
+        Console.WriteLine($"check: clipboard after Copy \"{clipboard.GetText()}\"");
+        await Click("CheckReplace");
+        await Until("CheckPopup", shown => shown is null);
+        Console.WriteLine($"check: window reads \"{window.Text}\"");
+
+        // Esc during a dictation: nothing is typed.
+        window.Text = "";
+        hook.Press(Ctrl);
+        hook.Press(Alt);
+        hook.Press(Space);
+        await Until("EverywhereIndicatorText", shown => shown == "Listening…");
+        Console.WriteLine($"esc: taken from the program {hook.Press(Esc)}");
+        hook.Release(Esc);
+        hook.Release(Space);
+        hook.Release(Alt);
+        hook.Release(Ctrl);
+        await Until("EverywhereIndicatorText", shown => shown is null);
+        Console.WriteLine($"esc: window reads \"{window.Text}\", recordings dropped {microphone.Cancelled}");
+    }
+    finally
+    {
+        Dispatcher.UIThread.Post(() => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown());
     }
 }
+
+// Waits up to ten seconds for what the program shows under the automation id, and prints it.
+static async Task Until(string id, Func<string?, bool> wanted)
+{
+    var shown = await Shown(id);
+    for (var i = 0; i < 1000 && !wanted(shown); i++)
+    {
+        await Task.Delay(10);
+        shown = await Shown(id);
+    }
+    Console.WriteLine($"screen: {id} {(shown is null ? "not shown" : $"\"{shown}\"")}");
+}
+
+// The text the program shows under the automation id (a window's name), read on its UI thread; null when it is not up.
+static Task<string?> Shown(string id) => Dispatcher.UIThread.InvokeAsync(() => Part(id) switch
+{
+    TextBox box => box.Text,
+    TextBlock block => block.Text,
+    { } part => AutomationProperties.GetName(part),
+    null => null
+}).GetTask();
+
+// A click on the program's button, as the person at the screen gives it.
+static Task Click(string id) => Dispatcher.UIThread.InvokeAsync(() => Part(id)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent))).GetTask();
+
+static Control? Part(string id) => ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows
+    .SelectMany(w => w.GetLogicalDescendants().OfType<Control>().Prepend(w))
+    .FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == id);
