@@ -162,30 +162,25 @@ internal sealed partial class SettingsWindow
             if (s.Agents.FirstOrDefault(a => a.Id == agent.Id) is { } record)
                 record.FullAccess = on && record.Status == "allowed";
         });
-        _w.Activity.Add(new ActivityEntry
-        {
-            At = DateTimeOffset.UtcNow,
-            Origin = "wallet",
-            Kind = "agent",
-            Outcome = "changed",
-            Actor = "you in the window",
-            Change = (on ? "Granted" : "Removed") + " Full access for " + agent.Name,
-        });
+        LogAgentChange("changed", (on ? "Granted" : "Removed") + " Full access for " + agent.Name);
     }
 
     /// <summary>Forgets a managing agent (every record with its id), so its next connection asks again.</summary>
     private void RevokeAgent(AgentRecord agent)
     {
         _w.Store.Update(s => s.Agents.RemoveAll(a => a.Id == agent.Id));
-        _w.Activity.Add(new ActivityEntry
-        {
-            At = DateTimeOffset.UtcNow,
-            Origin = "wallet",
-            Kind = "agent",
-            Outcome = "revoked",
-            Actor = "you in the window",
-            Change = "Revoked " + agent.Name,
-        });
+        LogAgentChange("revoked", "Revoked " + agent.Name);
         Render();
     }
+
+    /// <summary>What the person changed about a managing agent, in the activity log.</summary>
+    private void LogAgentChange(string outcome, string change) => _w.Activity.Add(new ActivityEntry
+    {
+        At = DateTimeOffset.UtcNow,
+        Origin = "wallet",
+        Kind = "agent",
+        Outcome = outcome,
+        Actor = "you in the window",
+        Change = change,
+    });
 }

@@ -108,17 +108,13 @@ public class DesktopJobsTests
             await Until(() => Found() is not null);
             runtimes.SelectedItem = Found();
             Assert.Equal(endpoint, window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark == "http://127.0.0.1:1234/v1").Text);
-            Button("SourceTest").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-            await Until(() => Button("SourceSave").IsEnabled);
-            Button("SourceSave").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            await TestAndSaveAsync(window);
 
             var added = services.Store.Snapshot().Sources.Single(s => s.Model == "stub/chat");
             Assert.Equal(("openai-compatible", endpoint, "text.generate"), (added.Kind, added.Endpoint, added.Skills.Single()));
             Assert.NotNull(services.Sources.FindText(added.Id));
         }
         finally { window.Close(); services.Sources.Dispose(); }
-
-        Button Button(string id) => window.GetLogicalDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == id);
     });
 
     [Fact]
@@ -131,15 +127,11 @@ public class DesktopJobsTests
         {
             window.Show();
             window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark == "optional friendly name").Text = "Desk model";
-            Button("SourceTest").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-            await Until(() => Button("SourceSave").IsEnabled);
-            Button("SourceSave").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            await TestAndSaveAsync(window);
 
             Assert.Equal("Desk model", services.Store.Snapshot().Source(id).Label);
         }
         finally { window.Close(); services.Registry.RemoveSource(id, RegistryPlatformService.Visitor); services.Sources.Dispose(); }
-
-        Button Button(string name) => window.GetLogicalDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == name);
     });
 
     [Fact]
@@ -158,6 +150,17 @@ public class DesktopJobsTests
         window.Close();
         return Task.CompletedTask;
     });
+
+    // The model window's Test, then Save once the test let it.
+    private static async Task TestAndSaveAsync(Window window)
+    {
+        Button(window, "SourceTest").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        await Until(() => Button(window, "SourceSave").IsEnabled);
+        Button(window, "SourceSave").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+    }
+
+    private static Button Button(ILogical root, string id) =>
+        root.GetLogicalDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == id);
 
     private static List<string> Texts(ILogical root) =>
         root.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
