@@ -54,6 +54,8 @@ public class LinkTests : IDisposable
 
         var shown = _ui.Consents.Single();
         Assert.Equal((code, handed, handed, true), (shown.CheckCode, shown.CheckRequired, shown.Handed, shown.FromLink));
+        // The route for any language names none, so the panel adds no " · " after "free".
+        Assert.Null(shown.Rows.Single(r => r.Skill == "text.generate").Routes.Single().Language);
         Assert.Contains(_activity.Recent(5), e => e is { Kind: "request", Via: "link" } && e.Outcome == (granted ? "allowed" : "declined"));
         if (!granted)
         {

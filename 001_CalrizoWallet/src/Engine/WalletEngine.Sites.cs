@@ -340,12 +340,12 @@ public sealed partial class WalletEngine : ISiteAdministration
         var chain = settings.Chains.FirstOrDefault(c => c.Skill == skill && c.Language == null) ?? new SkillChain { Skill = skill };
         if (skill == Router.SpeechSkill)
             return Router.Plan(chain, _sources, settings.IsOn, null).Steps
-                .Select(s => new RouteLine("", s.Source.Name, RunsBy(s.Source.ProviderKind), s.Source.Paid, true)).ToList();
+                .Select(s => new RouteLine(null, s.Source.Name, RunsBy(s.Source.ProviderKind), s.Source.Paid, true)).ToList();
         if (skill == "image.generate")
             chain = new SkillChain { Skill = skill, Stops = _textSources.OfType<IImageSource>().Select(s => new ChainStop { SourceId = s.Id }).ToList() };
         return Router.PlanText(chain, _textSources, settings.IsOn, null, skill == "image.generate").Steps
             .Where(s => skill != "image.generate" || s.Source is IImageSource)
-            .Select(s => new RouteLine("", s.Source.Name, RunsBy(s.Source.ProviderKind), s.Source.Paid, true)).ToList();
+            .Select(s => new RouteLine(null, s.Source.Name, RunsBy(s.Source.ProviderKind), s.Source.Paid, true)).ToList();
     }
 
     /// <summary>
