@@ -291,10 +291,11 @@ internal sealed class AddModelWindow : Window
       _body.Children.Add(Ui.Text("Skill", "label"));
       // API sources are always added for text generation, and Draft hard-codes that skill too.
       // Forcing the combo keeps the shown skill in line and fires its handler, which clears
-      // _tested.
-      if (!_local)
+      // _tested and renders the body again.
+      if (!_local && _skill.SelectedIndex != 1)
       {
          _skill.SelectedIndex = 1;
+         return;
       }
       _skill.IsEnabled = _local;
       _body.Children.Add(_skill);
@@ -309,6 +310,8 @@ internal sealed class AddModelWindow : Window
 
    private void LocalStep()
    {
+      var previous = (_runtime.SelectedItem as ComboBoxItem)?.Tag as RegistryRuntimeInfo;
+      var previousModel = ((_runtimeModel.SelectedItem as ComboBoxItem)?.Tag as RuntimeModel)?.Id;
       _runtime.Items.Clear();
       foreach (var runtime in _runtimes)
       {
@@ -319,11 +322,25 @@ internal sealed class AddModelWindow : Window
             Tag = runtime
          });
       }
-      // The existing selection is kept across a rebuild. Otherwise the first running program is
-      // chosen, and index 0 when none runs, since FindIndex returns -1.
+      // The previous selection is restored across a rebuild while that program runs. Otherwise
+      // the first running program is chosen, and index 0 when none runs, since FindIndex returns -1.
       if (_runtime.Items.Count > 0 && _runtime.SelectedIndex < 0)
       {
-         _runtime.SelectedIndex = Math.Max(0, _runtimes.FindIndex(runtime => runtime.Running));
+         var kept = previous is null
+            ? -1
+            : _runtimes.FindIndex(runtime => runtime.Running && runtime.Kind == previous.Kind && runtime.Endpoint == previous.Endpoint);
+         _runtime.SelectedIndex = kept >= 0 ? kept : Math.Max(0, _runtimes.FindIndex(runtime => runtime.Running));
+         if (kept >= 0 && previousModel is not null)
+         {
+            for (var index = 0; index < _runtimeModel.Items.Count; index++)
+            {
+               if ((_runtimeModel.Items[index] as ComboBoxItem)?.Tag is RuntimeModel item && item.Id == previousModel)
+               {
+                  _runtimeModel.SelectedIndex = index;
+                  break;
+               }
+            }
+         }
       }
       // Shown only after a finished scan, so the card does not flash while the first scan is still
       // running.
@@ -957,6 +974,14 @@ internal sealed class AddModelWindow : Window
          if (result.Ok)
          {
             added.Add(result.Id ?? _editingId);
+            if (!_local && !string.IsNullOrWhiteSpace(_key.Text))
+            {
+               var keyResult = _w.Registry.SetApiKeyAsync(added[0], _key.Text, "you in the window", false, true).GetAwaiter().GetResult();
+               if (!keyResult.Ok)
+               {
+                  result = keyResult;
+               }
+            }
          }
       }
       else if (_local)
