@@ -164,8 +164,9 @@ internal sealed class AddModelWindow : Window
 
         _body.Children.Add(Ui.Text("2  What should it do?", "h2"));
         _body.Children.Add(Ui.Text("Skill", "label"));
-        // API sources only generate text, so the skill is forced and locked there.
-        if (!_local) _skill.SelectedIndex = 1;
+        // API sources only generate text, so the skill is forced and locked there. Forcing it fires
+        // its handler, which renders the body again.
+        if (!_local && _skill.SelectedIndex != 1) { _skill.SelectedIndex = 1; return; }
         _skill.IsEnabled = _local;
         _body.Children.Add(_skill);
         _body.Children.Add(Ui.Text("Languages", "label"));
@@ -182,16 +183,24 @@ internal sealed class AddModelWindow : Window
 
     void LocalStep()
     {
+        var keptModel = _model.Text; var keptEndpoint = _endpoint.Text;
         _runtime.Items.Clear();
         foreach (var runtime in _runtimes)
         {
             var status = runtime.Running ? "running" : "not running";
             _runtime.Items.Add(new ComboBoxItem { Content = LocalRuntimes.Name(runtime.Kind, runtime.Endpoint) + " · " + status, Tag = runtime });
         }
-        // Clearing the items loses the selection, so the first running runtime is picked again.
+        // Clearing the items loses the selection, so the runtime at the address already filled in
+        // (picked before, or of a source being edited) is picked again, else the first running one.
         // When none runs, FindIndex gives -1 and Math.Max falls back to the first entry.
         if (_runtime.Items.Count > 0 && _runtime.SelectedIndex < 0)
-            _runtime.SelectedIndex = Math.Max(0, _runtimes.FindIndex(r => r.Running));
+        {
+            var again = _runtimes.FindIndex(r => (r.Kind == "ollama" ? r.Endpoint.TrimEnd('/') + "/v1" : r.Endpoint) == keptEndpoint);
+            _runtime.SelectedIndex = again >= 0 ? again : Math.Max(0, _runtimes.FindIndex(r => r.Running));
+        }
+        // The model already filled in is picked again while the runtime lists it.
+        for (var i = 0; i < _runtimeModel.Items.Count; i++)
+            if ((_runtimeModel.Items[i] as ComboBoxItem)?.Tag is RuntimeModel kept && kept.Id == keptModel) _runtimeModel.SelectedIndex = i;
 
         // The card appears only after a finished scan in which no runtime was running.
         if (_scanned && !_scanning && !_runtimes.Any(r => r.Running))

@@ -121,17 +121,39 @@ public class DesktopJobsTests
     public Task ASourceSavedWithoutLanguagesOpensForEditAndKeepsItsNewLabel() => Run(async () =>
     {
         var services = new WalletServices(() => { });
-        var id = services.Registry.AddSource(new SourceDraft("lmstudio", "stub/chat", Stub.Address + "v1"), RegistryPlatformService.Visitor).Id!;
+        var id = services.Registry.AddSource(new SourceDraft("openai-compatible", "stub/chat:free", Stub.Address + "v1"), RegistryPlatformService.Visitor).Id!;
         var window = new AddModelWindow(services, id);
         try
         {
             window.Show();
+            // Once the scan lists the stand-in, the window still shows the source's own model, not the first one listed.
+            await Until(() => window.GetLogicalDescendants().OfType<ComboBox>().Any(c => c.SelectedItem is ComboBoxItem { Tag: RegistryRuntimeInfo { Running: true } }));
             window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark == "optional friendly name").Text = "Desk model";
             await TestAndSaveAsync(window);
 
-            Assert.Equal("Desk model", services.Store.Snapshot().Source(id).Label);
+            var saved = services.Store.Snapshot().Sources.Single(s => s.Label == "Desk model");
+            Assert.Equal((id, "stub/chat:free"), (saved.Id, saved.Model));
         }
         finally { window.Close(); services.Registry.RemoveSource(id, RegistryPlatformService.Visitor); services.Sources.Dispose(); }
+    });
+
+    [Fact]
+    public Task TheApiKeyStepAfterTheSpeechSkillShowsTheTextSkillLocked() => Run(() =>
+    {
+        var services = new WalletServices(() => { });
+        var window = new AddModelWindow(services);
+        try
+        {
+            window.Show();
+            var skill = window.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.Items.OfType<ComboBoxItem>().Any(i => i.Tag as string == "audio.transcribe"));
+            skill.SelectedIndex = 0;
+            Button(window, "ModelApiKey").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+            Assert.Equal((1, false), (skill.SelectedIndex, skill.IsEnabled));
+            Assert.Single(window.GetLogicalDescendants().OfType<ComboBox>(), c => c == skill);
+        }
+        finally { window.Close(); services.Sources.Dispose(); }
+        return Task.CompletedTask;
     });
 
     [Fact]
