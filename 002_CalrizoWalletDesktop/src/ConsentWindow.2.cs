@@ -19,6 +19,7 @@ internal sealed class ConsentWindow : CornerWindow
     private readonly Func<string, IReadOnlyList<ModelChoice>>? _search;
     private readonly bool _canSearch;
     private CheckBox? _names;
+    private readonly List<CheckBox> _nameBoxes = new();
     private CheckBox? _siteLimits;
     private readonly CheckBox _auto;
     private readonly Button _allow;
@@ -130,7 +131,7 @@ internal sealed class ConsentWindow : CornerWindow
             : new ConsentAnswer(true, _budget, _auto.IsChecked ?? false, _leftOff.ToList(),
                 _picks.Count == 0 ? null : _picks.ToDictionary(p => p.Key,
                     p => (IReadOnlyList<string>)p.Value.Order.ToList(), StringComparer.Ordinal),
-                _names?.IsChecked != false, _siteLimits?.IsChecked != false));
+                _nameBoxes.All(b => b.IsChecked != false), _siteLimits?.IsChecked != false));
         if (!_closed) Close();
     }
 
@@ -475,6 +476,7 @@ internal sealed class ConsentWindow : CornerWindow
             AutomationProperties.SetAutomationId(_names, "ConsentModelNames");
             AutomationProperties.SetName(_names, "The site sees the names of these models");
             panel.Children.Add(_names);
+            _nameBoxes.Add(_names);
         }
         // Filled last, after Count, List and Extra are in the panel, so UpdateAllow sees this
         // pick.
