@@ -102,7 +102,7 @@ internal sealed class LocalRuntimeScanner : IRuntimeScanner
             model.TryGetProperty("name", out JsonElement name) ? name.GetString() ?? "" : "",
             model.TryGetProperty("name", out JsonElement display) ? display.GetString() : null,
             Size(model),
-            model.TryGetProperty("details", out _),
+            Loaded(model),
             false)).Where(m => m.Id.Length > 0).ToArray();
     }
 
