@@ -257,8 +257,10 @@ internal sealed partial class SettingsWindow
         prompt.Classes.Add("small");
         AutomationProperties.SetAutomationId(prompt, "EverywhereAction-" + index + "-Prompt");
         AutomationProperties.SetName(prompt, "Instruction of action " + (index + 1));
-        name.TextChanged += (_, _) => SetAction(index, e => e.Name = name.Text ?? "", action.Name, name.Text);
-        prompt.TextChanged += (_, _) => SetAction(index, e => e.Prompt = prompt.Text ?? "", action.Prompt, prompt.Text);
+        name.TextChanged += (_, _) => SetAction(index, e => e.Name = name.Text ?? "",
+            _w.Store.Read(s => index < s.Everywhere.Actions.Count ? s.Everywhere.Actions[index].Name : ""), name.Text);
+        prompt.TextChanged += (_, _) => SetAction(index, e => e.Prompt = prompt.Text ?? "",
+            _w.Store.Read(s => index < s.Everywhere.Actions.Count ? s.Everywhere.Actions[index].Prompt : ""), prompt.Text);
         var remove = Ui.Button("Remove", "deny", "EverywhereActionRemove-" + index, () =>
         {
             _w.Store.Update(s =>
@@ -280,8 +282,8 @@ internal sealed partial class SettingsWindow
 
     private void SetAction(int index, Action<CheckAction> change, string before, string? after)
     {
-        // Null text counts as empty. There is no write when the text equals the value the editor
-        // was built with.
+        // Null text counts as empty. There is no write when the text equals the value the store
+        // holds now.
         if ((after ?? "") == before)
         {
             return;
