@@ -58,7 +58,7 @@ public sealed class OpenAiCompatibleSpeechSource : ISpeechSource, ILiveness, IWa
         // An empty or blank endpoint falls back to the runtime's default for this kind.
         var url = value is { Length: > 0 } ? value : OpenAiCompatibleSource.DefaultEndpoint(kind);
         if (kind.Equals("ollama", StringComparison.OrdinalIgnoreCase) &&
-            !url.EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
+            !url.TrimEnd('/').EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
         {
             url = url.TrimEnd('/') + "/v1";
         }
@@ -306,7 +306,7 @@ public sealed class OpenAiCompatibleSpeechSource : ISpeechSource, ILiveness, IWa
         {
             var error = JsonNode.Parse(body)?["error"];
             // Accepts both an object with a message and an error given as a bare string.
-            var given = ChatCompletions.Str(error?["message"]) ?? ChatCompletions.Str(error);
+            var given = ChatCompletions.Str((error as JsonObject)?["message"]) ?? ChatCompletions.Str(error);
             if (string.IsNullOrWhiteSpace(given))
             {
                 return null;
