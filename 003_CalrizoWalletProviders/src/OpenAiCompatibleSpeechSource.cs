@@ -49,7 +49,7 @@ public sealed class OpenAiCompatibleSpeechSource : ISpeechSource, ILiveness, ILo
         var raw = string.IsNullOrEmpty(endpointClean) ? OpenAiCompatibleSource.DefaultEndpoint(kind) : endpointClean;
         // An ollama URL copied without /v1.
         if (kind.Equals("ollama", StringComparison.OrdinalIgnoreCase)
-            && !raw.EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
+            && !raw.TrimEnd('/').EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
         {
             // Only ollama gets /v1 added. A URL given for any other kind is used as written.
             raw = raw.TrimEnd('/') + "/v1";
@@ -277,7 +277,7 @@ public sealed class OpenAiCompatibleSpeechSource : ISpeechSource, ILiveness, ILo
         {
             var error = JsonNode.Parse(body)?["error"];
             // The error may be an object with a message or a bare string.
-            var message = ChatCompletions.Str(error?["message"]) ?? ChatCompletions.Str(error);
+            var message = ChatCompletions.Str((error as JsonObject)?["message"]) ?? ChatCompletions.Str(error);
             if (string.IsNullOrWhiteSpace(message))
             {
                 return null;
