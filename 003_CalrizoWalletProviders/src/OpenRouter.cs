@@ -160,12 +160,13 @@ public sealed class OpenRouterAuth : IDisposable
     private async Task<string> ReceiveCodeAsync(TcpListener listener, CancellationToken waitCt, CancellationToken callerCt)
     {
         var strays = 0;
+        Task<TcpClient>? nextAccept = null;
         while (true)
         {
             TcpClient client;
             try
             {
-                client = await listener.AcceptTcpClientAsync(waitCt).ConfigureAwait(false);
+                client = await (nextAccept ?? listener.AcceptTcpClientAsync(waitCt).AsTask()).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!callerCt.IsCancellationRequested)
             {
@@ -176,9 +177,18 @@ public sealed class OpenRouterAuth : IDisposable
 
             using (client)
             {
-                // A failed, cut-off or timed-out read gives null and counts as a stray. After a
-                // timeout the next accept throws.
-                var target = await ReadTargetAsync(client, waitCt).ConfigureAwait(false);
+                // A failed, cut-off or timed-out read gives null and counts as a stray, as does one
+                // still idle when the next connection arrives. After a timeout the next accept throws.
+                using var readCts = CancellationTokenSource.CreateLinkedTokenSource(waitCt);
+                var read = ReadTargetAsync(client, readCts.Token);
+                nextAccept = listener.AcceptTcpClientAsync(waitCt).AsTask();
+                // Once a code has come, the listener stops under this accept; its failure is seen here.
+                _ = nextAccept.ContinueWith(accept => accept.Exception, TaskContinuationOptions.OnlyOnFaulted);
+                if (await Task.WhenAny(read, nextAccept).ConfigureAwait(false) != read)
+                {
+                    readCts.Cancel();
+                }
+                var target = await read.ConfigureAwait(false);
                 if (target is null || !target.StartsWith("/callback", StringComparison.Ordinal))
                 {
                     // Twenty strays are answered, and the twenty-first ends the sign-in.
