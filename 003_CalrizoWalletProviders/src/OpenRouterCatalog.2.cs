@@ -133,7 +133,7 @@ public sealed partial class OpenRouterCatalog : IModelCatalog
             SaveCache(text);
             return true;
         }
-        catch (Exception problem) when (problem is not OutOfMemoryException and not OperationCanceledException)
+        catch (Exception problem) when (problem is not OutOfMemoryException && (problem is not OperationCanceledException || !ct.IsCancellationRequested))
         {
             // Offline, an unexpected shape, or a body over the cap: keep the last catalogue, or none at all.
             return false;
