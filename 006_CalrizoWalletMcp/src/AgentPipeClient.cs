@@ -227,7 +227,7 @@ internal sealed class AgentPipeClient : IDisposable
         }
         catch (OperationCanceledException)
         {
-            Disconnect();
+            if (acquired) { Disconnect(); }
             return (AgentPipeProtocol.Error("The wallet call was cancelled."),
                 PipeCallFailure.Cancelled);
         }
