@@ -193,7 +193,9 @@ internal sealed class StdioMcpServer
         if (request["params"] is not JsonObject parameters || parameters["requestId"] is not { } id)
             return;
         _requests.TryGetValue(RequestKey(id), out var cancellation);
-        cancellation?.Cancel();
+        // The request may finish and dispose its source between the lookup and the cancel.
+        try { cancellation?.Cancel(); }
+        catch (ObjectDisposedException) { /* the request has already finished */ }
     }
 
     /// <summary>
