@@ -45,7 +45,7 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
         // A blank endpoint for a kind other than lmstudio or ollama falls back to "". That fails
         // the check below and throws ArgumentException.
         var raw = given is { Length: > 0 } ? given : DefaultEndpoint(kind);
-        if (kind.Equals("ollama", StringComparison.OrdinalIgnoreCase) && !raw.EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
+        if (kind.Equals("ollama", StringComparison.OrdinalIgnoreCase) && !raw.TrimEnd('/').EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
         {
             raw = raw.TrimEnd('/') + "/v1";
         }

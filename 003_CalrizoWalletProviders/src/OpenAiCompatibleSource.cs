@@ -37,7 +37,7 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
         _http = http;
         var raw = endpoint?.Trim();
         var url = raw is { Length: > 0 } ? raw : DefaultEndpoint(kind);
-        if (kind.Equals("ollama", StringComparison.OrdinalIgnoreCase) && !url.EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
+        if (kind.Equals("ollama", StringComparison.OrdinalIgnoreCase) && !url.TrimEnd('/').EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
             url = url.TrimEnd('/') + "/v1";
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https") || string.IsNullOrWhiteSpace(uri.Host))
             throw new ArgumentException("The endpoint must be an absolute http or https URL.", nameof(endpoint));
