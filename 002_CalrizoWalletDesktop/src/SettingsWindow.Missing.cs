@@ -10,7 +10,7 @@ namespace Calrizo.Wallet.Desktop;
 /// <summary>
 /// What the other parts call and none of them defines: a site's model list, the editing of text
 /// limits, and the agents' full access and revocation. The logic is that of the compiler-made
-/// classes kept in SettingsWindow.11.cs, which stays out of the build.
+/// classes kept in SettingsWindow.DecompiledClosures.cs, which stays out of the build.
 /// </summary>
 internal sealed partial class SettingsWindow
 {
