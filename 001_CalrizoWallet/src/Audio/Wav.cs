@@ -21,11 +21,11 @@ public static class Wav
     /// </summary>
     public static byte[] Encode(float[] samples, int sampleRate)
     {
-        var data = samples.Length * 2;
-        var wav = new byte[44 + data];
+        var dataBytes = samples.Length * 2;
+        var wav = new byte[44 + dataBytes];
         var span = wav.AsSpan();
         "RIFF"u8.CopyTo(span);
-        BinaryPrimitives.WriteInt32LittleEndian(span[4..], 36 + data);
+        BinaryPrimitives.WriteInt32LittleEndian(span[4..], 36 + dataBytes);
         "WAVEfmt "u8.CopyTo(span[8..]);
         BinaryPrimitives.WriteInt32LittleEndian(span[16..], 16);             // size of the format chunk
         BinaryPrimitives.WriteInt16LittleEndian(span[20..], 1);              // PCM
@@ -35,7 +35,7 @@ public static class Wav
         BinaryPrimitives.WriteInt16LittleEndian(span[32..], 2);              // bytes a frame
         BinaryPrimitives.WriteInt16LittleEndian(span[34..], 16);             // bits a sample
         "data"u8.CopyTo(span[36..]);
-        BinaryPrimitives.WriteInt32LittleEndian(span[40..], data);
+        BinaryPrimitives.WriteInt32LittleEndian(span[40..], dataBytes);
         for (var i = 0; i < samples.Length; i++)
         {
             // NaN counts as silence.

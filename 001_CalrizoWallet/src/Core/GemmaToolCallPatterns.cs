@@ -25,23 +25,23 @@ internal static partial class GemmaToolCallPatterns
     /// Matches a parameter size label like "0.1b", "1.5m", "30.5b".
     /// </summary>
     [GeneratedRegex(@"^\d+(\.\d+)?[bm]$", RegexOptions.IgnoreCase)]
-    public static partial Regex TemperatureRootRegex { get; }
+    public static partial Regex ParameterSizeRegex { get; }
 
     /// <summary>
     /// Matches thinking tags: &lt;think&gt;...&lt;/think&gt; or unclosed &lt;think&gt; with trailing content.
     /// </summary>
     [GeneratedRegex(@"<think>[\s\S]*?</think>|<think>[\s\S]*$", RegexOptions.IgnoreCase)]
-    public static partial Regex ThereThinkingHarness { get; }
+    public static partial Regex ThinkTagRegex { get; }
 
     /// <summary>
     /// Matches thinking tags: &lt;reasoning&gt;...&lt;/reasoning&gt; or unclosed &lt;reasoning&gt; with trailing content.
     /// </summary>
     [GeneratedRegex(@"<reasoning>[\s\S]*?</reasoning>|<reasoning>[\s\S]*$", RegexOptions.IgnoreCase)]
-    public static partial Regex ReasoningThinkingHarness { get; }
+    public static partial Regex ReasoningTagRegex { get; }
 
     /// <summary>
     /// Matches a channel-marked reasoning section: &lt;|channel|&gt;thought|analysis|reasoning up to a final or answer channel, or the end of the text.
     /// </summary>
     [GeneratedRegex(@"<\|channel\|>(?:thought|analysis|reasoning)(?:<\|message\|>)?[\s\S]*?(?=<\|channel\|>(?:final|answer)(?:<\|message\|>)?|$)", RegexOptions.IgnoreCase)]
-    public static partial Regex ThinkChannelHarness { get; }
+    public static partial Regex ThinkingChannelRegex { get; }
 }

@@ -76,19 +76,19 @@ public static class ModelFit
 
         if (spec?.Needs is { } needs)
         {
-            string[] objects = skill is "text.generate" or "image.generate" ? ["text"] : [];
+            string[] assumedFormats = skill is "text.generate" or "image.generate" ? ["text"] : [];
 
-            foreach (var (key, asked, has, sure) in new[]
+            foreach (var (key, asked, has, assumed) in new[]
             {
-                ("input", needs.Input, facts.Input, objects),
-                ("output", needs.Output, facts.Output, objects)
+                ("input", needs.Input, facts.Input, assumedFormats),
+                ("output", needs.Output, facts.Output, assumedFormats)
             })
             {
                 if (asked is null) continue;
                 // For "text.generate" and "image.generate" a model with no listed formats is taken
                 // to handle text, so asking only for text counts as met. Asking input ["text",
                 // "image"] of such a model leaves ["image"] missing and marks input as not known.
-                var missing = asked.Where(word => !(has ?? sure).Contains(word)).ToList();
+                var missing = asked.Where(word => !(has ?? assumed).Contains(word)).ToList();
                 // Missing words are blamed on the model only when its formats are actually listed.
                 if (has is null && missing.Count > 0)
                 {
@@ -104,8 +104,8 @@ public static class ModelFit
 
         if (spec is not null)
         {
-            var kind = KindMismatch(facts, modelId, spec);
-            if (kind is not null) wrong.Add(kind);
+            var mismatch = KindMismatch(facts, modelId, spec);
+            if (mismatch is not null) wrong.Add(mismatch);
         }
 
         return new FitVerdict(

@@ -50,8 +50,8 @@ public sealed partial class WalletEngine
         {
             var grant = Grant(origin, asked, site.Skills, Money.Parse(site.Budget, 0.20m));
             if (grant is null) return Done(entry, "invalid", "nothing to grant");
-            var dev = await WarmBeforeResolveAsync(grant, canonical, false, ct).ConfigureAwait(false);
-            entry.Note = (userActivation ? "after a click" : "without a click") + "; decided on its own" + Ready(dev);
+            var warmed = await WarmBeforeResolveAsync(grant, canonical, false, ct).ConfigureAwait(false);
+            entry.Note = (userActivation ? "after a click" : "without a click") + "; decided on its own" + Ready(warmed);
             return Done(entry, "auto", null, grant.ToResult());
         }
         // Requests made without a click never open a panel. They only mark the site as unseen and

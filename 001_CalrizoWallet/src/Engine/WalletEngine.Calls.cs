@@ -210,7 +210,7 @@ public sealed partial class WalletEngine
         var totalCost = 0m;
         try
         {
-            var steps = await OnlyLoadedAsync(plan.Steps, s => s.Source, (obj, message) => NoteNotLoaded(route, obj, message), routeCt).ConfigureAwait(false);
+            var steps = await OnlyLoadedAsync(plan.Steps, s => s.Source, (source, message) => NoteNotLoaded(route, source, message), routeCt).ConfigureAwait(false);
             foreach (var step in steps)
             {
                 routeCt.ThrowIfCancellationRequested();
@@ -363,18 +363,18 @@ public sealed partial class WalletEngine
         catch (FormatException) { return null; }
         if (wav.Length < 44 || !wav.AsSpan(0, 4).SequenceEqual("RIFF"u8) || !wav.AsSpan(8, 4).SequenceEqual("WAVE"u8)) return null;
         var at = 12;
-        bool format = false;
+        bool formatOk = false;
         while (at + 8 <= wav.Length)
         {
             var size = BinaryPrimitives.ReadInt32LittleEndian(wav.AsSpan(at + 4));
             if (size < 0 || at + 8 + (long)size > wav.Length) size = wav.Length - at - 8;
             var chunk = wav.AsSpan(at + 8, size);
             if (wav.AsSpan(at, 4).SequenceEqual("fmt "u8))
-                format = size >= 16 && BinaryPrimitives.ReadInt16LittleEndian(chunk) == 1 && BinaryPrimitives.ReadInt16LittleEndian(chunk[2..]) == 1
+                formatOk = size >= 16 && BinaryPrimitives.ReadInt16LittleEndian(chunk) == 1 && BinaryPrimitives.ReadInt16LittleEndian(chunk[2..]) == 1
                     && BinaryPrimitives.ReadInt32LittleEndian(chunk[4..]) == Wav.SampleRate && BinaryPrimitives.ReadInt16LittleEndian(chunk[14..]) == 16;
             else if (wav.AsSpan(at, 4).SequenceEqual("data"u8))
             {
-                if (!format) return null;
+                if (!formatOk) return null;
                 var samples = new float[size / 2];
                 for (var i = 0; i < samples.Length; i++)
                     samples[i] = BinaryPrimitives.ReadInt16LittleEndian(chunk[(i * 2)..]) / (float)short.MaxValue;

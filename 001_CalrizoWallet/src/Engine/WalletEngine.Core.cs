@@ -84,7 +84,7 @@ public sealed partial class WalletEngine
     public TimeSpan SourceTimeout { get; set; } = TimeSpan.FromSeconds(60);
 
     private DateTimeOffset Now => Clock();
-    private IReadOnlyList<ISpeechSource> _sources => _speech();
+    private IReadOnlyList<ISpeechSource> _speechSources => _speech();
     private IReadOnlyList<ITextSource> _textSources => _text();
 
     // ---- Answers and the activity log -------------------------------------------------

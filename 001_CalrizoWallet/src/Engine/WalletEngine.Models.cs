@@ -122,7 +122,7 @@ public sealed partial class WalletEngine : IOwnCalls
         var settings = _store.Snapshot();
         var chain = ChainFor(settings, skill, language);
         if (settings.Everywhere.AllowPaid) return chain;
-        var paid = _sources.Where(s => s.Paid).Select(s => s.Id).Concat(_textSources.Where(s => s.Paid).Select(s => s.Id)).ToHashSet(StringComparer.Ordinal);
+        var paid = _speechSources.Where(s => s.Paid).Select(s => s.Id).Concat(_textSources.Where(s => s.Paid).Select(s => s.Id)).ToHashSet(StringComparer.Ordinal);
         return new SkillChain { Skill = chain.Skill, Language = chain.Language, Stops = chain.Stops.Where(s => !paid.Contains(s.SourceId)).ToList() };
     }
 

@@ -266,10 +266,10 @@ public sealed partial class WalletEngine
     }
 
     /// <summary>Offers to raise the session budget when a call would pass it; a raise holds for the site's next sessions too.</summary>
-    private async Task<bool> RaiseAsync(GrantSession session, SiteRecord site, string kind, decimal now, decimal needed, CancellationToken ct)
+    private async Task<bool> RaiseAsync(GrantSession session, SiteRecord site, string kind, decimal current, decimal needed, CancellationToken ct)
     {
-        var raised = await AskRaiseAsync(session, "site", kind == "budget" ? "budget per session" : kind, now, needed, ct).ConfigureAwait(false);
-        if (raised is not { } value || value <= now) return false;
+        var raised = await AskRaiseAsync(session, "site", kind == "budget" ? "budget per session" : kind, current, needed, ct).ConfigureAwait(false);
+        if (raised is not { } value || value <= current) return false;
         await session.Gate.WaitAsync(ct).ConfigureAwait(false);
         try { session.Budget = Math.Max(session.Budget, value); }
         finally { session.Gate.Release(); }
@@ -279,12 +279,12 @@ public sealed partial class WalletEngine
     }
 
     /// <summary>The small "raise the cap" form: up to three preset steps that cover what is needed.</summary>
-    private Task<decimal?> AskRaiseAsync(GrantSession session, string whose, string name, decimal now, decimal needed, CancellationToken ct)
+    private Task<decimal?> AskRaiseAsync(GrantSession session, string whose, string name, decimal current, decimal needed, CancellationToken ct)
     {
-        var raises = Money.Steps.Where(s => s >= needed && s > now).Take(3).ToList();
+        var raises = Money.Steps.Where(s => s >= needed && s > current).Take(3).ToList();
         if (raises.Count == 0) raises.Add(Math.Ceiling(needed * 100) / 100);
-        return _ui.AskRaiseAsync(new RaiseModel(session.Origin, Shown(session.Origin), whose, name, Money.Show(now),
-            raises.Select(r => new RaiseChoice(Money.Show(now), Money.Show(r), r)).ToList(), "limits"), ct);
+        return _ui.AskRaiseAsync(new RaiseModel(session.Origin, Shown(session.Origin), whose, name, Money.Show(current),
+            raises.Select(r => new RaiseChoice(Money.Show(current), Money.Show(r), r)).ToList(), "limits"), ct);
     }
 
     /// <summary>Tells the visitor, once a session for each limit, that a limit stopped the site's call.</summary>

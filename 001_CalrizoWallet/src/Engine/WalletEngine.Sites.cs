@@ -339,7 +339,7 @@ public sealed partial class WalletEngine : ISiteAdministration
     {
         var chain = settings.Chains.FirstOrDefault(c => c.Skill == skill && c.Language == null) ?? new SkillChain { Skill = skill };
         if (skill == Router.SpeechSkill)
-            return Router.Plan(chain, _sources, settings.IsOn, null).Steps
+            return Router.Plan(chain, _speechSources, settings.IsOn, null).Steps
                 .Select(s => new RouteLine(null, s.Source.Name, RunsBy(s.Source.ProviderKind), s.Source.Paid, true)).ToList();
         if (skill == "image.generate")
             chain = new SkillChain { Skill = skill, Stops = _textSources.OfType<IImageSource>().Select(s => new ChainStop { SourceId = s.Id }).ToList() };
@@ -388,7 +388,7 @@ public sealed partial class WalletEngine : ISiteAdministration
         return new ModelChoice(setting.Id, source?.Name ?? setting.Label ?? modelId,
             facts.Agent ? "your agent" : ModelFit.Place(facts.Runs),
             source?.Paid ?? setting.Kind is "openrouter" or "api" ? "paid" : "free",
-            state, ModelFit.Marks(fit), source?.State is { } s2 and not SourceState.Ready ? source.StateText : null,
+            state, ModelFit.Marks(fit), source?.State is { } and not SourceState.Ready ? source.StateText : null,
             source?.State == SourceState.Ready, role, false, modelId);
     }
 

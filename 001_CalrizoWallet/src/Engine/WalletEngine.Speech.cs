@@ -27,33 +27,33 @@ public sealed partial class WalletEngine
         var origin = session.Origin;
         var settings = _store.Snapshot();
         var chain = chainOverride ?? ChainFor(settings, skill, language);
-        var sources = sourceOverride ?? _sources;
-        var route = Router.Plan(chain, sources, IsOn, language);
+        var sources = sourceOverride ?? _speechSources;
+        var plan = Router.Plan(chain, sources, IsOn, language);
         bool IsOn(string id) => settings.IsOn(id);
         string IdOf(ISpeechSource s) => s.Id;
         var trail = new Route();
-        foreach (var s in route.Skipped.Where(k => k.Why == "turned off")) trail.Add(IdOf(s.Source), $"{s.Source.Name}: turned off");
+        foreach (var s in plan.Skipped.Where(k => k.Why == "turned off")) trail.Add(IdOf(s.Source), $"{s.Source.Name}: turned off");
         var parameters = new JsonObject();
         if (language != null) parameters["language"] = language;
         string? limitMark = null;
 
-        var loop = await OnlyLoadedAsync(route.Steps, s => s.Source,
+        var steps = await OnlyLoadedAsync(plan.Steps, s => s.Source,
             (src, why) => trail.Add(IdOf((ISpeechSource)src), $"{((ISpeechSource)src).Name}: {why}"), ct).ConfigureAwait(false);
 
         using var budget = CancellationTokenSource.CreateLinkedTokenSource(ct);
         budget.CancelAfter(TimeSpan.FromSeconds((session.Limits ?? TextLimits.Defaults).CallSeconds));
-        foreach (var step in loop)
+        foreach (var step in steps)
         {
             var source = step.Source;
             var cost = source.EstimateCost(clip.Seconds);
             // Free sources skip the daily hold and the session budget check.
             if (cost > 0)
             {
-                var (okMoney, s0, w0) = await HoldMoneyOrRaiseAsync(session, site, hold, cost,
+                var (okMoney, raisedSitePerDay, raisedWalletPerDay) = await HoldMoneyOrRaiseAsync(session, site, hold, cost,
                     sitePerDay, walletPerDay, budget.Token).ConfigureAwait(false);
                 // Raising a limit can change the daily figures, and later steps keep the updated
                 // values.
-                sitePerDay = s0; walletPerDay = w0;
+                sitePerDay = raisedSitePerDay; walletPerDay = raisedWalletPerDay;
                 // Only the first limit hit is kept as the reason reported at the end.
                 if (!okMoney) { trail.Add(IdOf(source), $"{source.Name}: over the daily limit"); limitMark ??= "money per day"; continue; }
             }
@@ -168,6 +168,6 @@ public sealed partial class WalletEngine
         // as no answer.
         return limitMark != null
             ? Failed(entry, "limit", limitMark, trail.All())
-            : Failed(entry, "failed", route.Steps.Count == 0 ? "no source for this language" : "no source answered", trail.All());
+            : Failed(entry, "failed", plan.Steps.Count == 0 ? "no source for this language" : "no source answered", trail.All());
     }
 }

@@ -147,9 +147,9 @@ public sealed partial class WalletEngine
         }
 
         string? aspect = null;
-        if (input["aspect"] is { } ar)
+        if (input["aspect"] is { } aspectNode)
         {
-            aspect = Str(ar);
+            aspect = Str(aspectNode);
             // An aspect key that is present but not a listed string is refused. Leaving the key
             // out means no aspect.
             if (aspect == null || !Pictures.Aspects.Contains(aspect))
@@ -160,26 +160,26 @@ public sealed partial class WalletEngine
 
         // Without maxSide no side limit is passed on. Otherwise it is clamped, so 10000 becomes
         // 4096 and 10 becomes 64.
-        int? maxSide = Int(input["maxSide"]) is { } ms ? Math.Clamp(ms, 64, 4096) : null;
+        int? maxSide = Int(input["maxSide"]) is { } side ? Math.Clamp(side, 64, 4096) : null;
         // A missing maxBytes means 1,000,000. 50,000 is raised to 100,000.
         var maxBytes = Math.Clamp(Int(input["maxBytes"]) ?? 1_000_000, 100_000, 3_000_000); // 100 KB .. 3 MB
 
         // Reference pictures: the byte limits are read from what was decoded, not from the base64 length.
         var references = new List<Picture>();
-        if (input["references"] is { } rn)
+        if (input["references"] is { } referencesNode)
         {
-            if (rn is not JsonArray ra)
+            if (referencesNode is not JsonArray referenceList)
             {
                 return Failed(entry, "invalid", "references is not a list");
             }
 
-            if (ra.Count > 4)
+            if (referenceList.Count > 4)
             {
                 return Failed(entry, "limit", "more than " + 4 + " references", null, "limit");
             }
 
             var decoded = 0;
-            foreach (var node in ra)
+            foreach (var node in referenceList)
             {
                 var data = Str(node?["data"]);
                 if (data == null)
@@ -197,8 +197,8 @@ public sealed partial class WalletEngine
                 // An upper bound on what the text can decode to. For the largest accepted text of
                 // 1,333,336 characters that is 1,000,005 bytes. The 1,333,336 itself is 1,000,000
                 // bytes as full 4-character groups.
-                var encoded = new byte[data.Length / 4 * 3 + 3];
-                if (!Convert.TryFromBase64String(data, encoded, out var length))
+                var bytes = new byte[data.Length / 4 * 3 + 3];
+                if (!Convert.TryFromBase64String(data, bytes, out var length))
                 {
                     return Failed(entry, "invalid", "a reference is not base64");
                 }
@@ -216,18 +216,18 @@ public sealed partial class WalletEngine
                     return Failed(entry, "limit", "the references are over " + 3_000_000 + " bytes together", null, "limit");
                 }
 
-                var mime = Pictures.Detect(encoded.AsSpan(0, length));
+                var mime = Pictures.Detect(bytes.AsSpan(0, length));
                 if (mime == null)
                 {
                     return Failed(entry, "invalid", "a reference is not a PNG, JPEG, WebP or GIF picture");
                 }
 
-                references.Add(new Picture(mime, encoded.AsSpan(0, length).ToArray()));
+                references.Add(new Picture(mime, bytes.AsSpan(0, length).ToArray()));
             }
         }
 
-        var stop = payload["params"] is JsonObject chosen ? chosen : new JsonObject();
-        var wanted = Str(stop["model"]);
+        var given = payload["params"] is JsonObject chosen ? chosen : new JsonObject();
+        var wanted = Str(given["model"]);
         if (wanted == null)
         {
             return Failed(entry, "invalid", "no model named for the pictures");
@@ -265,7 +265,7 @@ public sealed partial class WalletEngine
 
         // Only sources that can draw are passed to the router. Other sources are skipped again in
         // the loop.
-        var byId = _textSources.Where(s => s is IImageSource && fitting.Contains(s.Id)).ToList();
+        var pictureSources = _textSources.Where(s => s is IImageSource && fitting.Contains(s.Id)).ToList();
 
         // The allowance, before any money is reserved or call made: at most 4 at a time, 20 a minute.
         if (!TakePictureSlots(session.Origin, count))
@@ -292,7 +292,7 @@ public sealed partial class WalletEngine
             try
             {
                 var ask = new PictureAsk(new ImageRequest(prompt, references, count, aspect), maxSide, maxBytes);
-                var answer = await RoutePicturesAsync(entry, session, site, ask, chain, byId, wanted, callsPerDay, sitePerDay, walletPerDay, hold, started, ct, pictures).ConfigureAwait(false);
+                var answer = await RoutePicturesAsync(entry, session, site, ask, chain, pictureSources, wanted, callsPerDay, sitePerDay, walletPerDay, hold, started, ct, pictures).ConfigureAwait(false);
                 if (answer["ok"]?.GetValue<bool>() == true)
                 {
                     delivered = answer["output"]!["images"]!.AsArray().Count;
@@ -356,7 +356,7 @@ public sealed partial class WalletEngine
         var totalCost = 0m;
         try
         {
-            var stepsAvailable = await OnlyLoadedAsync(plan.Steps, s => s.Source, (obj, message) => NoteNotLoaded(route, obj, message), routeCt).ConfigureAwait(false);
+            var stepsAvailable = await OnlyLoadedAsync(plan.Steps, s => s.Source, (source, message) => NoteNotLoaded(route, source, message), routeCt).ConfigureAwait(false);
             foreach (var step in stepsAvailable)
             {
                 if (routeCt.IsCancellationRequested || budget > TimeSpan.Zero && Remaining(routeDeadline) <= TimeSpan.Zero)
@@ -385,8 +385,8 @@ public sealed partial class WalletEngine
                 // Set when no slot was got, either because no route time is left or because the
                 // wait ran out. The source is then skipped without a Release, and the daily call
                 // taken just above for it is handed back.
-                var busyCaptured = wait <= TimeSpan.Zero || !await busy.WaitAsync(wait, routeCt).ConfigureAwait(false);
-                if (busyCaptured)
+                var noSlot = wait <= TimeSpan.Zero || !await busy.WaitAsync(wait, routeCt).ConfigureAwait(false);
+                if (noSlot)
                 {
                     if (entry.ProviderCalled)
                     {

@@ -1,3 +1,4 @@
+using Calrizo.Wallet.Audio;
 using Calrizo.Wallet.Settings;
 
 namespace Calrizo.Wallet.Everywhere;
@@ -209,7 +210,7 @@ public sealed class DictationController
 
         // Samples are counted at 16000 a second: with MinSeconds 0.3, fewer than 4800 is too
         // short.
-        if (samples.Length < _options.MinSeconds * 16000d)
+        if (samples.Length < _options.MinSeconds * Wav.SampleRate)
         {
             _phase = Phase.Idle;
             _indicator.Show(IndicatorKind.Notice, _mode == "hold"

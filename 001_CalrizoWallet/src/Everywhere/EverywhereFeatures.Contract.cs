@@ -201,18 +201,18 @@ public sealed class HotkeyMonitor : System.IDisposable
             if (e.Down) _down.Add(e.VirtualKey);
             else _down.Remove(e.VirtualKey);
 
-            var isModifier = HotkeyKeys.ModifierOfCode(e.VirtualKey);
+            var keyModifier = HotkeyKeys.ModifierOfCode(e.VirtualKey);
 
             if (e.Down)
             {
                 // A modifier going down is never a hotkey on its own and passes
                 // through.
-                if (isModifier is null && _active != null && e.VirtualKey == _activeKey.VirtualKey)
+                if (keyModifier is null && _active != null && e.VirtualKey == _activeKey.VirtualKey)
                 {
                     // The held hotkey's key repeating goes nowhere.
                     swallow = true;
                 }
-                else if (isModifier is null)
+                else if (keyModifier is null)
                 {
                     // Modifiers must match exactly: with Ctrl+Alt+Space bound,
                     // Ctrl+Alt+Shift+Space does not fire.
@@ -255,7 +255,7 @@ public sealed class HotkeyMonitor : System.IDisposable
                 // still down: letting go of left Ctrl while right Ctrl is held keeps it active.
                 if (_active is { } releasing
                     && (e.VirtualKey == _activeKey.VirtualKey
-                        || isModifier is { } modifier
+                        || keyModifier is { } modifier
                         && _activeKey.Modifiers.HasFlag(modifier)
                         && !HeldModifiers().HasFlag(modifier)))
                 {
@@ -371,8 +371,8 @@ public static class HotkeyRules
 
         // If the other feature's text does not parse, no clash with it is checked.
         var other = Hotkey.TryParse(otherText, out var o, out _) ? (Hotkey?)o : null;
-        if (Problem(hotkey, feature, other) is { } choice)
-            return (null, choice);
+        if (Problem(hotkey, feature, other) is { } ruleProblem)
+            return (null, ruleProblem);
 
         // The probe runs only after the rules pass. With no probe, or a result that is null, the
         // hotkey is accepted.

@@ -13,7 +13,7 @@ public static class KeyboardExtensions
     private const int VkControl = 0x11;
     private const int VkMenu = 0x12;
 
-    private static readonly HotkeyModifiers[] Held = [HotkeyModifiers.Ctrl, HotkeyModifiers.Alt, HotkeyModifiers.Shift, HotkeyModifiers.Win];
+    private static readonly HotkeyModifiers[] AllModifiers = [HotkeyModifiers.Ctrl, HotkeyModifiers.Alt, HotkeyModifiers.Shift, HotkeyModifiers.Win];
 
     /// <summary>
     /// Waits for the user to let go of the hotkey's modifiers, and releases
@@ -41,7 +41,7 @@ public static class KeyboardExtensions
     /// checked, and so only those are ever released.
     /// </summary>
     private static List<int> Pressed(IKeyboard keyboard)
-        => Held.SelectMany(HotkeyKeys.CodesOf)
+        => AllModifiers.SelectMany(HotkeyKeys.CodesOf)
             .Where(code => code is not (VkShift or VkControl or VkMenu) && keyboard.IsDown(code))
             .ToList();
 }

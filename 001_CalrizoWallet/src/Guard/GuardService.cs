@@ -73,7 +73,7 @@ public sealed class GuardService : IGuard
     private async Task<GuardVerdict> AskAsync(JsonObject state, string[] names, CancellationToken ct)
     {
         var (settings, dailyLimit) = _store.Read(s => (s.Guard, Money.Parse(s.Guard.DailyLimit, 2.00m)));
-        var client = Judge(settings, out var isJev, out var keyOf);
+        var client = Judge(settings, out var isJev, out var keyName);
         // This is null only for a non-Jev judge when no factory was given. Nothing is charged.
         if (client is null)
         {
@@ -87,7 +87,7 @@ public sealed class GuardService : IGuard
         if (!client.HasKey)
         {
             return GuardVerdict.Unavailable(
-                isJev ? $"the guard needs your {keyOf} key" : "the model chosen to check the requests is not ready",
+                isJev ? $"the guard needs your {keyName} key" : "the model chosen to check the requests is not ready",
                 0m);
         }
 
@@ -165,11 +165,11 @@ public sealed class GuardService : IGuard
     /// a key where it does not resolve), and, for any other judge, the one the judge factory builds.
     /// Returns null when there is no factory. <paramref name="isJev"/> is true for either Jev judge.
     /// The names compare case-insensitively.</summary>
-    private IDecisionClient? Judge(GuardSettings settings, out bool isJev, out string keyOf)
+    private IDecisionClient? Judge(GuardSettings settings, out bool isJev, out string keyName)
     {
         // A null, empty or whitespace-only judge counts as "jev".
         var judge = settings.Judge?.Trim();
-        keyOf = "OpenRouter";
+        keyName = "OpenRouter";
         if (string.IsNullOrEmpty(judge) || judge.Equals("jev", StringComparison.OrdinalIgnoreCase))
         {
             isJev = true;
@@ -179,7 +179,7 @@ public sealed class GuardService : IGuard
         if (judge.Equals("jev-typesafe", StringComparison.OrdinalIgnoreCase))
         {
             isJev = true;
-            keyOf = "TypeSafe";
+            keyName = "TypeSafe";
             // When the TypeSafe client is absent, NoKey stands in. The HasKey check then asks for
             // the TypeSafe key instead of saying the judge is not among the sources.
             return _typeSafeClient ?? new NoKey();

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 using Calrizo.Wallet.Activity;
+using Calrizo.Wallet.Audio;
 using Calrizo.Wallet.Secrets;
 using Calrizo.Wallet.Settings;
 using Calrizo.Wallet.Sources;
@@ -125,7 +126,7 @@ public sealed class RegistryPlatformService
                 : Facts(text.FirstOrDefault(x => x.Id == s.Id));
             var (state, stateText) = !s.Enabled ? ("off", "turned off") : live is { } l ? (StateName(l.State), l.StateText) : ("configured", "configured");
             list.Add(new RegistrySourceInfo(s.Id, live?.Name ?? s.Label ?? s.Model ?? s.Id, s.Kind, s.Model ?? "",
-                s.Endpoint ?? "", skills, s.Languages ?? (IReadOnlyList<string>?)live?.Languages ?? [], live?.Runs ?? RunsOf(s),
+                s.Endpoint ?? "", skills, s.Languages ?? live?.Languages ?? [], live?.Runs ?? RunsOf(s),
                 live?.ProviderKind, live?.Paid ?? (s.Kind == "openrouter" || (s.Kind == "api" && !ApiServices.IsDemo(s.Service))),
                 s.Enabled, false, SecretName(s) is { } name && _secrets.Has(name), state, stateText));
         }
@@ -400,7 +401,7 @@ public sealed class RegistryPlatformService
         try
         {
             var answer = source is ISpeechSource speech
-                ? (await speech.TranscribeAsync(new float[16000], null, timeout.Token).ConfigureAwait(false)).Text
+                ? (await speech.TranscribeAsync(new float[Wav.SampleRate], null, timeout.Token).ConfigureAwait(false)).Text
                 : (await ((ITextSource)source).GenerateAsync(new TextRequest([new ChatMessage("user", "Reply with one short friendly sentence.")], 64),
                     timeout.Token).ConfigureAwait(false)).Text;
             return new RegistryTestResult(true, "It works: " + facts.Name + " answered in " + clock.ElapsedMilliseconds + " ms.",
