@@ -41,7 +41,7 @@ internal sealed class AddModelWindow : Window
     [
         new("lmstudio", "http://127.0.0.1:1234/v1", false, Array.Empty<RuntimeModel>()),
         new("ollama", "http://127.0.0.1:11434", false, Array.Empty<RuntimeModel>()),
-        new("openai-compatible", "http://127.0.0.1:9931/v1", false, Array.Empty<RuntimeModel>())
+        new("openai-compatible", LocalRuntimes.LlamaEndpoint, false, Array.Empty<RuntimeModel>())
     ];
     readonly Button _test, _save;
     readonly TextBlock _suggestion = Ui.Wrap("", "muted", "small");
@@ -230,7 +230,7 @@ internal sealed class AddModelWindow : Window
         Ui.Text("No local model app is running", "strong"),
         Ui.Wrap("Llama is free and open source, from the llama.cpp team and Hugging Face. It suggests a model that fits this PC and downloads it. Install it, let it download a model, then press Scan again. Already use LM Studio or Ollama? Start it and scan again.", "muted", "small"),
         Ui.Row(9, Ui.Button("Get Llama", "allow", "GetLlama", OpenLlamaPage, "small"), Ui.Text("llama.app", "muted", "small"))));
-    void OpenLlamaPage() => OpenPage("https://llama.app", "Go to https://llama.app yourself.");
+    void OpenLlamaPage() => OpenPage(LocalRuntimes.LlamaPage, "Go to https://llama.app yourself.");
 
     void OpenPage(string address, string fallback)
     {
@@ -578,10 +578,10 @@ internal sealed class AddModelWindow : Window
             if (result.Ok) ids.Add(result.Id ?? _editingId);
             if (result.Ok && !_local && !string.IsNullOrWhiteSpace(_key.Text))
             {
-                var key = _w.Registry.SetApiKeyAsync(result.Id ?? _editingId, _key.Text, "you in the window", false, true).GetAwaiter().GetResult();
+                var keySaved = _w.Registry.SetApiKeyAsync(result.Id ?? _editingId, _key.Text, "you in the window", false, true).GetAwaiter().GetResult();
                 // A failed key save replaces the result even though the source itself was already
                 // updated.
-                if (!key.Ok) result = key;
+                if (!keySaved.Ok) result = keySaved;
                 else result = RegistryOperationResult.Success("Saved. The new key is saved ✓ and replaces the old one.", result.Id ?? _editingId);
             }
         }
@@ -595,26 +595,26 @@ internal sealed class AddModelWindow : Window
             // One entry per chosen model: they only differ by their model id,
             // so catalog search, tests and planning keep seeing distinct models.
             var problems = new List<string>();
-            var added = 0;
+            var failed = 0;
             // Starts as a failure so that an empty choice reports "Nothing was added."
             result = RegistryOperationResult.Failure("Nothing was added.");
             foreach (var model in Chosen())
             {
                 var one = _w.Registry.AddSource(Draft(model), "you in the window");
-                // Here added counts the failures, which the message reports as the number that
+                // Here failed counts the failures, which the message reports as the number that
                 // could not be added. The loop keeps going past a failed model.
-                if (!one.Ok) { added++; problems.Add(model + ": " + one.Message); continue; }
+                if (!one.Ok) { failed++; problems.Add(model + ": " + one.Message); continue; }
                 ids.Add(one.Id!);
                 result = one;
             }
             if (ids.Count > 0 && !string.IsNullOrWhiteSpace(_key.Text))
             {
                 // The key is saved once, against the first added source.
-                var key = _w.Registry.SetApiKeyAsync(ids[0], _key.Text, "you in the window", false, true).GetAwaiter().GetResult();
-                if (!key.Ok) result = key;
+                var keySaved = _w.Registry.SetApiKeyAsync(ids[0], _key.Text, "you in the window", false, true).GetAwaiter().GetResult();
+                if (!keySaved.Ok) result = keySaved;
             }
             // For example, 3 added and 1 failing reads "Added 3 models; 1 could not be added (…)."
-            if (ids.Count > 0 && result.Ok) result = RegistryOperationResult.Success((ids.Count == 1 ? "Added 1 model" : "Added " + ids.Count + " models") + (added > 0 ? "; " + added + " could not be added (" + problems[0] + ")" : "") + ".", ids[0]);
+            if (ids.Count > 0 && result.Ok) result = RegistryOperationResult.Success((ids.Count == 1 ? "Added 1 model" : "Added " + ids.Count + " models") + (failed > 0 ? "; " + failed + " could not be added (" + problems[0] + ")" : "") + ".", ids[0]);
             else if (problems.Count > 0) result = RegistryOperationResult.Failure(string.Join(" ", problems.Take(2)));
         }
         // "Known as" is written only for one local text source; an empty box stores null.

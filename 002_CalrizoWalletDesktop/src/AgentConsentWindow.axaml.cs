@@ -62,7 +62,7 @@ internal sealed class AgentConsentWindow : Window
         // waiting shows "2 more waiting."
         var waiting = waitingCount?.Invoke() ?? 0;
         var body = Ui.Column(12,
-            Ui.Row(12, Ui.Tile("M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20", 38, "Sign"), requester),
+            Ui.Row(12, Ui.Tile(Ui.Screen, 38, "Sign"), requester),
             Ui.Wrap("It can manage sources and routes (you confirm any source on another computer).", "muted"),
             Ui.Wrap("It can ask you to type an API key into the wallet; the wallet never sends a key back to it.", "muted"),
             Ui.Wrap("It can read the activity log (site names only with Full access).", "muted"),

@@ -35,7 +35,7 @@ internal sealed class ApiKeyEntryWindow : Window
         _key.TextChanged += (_, _) => save.IsEnabled = !string.IsNullOrWhiteSpace(_key.Text);
 
         // The count includes this question: 3 shows "2 more waiting.".
-        var waiting = waitingCount?.Invoke() is > 1 and var other ? Ui.Wrap(other - 1 + " more waiting.", "muted", "small") : Ui.Text("", "small");
+        var waiting = waitingCount?.Invoke() is > 1 and var count ? Ui.Wrap(count - 1 + " more waiting.", "muted", "small") : Ui.Text("", "small");
         var content = Ui.Column(13,
             Ui.Text("Enter the API key", "h1"),
             Ui.Wrap("Your agent set up the source " + sourceName + " and needs its API key. Type or paste it here: it is stored encrypted in the wallet, and the agent never sees it.", "muted"),

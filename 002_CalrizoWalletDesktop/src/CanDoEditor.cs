@@ -27,7 +27,7 @@ internal sealed class CanDoEditor
         _hears = new CheckBox { Content = "Hears audio" };
         _draws = new CheckBox { Content = "Draws pictures" };
         // Text goes through Ui.Wrap: an appended word that cannot fit becomes another whole line,
-        // never forced into a cut letter (issue #397, #556).
+        // never forced into a cut letter.
         _known = Ui.Wrap("", "muted", "small");
         // A null list, or one without the entry, leaves the box unticked.
         _reads.IsChecked = inputs?.Contains("image") == true;
@@ -43,7 +43,7 @@ internal sealed class CanDoEditor
         // changed(). Each later toggle notifies the dialog first, then rewrites the known line.
         foreach (var box in new[] { _reads, _hears, _draws })
             box.IsCheckedChanged += (_, _) => { changed(); Refresh(); };
-        // Wrapped, so nothing gets abbreviated however narrow the dialog gets (#496).
+        // Wrapped, so nothing gets abbreviated however narrow the dialog gets.
         var checks = new WrapPanel();
         foreach (var box in new[] { _reads, _hears, _draws })
         {
@@ -75,13 +75,13 @@ internal sealed class CanDoEditor
     {
         // The facts are asked for again on every refresh, so the line follows whatever the
         // delegate returns now; null shows an empty line.
-        var name = _facts();
-        _known.Text = name == null ? ""
-            : "The wallet knows: " + Describe(name) + ".";
+        var facts = _facts();
+        _known.Text = facts == null ? ""
+            : "The wallet knows: " + Describe(facts) + ".";
     }
 
     /// <summary>The sentence the dialog shows. What the model says is spelled in the wallet's own
-    /// plain words, put between the spans so they wrap (#556) - "reads image, audio · makes text, image".</summary>
+    /// plain words, put between the spans so they wrap - "reads image, audio · makes text, image".</summary>
     private static string Describe(ModelFacts facts) => "reads " + Words(facts.Input)
         + " · makes " + Words(facts.Output) + " · context " + (facts.ContextThousands is { } k ? k + "k" : "not known")
         + (facts.Runs is { } place ? " · runs on " + ModelFit.Place(place) : "");

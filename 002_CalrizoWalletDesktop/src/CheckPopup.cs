@@ -21,17 +21,17 @@ internal sealed class CheckPopup : ICheckPopup
     /// A generation number, as in EverywhereIndicator: every Show and Close raises it, and posted
     /// work acts only if its number is still the latest.
     /// </summary>
-    int _shown;
+    int _generation;
 
     /// <summary>Set once the controller is made; it takes this popup in its constructor.</summary>
     public SelectionCheckController? Controller { get; set; }
 
     public void Show(CheckView view)
     {
-        var showing = Interlocked.Increment(ref _shown);
+        var showing = Interlocked.Increment(ref _generation);
         DesktopUi.PostSafe(() =>
         {
-            if (showing != Volatile.Read(ref _shown)) return;
+            if (showing != Volatile.Read(ref _generation)) return;
             if (_window is not { IsVisible: true })
             {
                 var window = new CheckWindow(this);
@@ -55,7 +55,7 @@ internal sealed class CheckPopup : ICheckPopup
 
     public void Close()
     {
-        Interlocked.Increment(ref _shown);
+        Interlocked.Increment(ref _generation);
         DesktopUi.PostSafe(() =>
         {
             var window = _window;

@@ -462,7 +462,7 @@ internal sealed class ConsentWindow : CornerWindow
         };
         var close = new Button
         {
-            Content = Ui.Glyph("M6,6 L18,18 M18,6 L6,18", Ui.Brush("Ink2"), 12, 2.4),
+            Content = Ui.Glyph(Ui.Cross, Ui.Brush("Ink2"), 12, 2.4),
             Classes = { "close" }
         };
         AutomationProperties.SetAutomationId(close, "ConsentClose");
@@ -505,7 +505,7 @@ internal sealed class ConsentWindow : CornerWindow
         var aside = Ui.Row(4);
         if (_model.PausedNote is not null) aside.Children.Add(Ui.Chip("paused", "outline"));
         var head = Ui.Columns("Auto,*,Auto",
-            Ui.Tile("M12,2 A10,10 0 1 0 12,22 A10,10 0 1 0 12,2 Z M2,12 L22,12 M12,2 C16,6 16,18 12,22 M12,2 C8,6 8,18 12,22", 28, "Sign"),
+            Ui.Tile(Ui.Globe, 28, "Sign"),
             headText, aside);
         AutomationProperties.SetName(head, _model.Host);
         body.Children.Add(head);
@@ -525,7 +525,7 @@ internal sealed class ConsentWindow : CornerWindow
         var rows = _model.Rows.OrderBy(r => r.AlreadyAllowed ? 1 : 0).ToList();
         // True when at least one row was allowed before. Only then are the rows not yet allowed
         // given the spot light.
-        var offOrDenied = rows.Any(r => r.AlreadyAllowed);
+        var anyAllowedBefore = rows.Any(r => r.AlreadyAllowed);
         // One line naming every skill asked for, each in the colour
         // of its kind.
         var tally = new WrapPanel { Orientation = Orientation.Horizontal };
@@ -537,9 +537,9 @@ internal sealed class ConsentWindow : CornerWindow
         foreach (var row in rows)
         {
             // A skill with no known kind gets an empty class, so its chip has no kind accent.
-            var colour = Ui.Chip(row.SkillName, KindClass(row.Skill) ?? "");
-            colour.Margin = new Thickness(0, 0, 5, 4);
-            tally.Children.Add(colour);
+            var chip = Ui.Chip(row.SkillName, KindClass(row.Skill) ?? "");
+            chip.Margin = new Thickness(0, 0, 5, 4);
+            tally.Children.Add(chip);
         }
         body.Children.Add(tally);
         for (var i = 0; i < rows.Count; i++)
@@ -548,7 +548,7 @@ internal sealed class ConsentWindow : CornerWindow
             var row = SkillRow(rows[i], i + 1);
             // When some skills were allowed before, the new ones are
             // what is being asked about: they are brought forward.
-            if (offOrDenied && !rows[i].AlreadyAllowed && row is Border rowBox) AskForAttention(rowBox, rows[i].Skill);
+            if (anyAllowedBefore && !rows[i].AlreadyAllowed && row is Border rowBox) AskForAttention(rowBox, rows[i].Skill);
             body.Children.Add(row);
         }
         if (_model.Limits is { } asked) body.Children.Add(LimitsBlock(asked));
@@ -701,10 +701,10 @@ internal sealed class ConsentWindow : CornerWindow
             foreach (var group in lines)
             {
                 var route = group.Route;
-                var chain = Ui.Glyph("M2,12 L20,12 M14,6 L20,12 L14,18", Ui.Brush("Muted"), 14, 2);
+                var chain = Ui.Glyph(Ui.Arrow, Ui.Brush("Muted"), 14, 2);
                 var source = Ui.Glyph(route.Where == "API key"
-                    ? "M8,9 A4,4 0 1 0 8,17 A4,4 0 1 0 8,9 Z M12,13 L21,13 M18,13 L18,16 M21,13 L21,16"
-                    : "M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20", Ui.Brush("Ink2"), 14, 2);
+                    ? Ui.Key
+                    : Ui.Screen, Ui.Brush("Ink2"), 14, 2);
                 var worded = Ui.Wrap(route.SourceName, "strong");
                 worded.FontSize = 14;
                 chain.Margin = new Thickness(0, 0, 6, 0);
@@ -713,10 +713,10 @@ internal sealed class ConsentWindow : CornerWindow
                 fit.Margin = new Thickness(6, 0, 0, 0);
                 var where = Ui.Columns("Auto,Auto,*,Auto", chain, source, worded, fit);
                 // Languages are named only when there are two or more lines.
-                var id = route.Where + " · " + (route.Paid ? "paid" : "free")
+                var summary = route.Where + " · " + (route.Paid ? "paid" : "free")
                     + (lines.Count > 1 && group.Languages.Count > 0
                         ? " · " + string.Join(", ", group.Languages.Select(Vocabulary.LanguageName)) : "");
-                var line = Ui.Column(2, where, Ui.Wrap(id, "muted", "small"));
+                var line = Ui.Column(2, where, Ui.Wrap(summary, "muted", "small"));
                 // How well this route covers the request, when there
                 // is something to say about it.
                 if (route.Detail is { Length: > 0 } detail) line.Children.Add(Ui.Wrap(detail, "muted", "small"));
@@ -800,10 +800,10 @@ internal sealed class ConsentWindow : CornerWindow
             if (_stepper is not null) _stepper.IsVisible = !_stepper.IsVisible;
         });
         var down = Ui.Button("", "deny", "ConsentBudgetDown", () => Step(-1), "square");
-        down.Content = Ui.Glyph("M6,12 L18,12", Ui.Brush("Ink"), 14, 2.2);
+        down.Content = Ui.Glyph(Ui.Minus, Ui.Brush("Ink"), 14, 2.2);
         AutomationProperties.SetName(down, "Lower the budget");
         var up = Ui.Button("", "deny", "ConsentBudgetUp", () => Step(+1), "square");
-        up.Content = Ui.Glyph("M6,12 L18,12 M12,6 L12,18", Ui.Brush("Ink"), 14, 2.2);
+        up.Content = Ui.Glyph(Ui.Plus, Ui.Brush("Ink"), 14, 2.2);
         AutomationProperties.SetName(up, "Raise the budget");
         _stepper = Ui.Row(8, down, up);
         _stepper.IsVisible = false; // Opened only by "change".
@@ -985,7 +985,7 @@ internal sealed class ConsentWindow : CornerWindow
             : Number(spec.Min) + " to " + Number(spec.Max) + " different models";
         var what = spec.Why ?? "The site uses " + wanted + ".";
         // At most six recommended names are listed. With 9, the sentence ends "and 3 more".
-        var many = "It uses " + wanted + (spec.ByVendor ? ", from different companies where possible" : "") + "."
+        var summary = "It uses " + wanted + (spec.ByVendor ? ", from different companies where possible" : "") + "."
             + (spec.Require.Count > 0 ? " It cannot work without " + string.Join(", ", spec.Require.Select(w => string.Join(" or ", w.AnyOf))) + "." : "")
             + (spec.Recommend.Count > 0 ? " It recommends " + string.Join(", ", spec.Recommend.Take(6)) + (spec.Recommend.Count > 6 ? " and " + Number(spec.Recommend.Count - 6) + " more" : "") + "." : "")
             + " You choose which of your models it gets; it never sees the others.";
@@ -993,7 +993,7 @@ internal sealed class ConsentWindow : CornerWindow
         // saying it gave none, then the summary above.
         var whole = what + "\n\n" + (spec.WhyLong
             ?? ("The site did not say more. It asks for " + wanted + (spec.ByVendor ? ", from different companies where possible" : "") + "."))
-            + "\n\n" + many;
+            + "\n\n" + summary;
 
         panel.Children.Add(Ui.Box("field", Expandable(what, whole, pick.Id("ConsentModelsWhy"))));
         if (NeedsChips(spec, pick.Id("ConsentModelsNeeds")) is { } chips) panel.Children.Add(chips);
@@ -1035,21 +1035,21 @@ internal sealed class ConsentWindow : CornerWindow
     /// </summary>
     private static Control? NeedsChips(RequestedModels spec, string id)
     {
-        var chips = ModelFit.NeedsWords(spec);
-        if (chips.Count == 0) return null;
+        var words = ModelFit.NeedsWords(spec);
+        if (words.Count == 0) return null;
         var row = new WrapPanel { Orientation = Orientation.Horizontal };
         var label = Ui.Text("it wants", "muted", "small");
         label.Margin = new Thickness(0, 3, 6, 4);
         label.VerticalAlignment = VerticalAlignment.Top;
         row.Children.Add(label);
-        foreach (var word in chips)
+        foreach (var word in words)
         {
             var chip = Ui.Chip(word, "outline");
             chip.Margin = new Thickness(0, 0, 4, 4);
             row.Children.Add(chip);
         }
         AutomationProperties.SetAutomationId(row, id);
-        AutomationProperties.SetName(row, "The site wants models that: " + string.Join(", ", chips));
+        AutomationProperties.SetName(row, "The site wants models that: " + string.Join(", ", words));
         return row;
     }
 
@@ -1213,7 +1213,7 @@ internal sealed class ConsentWindow : CornerWindow
     /// <summary>One search result: the model's description and an Add button, disabled once it is on the list or when it is not ready.</summary>
     private Control ResultLine(ModelPick pick, ModelChoice choice)
     {
-        var (text, add) = Describe(pick, choice);
+        var (text, chips) = Describe(pick, choice);
         // Presence is judged by Shelf, not Known, because Known also holds every search result
         // seen.
         var present = pick.Shelf.Contains(choice.Key);
@@ -1221,8 +1221,8 @@ internal sealed class ConsentWindow : CornerWindow
             "ConsentModelAdd" + pick.Tag + "-" + choice.Key, () => { }, "small");
         button.IsEnabled = !present && choice.Ready;
         button.VerticalAlignment = VerticalAlignment.Top;
-        var full = Ui.Columns("*,Auto,Auto", text, add, button);
-        add.Margin = new Thickness(6, 0, 8, 0);
+        var full = Ui.Columns("*,Auto,Auto", text, chips, button);
+        chips.Margin = new Thickness(6, 0, 8, 0);
         button.Click += (_, _) =>
         {
             // Repeated clicks add nothing.
@@ -1459,15 +1459,15 @@ internal sealed class ConsentWindow : CornerWindow
             else if (!radio) pick.Order.Remove(choice.Key);
             FillModels(pick);
         };
-        var (text, add) = Describe(pick, choice);
-        var line = Ui.Columns("Auto,*,Auto", box, text, add);
+        var (text, chips) = Describe(pick, choice);
+        var line = Ui.Columns("Auto,*,Auto", box, text, chips);
         text.Margin = new Thickness(8, 0, 6, 0);
         if (!choice.Ready) line.Opacity = 0.6;
         return line;
     }
 
     /// <summary>A choice's two pieces: its text (name, where it runs and what it costs, then notes and marks) and its role chips.</summary>
-    private (StackPanel Text, StackPanel Add) Describe(ModelPick pick, ModelChoice choice)
+    private (StackPanel Text, StackPanel Chips) Describe(ModelPick pick, ModelChoice choice)
     {
         var worded = Ui.Wrap(choice.Name, "strong");
         worded.FontSize = 14;

@@ -168,10 +168,10 @@ internal sealed class DesktopUi : IWalletUi, IAgentConsentUi, IEndpointConfirmat
         PromptAsync(ct, false, async () =>
         {
             // The panel sees how many other visitor prompts are waiting behind it.
-            var safety = new GuardWindow(model, () => Volatile.Read(ref _waitingVisitorPrompts));
-            safety.Show();
-            using CancellationTokenRegistration linked = ct.Register(() => PostSafe(safety.Close));
-            return await safety.Result;
+            var window = new GuardWindow(model, () => Volatile.Read(ref _waitingVisitorPrompts));
+            window.Show();
+            using CancellationTokenRegistration linked = ct.Register(() => PostSafe(window.Close));
+            return await window.Result;
         },
         GuardAnswer.Hold);
 

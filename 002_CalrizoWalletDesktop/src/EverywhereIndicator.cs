@@ -24,19 +24,19 @@ internal sealed class EverywhereIndicator : IIndicator
 
     IndicatorWindow? _window;
     /// <summary>
-    /// _shown is a generation number. Every Show and Hide raises it, and queued work acts only if
+    /// _generation is a generation number. Every Show and Hide raises it, and queued work acts only if
     /// its number is still the latest.
     /// </summary>
-    int _shown;
+    int _generation;
 
     public void Show(IndicatorKind kind, string text)
     {
         // The number is taken on the calling thread before posting, so the order of the calls, not
         // the order the posts run in, decides which notice wins.
-        var showing = Interlocked.Increment(ref _shown);
+        var showing = Interlocked.Increment(ref _generation);
         DesktopUi.PostSafe(() =>
         {
-            if (showing != Volatile.Read(ref _shown))
+            if (showing != Volatile.Read(ref _generation))
             {
                 return; // a later job put its own up; this one lost before its first paint
             }
@@ -63,7 +63,7 @@ internal sealed class EverywhereIndicator : IIndicator
                     () =>
                     {
                         // The timer closes the window only if no Show or Hide came after this one.
-                        if (showing == Volatile.Read(ref _shown))
+                        if (showing == Volatile.Read(ref _generation))
                         {
                             CloseWindow();
                         }
@@ -76,7 +76,7 @@ internal sealed class EverywhereIndicator : IIndicator
     public void Hide()
     {
         // Raising the number discards any posted Show and any pending close timer from before.
-        Interlocked.Increment(ref _shown);
+        Interlocked.Increment(ref _generation);
         DesktopUi.PostSafe(CloseWindow);
     }
 
@@ -137,10 +137,10 @@ internal sealed class EverywhereIndicator : IIndicator
             // Esc stops a recording and a write alike.
             var (icon, tone, hint) = kind switch
             {
-                IndicatorKind.Listening => ("M12,3 A3,3 0 0 1 15,6 L15,12 A3,3 0 0 1 9,12 L9,6 A3,3 0 0 1 12,3 Z M6,11 A6,6 0 0 0 18,11 M12,17 L12,21", "SignalDeep", "Esc cancels"),
-                IndicatorKind.Writing => ("M5,6 L19,6 M5,12 L19,12 M5,18 L14,18", "Sign", "Esc cancels"),
-                IndicatorKind.Error => ("M6,6 L18,18 M18,6 L6,18", "SignalDeep", ""),
-                _ => ("M5,12 L10,17 L19,7", "Sign", "")
+                IndicatorKind.Listening => (SettingsWindow.MicrophoneGlyph, "SignalDeep", "Esc cancels"),
+                IndicatorKind.Writing => (Ui.List, "Sign", "Esc cancels"),
+                IndicatorKind.Error => (Ui.Cross, "SignalDeep", ""),
+                _ => (Ui.Check, "Sign", "")
             };
 
             var label = Ui.Wrap(text, "strong");

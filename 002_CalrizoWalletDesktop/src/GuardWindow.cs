@@ -59,10 +59,10 @@ internal sealed class GuardWindow : Window
             findings.Children.Add(line);
         }
 
-        var body = new List<Control>
+        var sections = new List<Control>
         {
             // A grid column bounds the headline, so it wraps instead of running past the window's edge.
-            Ui.Columns("Auto,12,*", Ui.Tile("M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20", 38, "Sign"), new Panel(), headline),
+            Ui.Columns("Auto,12,*", Ui.Tile(Ui.Screen, 38, "Sign"), new Panel(), headline),
             question
         };
         var request = model.Request;
@@ -71,12 +71,12 @@ internal sealed class GuardWindow : Window
         {
             var formatted = Ui.Wrap(request, "mono", "small");
             AutomationProperties.SetAutomationId(formatted, "GuardRequest");
-            body.Add(Ui.Column(3,
+            sections.Add(Ui.Column(3,
                 Ui.Text("What the site sent:", "strong"),
                 Ui.Box("field", new ScrollViewer { Content = formatted, MaxHeight = 150, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled })));
         }
 
-        body.Add(findings);
+        sections.Add(findings);
         // The count includes this window, so only the others are named.
         var queued = waitingCount?.Invoke() ?? 0;
         var queueNote = queued > 1 ? $"{queued - 1} more waiting. " : string.Empty;
@@ -91,14 +91,14 @@ internal sealed class GuardWindow : Window
         AutomationProperties.SetName(trust, "Always allow this site");
         trust.Margin = new Thickness(26, 4, 26, 10);
 
-        var body2 = Ui.Column(12, [.. body]);
-        body2.Children.Add(Ui.Wrap(
+        var body = Ui.Column(12, [.. sections]);
+        body.Children.Add(Ui.Wrap(
             queueNote + (model.ForPurpose
                 ? "The guard only reads: it is a small model that answers yes or no, and it can be wrong. Without your answer the agent is not given to the site."
                 : "The guard only reads: it is a small model that answers yes or no, and it can be wrong. Without your answer the request is refused."),
             "muted", "small"));
-        body2.Margin = new Thickness(26, 24, 26, 16);
-        var scrollableBody = WindowLayout.Body(this, body2, desiredHeight: 150, minimumBodyHeight: 300);
+        body.Margin = new Thickness(26, 24, 26, 16);
+        var scrollableBody = WindowLayout.Body(this, body, desiredHeight: 150, minimumBodyHeight: 300);
 
         // The check box is read at click time. Trust is returned only when it is ticked and this
         // button is used. Escape, Refuse, take-away and closing never trust.

@@ -66,8 +66,7 @@ sealed class LinuxAgentProcessInfo : IAgentProcessInfo
         int? parent = int.TryParse(fields[1],NumberStyles.Integer,CultureInfo.InvariantCulture,out var ppid)?ppid:null;
         if(!long.TryParse(fields[19],NumberStyles.Integer,CultureInfo.InvariantCulture,out var startTicks) || startTicks<=0)
             return (parent,null);
-        var boot=BootTime();
-        return (parent,boot?.AddSeconds(startTicks/(double)ClockTicksPerSecond()));
+        return (parent,BootTime()?.AddSeconds(startTicks/(double)ClockTicksPerSecond()));
     }
 
     static long ClockTicksPerSecond()

@@ -35,16 +35,16 @@ sealed class LinuxRegistration
     {
         var log=new List<string>();
         var host=LinuxInstall.HostPath(appDir,_data);
-        var pre=Path.Combine(appDir,"extension");
+        var extension=Path.Combine(appDir,"extension");
 
-        if(File.Exists(host) && File.Exists(Path.Combine(pre,"manifest.json")))
+        if(File.Exists(host) && File.Exists(Path.Combine(extension,"manifest.json")))
         {
-            var synced=NativeHostManifests.SyncExtension(pre,_data);
+            var synced=NativeHostManifests.SyncExtension(extension,_data);
             log.Add($"extension: {synced} file(s) written to {Path.Combine(_data,"CALRIZO","extension")}");
-            var manifest=File.ReadAllText(Path.Combine(pre,"manifest.json"));
-            var any=NativeHostManifests.RegisterLinux(host,manifest,_home,_config);
-            if(any.Count==0) log.Add("browser host: no Chromium browser was found");
-            foreach(var (browser,result) in any) log.Add($"browser {browser}: {result}");
+            var manifest=File.ReadAllText(Path.Combine(extension,"manifest.json"));
+            var registered=NativeHostManifests.RegisterLinux(host,manifest,_home,_config);
+            if(registered.Count==0) log.Add("browser host: no Chromium browser was found");
+            foreach(var (browser,result) in registered) log.Add($"browser {browser}: {result}");
         }
         else log.Add("browser host: not found next to the wallet; nothing was registered for browsers");
 

@@ -50,7 +50,7 @@ internal sealed record LinuxUpdateOptions
     /// <summary>
     /// The downloads folder lives under here, never under RunningFolder.
     /// </summary>
-    public string InstallRoot => Path.Combine(DataRoot, "AgentWallet");
+    public string InstallRoot => Path.Combine(DataRoot, LinuxInstall.FolderName);
 
     public string VersionsRoot => LinuxInstall.VersionsRoot(DataRoot);
 

@@ -80,10 +80,10 @@ internal static class Program
         if (WalletPaths.IsCustomHome && Environment.GetEnvironmentVariable("CALRIZO_WALLET_TEST_CRASH") == "1" && args.Contains("--crash-test"))
             throw new InvalidOperationException("deliberate isolated-wallet crash");
 
-        var link = Array.IndexOf(args, "--url");
+        var urlIndex = Array.IndexOf(args, "--url");
         // A trailing "--url" with no value gives an empty string, not null, so it still counts as
         // a link.
-        if (link >= 0) LinkArgument = link + 1 < args.Length ? args[link + 1] : "";
+        if (urlIndex >= 0) LinkArgument = urlIndex + 1 < args.Length ? args[urlIndex + 1] : "";
         // The instance lock is held until Main returns.
         using var owner = SingleInstance.TryAcquire();
         var isFirst = owner is not null;
@@ -110,7 +110,7 @@ internal static class Program
         if (OperatingSystem.IsMacOS())
             builder = builder.With(new MacOSPlatformOptions { ShowInDock = false, DisableDefaultApplicationMenuItems = true });
         if (OperatingSystem.IsLinux())
-            builder = builder.With(new X11PlatformOptions { WmClass = "Calrizo.Wallet" });
+            builder = builder.With(new X11PlatformOptions { WmClass = LinuxRegistration.WindowClass });
         return builder;
     }
 
@@ -155,7 +155,7 @@ internal static class Program
     {
         // A link over 12,288 characters is cut to 12,289. One extra character is kept, so it stays
         // longer than the limit.
-        if (link.Length > 12 * 1024) link = link[..(12 * 1024 + 1)];
+        if (link.Length > Engine.WalletEngine.MaxLinkChars) link = link[..(Engine.WalletEngine.MaxLinkChars + 1)];
         return LinkHandOff.Send(WalletPaths.PipeName(), link, userActivation: userActivation);
     }
 

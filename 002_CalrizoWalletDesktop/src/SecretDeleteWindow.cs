@@ -29,7 +29,7 @@ internal sealed class SecretDeleteWindow : Window
 
         // The count includes this question: 3 shows "2 more waiting.". A count of 1 or less, or no
         // counter, shows empty text.
-        var waiting = waitingCount?.Invoke() is > 1 and var other ? Ui.Wrap(other - 1 + " more waiting.", "muted", "small") : Ui.Text("", "small");
+        var waiting = waitingCount?.Invoke() is > 1 and var count ? Ui.Wrap(count - 1 + " more waiting.", "muted", "small") : Ui.Text("", "small");
         var content = Ui.Column(13,
             Ui.Text("Delete the saved key?", "h1"),
             Ui.Wrap("The agent wants to delete the source " + sourceName + " and its saved key.", "muted"),

@@ -27,8 +27,8 @@ internal sealed partial class SettingsWindow : Window
 		var title = Ui.Row(8,
 			Ui.Text(source.Name, "strong"),
 			Ui.Glyph(source.Runs == "api-key"
-					? "M8,9 A4,4 0 1 0 8,17 A4,4 0 1 0 8,9 Z M12,13 L21,13 M18,13 L18,16 M21,13 L21,16"
-					: "M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20",
+					? Ui.Key
+					: Ui.Screen,
 				Ui.Brush("Ink2"), 13, 2),
 			Ui.Text(EngineWhere(source), "muted"));
 		var languages = source.Languages == null
@@ -53,11 +53,11 @@ internal sealed partial class SettingsWindow : Window
 		}
 
 		var up = Ui.Button("", "deny", "StopUp-" + source.Id, () => Move(skill, language, source.Id, -1), "square");
-		up.Content = Ui.Glyph("M6,15 L12,9 L18,15", Ui.Brush("Ink"), 14, 2.2);
+		up.Content = Ui.Glyph(Ui.Up, Ui.Brush("Ink"), 14, 2.2);
 		up.IsEnabled = index > 0;
 		AutomationProperties.SetName(up, "Move " + source.Name + " up");
 		var down = Ui.Button("", "deny", "StopDown-" + source.Id, () => Move(skill, language, source.Id, 1), "square");
-		down.Content = Ui.Glyph("M6,9 L12,15 L18,9", Ui.Brush("Ink"), 14, 2.2);
+		down.Content = Ui.Glyph(Ui.Down, Ui.Brush("Ink"), 14, 2.2);
 		// A chain with one stop disables both move buttons.
 		down.IsEnabled = index < count - 1;
 		AutomationProperties.SetName(down, "Move " + source.Name + " down");
@@ -73,8 +73,8 @@ internal sealed partial class SettingsWindow : Window
 		var title = Ui.Row(8,
 			Ui.Text(source.Name, "strong"),
 			Ui.Glyph(source.Runs == "api-key"
-					? "M8,9 A4,4 0 1 0 8,17 A4,4 0 1 0 8,9 Z M12,13 L21,13 M18,13 L18,16 M21,13 L21,16"
-					: "M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20",
+					? Ui.Key
+					: Ui.Screen,
 				Ui.Brush("Ink2"), 13, 2),
 			Ui.Text(EngineWhere(source), "muted"));
 		var languages = source.Languages == null
@@ -98,11 +98,11 @@ internal sealed partial class SettingsWindow : Window
 		}
 
 		var up = Ui.Button("", "deny", "StopUp-" + source.Id, () => Move(skill, language, source.Id, -1), "square");
-		up.Content = Ui.Glyph("M6,15 L12,9 L18,15", Ui.Brush("Ink"), 14, 2.2);
+		up.Content = Ui.Glyph(Ui.Up, Ui.Brush("Ink"), 14, 2.2);
 		up.IsEnabled = index > 0;
 		AutomationProperties.SetName(up, "Move " + source.Name + " up");
 		var down = Ui.Button("", "deny", "StopDown-" + source.Id, () => Move(skill, language, source.Id, 1), "square");
-		down.Content = Ui.Glyph("M6,9 L12,15 L18,9", Ui.Brush("Ink"), 14, 2.2);
+		down.Content = Ui.Glyph(Ui.Down, Ui.Brush("Ink"), 14, 2.2);
 		down.IsEnabled = index < count - 1;
 		AutomationProperties.SetName(down, "Move " + source.Name + " down");
 
@@ -190,20 +190,20 @@ internal sealed partial class SettingsWindow : Window
 
 	void SiteLimits(StackPanel page, SiteRecord site, WalletSettings settings, DateTimeOffset now, bool reached)
 	{
-		// The parse result is not checked. The origin is used as given in headings and automation
+		// The parse result is not checked. The host is used as given in headings and automation
 		// ids.
-		Origins.TryParse(site.Origin, out var origin, out _);
+		Origins.TryParse(site.Origin, out var host, out _);
 		var (spent, calls) = _w.Activity.Today(now, site.Origin);
-		page.Children.Add(Section("This site: " + origin));
+		page.Children.Add(Section("This site: " + host));
 
 		var fields = new Control[]
 		{
 			MoneyLimit("Budget per session", site.Budget, null,
-				v => _w.Store.Update(s => s.Site(site.Origin).Budget = v), "LimitBudget-" + origin),
+				v => _w.Store.Update(s => s.Site(site.Origin).Budget = v), "LimitBudget-" + host),
 			MoneyLimit("Money per day", site.PerDay ?? settings.Limits.SitePerDay, spent,
-				v => _w.Store.Update(s => s.Site(site.Origin).PerDay = v), "LimitDay-" + origin),
+				v => _w.Store.Update(s => s.Site(site.Origin).PerDay = v), "LimitDay-" + host),
 			CountLimit("Calls per day", site.CallsPerDay ?? settings.Limits.SiteCallsPerDay, calls,
-				v => _w.Store.Update(s => s.Site(site.Origin).CallsPerDay = v), "LimitCalls-" + origin),
+				v => _w.Store.Update(s => s.Site(site.Origin).CallsPerDay = v), "LimitCalls-" + host),
 			Ui.Wrap("A change counts at once, for the session that is running too.", "muted", "small"),
 		};
 		var rows = Ui.Column(10, fields);
@@ -213,7 +213,7 @@ internal sealed partial class SettingsWindow : Window
 				"This site reached one of these limits. Raise it, and its calls go on.", "strong"));
 		page.Children.Add(Ui.Box("card", rows));
 
-		page.Children.Add(Section("Text for this site: " + origin));
+		page.Children.Add(Section("Text for this site: " + host));
 		page.Children.Add(TextLimitsCard(site));
 	}
 
@@ -234,7 +234,7 @@ internal sealed partial class SettingsWindow : Window
 			set(Money.ToSpec(Money.StepDown(amount)));
 			Render();
 		}, "square");
-		lower.Content = Ui.Glyph("M6,12 L18,12", Ui.Brush("Ink"), 14, 2.2);
+		lower.Content = Ui.Glyph(Ui.Minus, Ui.Brush("Ink"), 14, 2.2);
 		AutomationProperties.SetName(lower, "Lower: " + label);
 
 		var raise = Ui.Button("", "deny", id + "-up", () =>
@@ -242,7 +242,7 @@ internal sealed partial class SettingsWindow : Window
 			set(Money.ToSpec(Money.StepUp(amount)));
 			Render();
 		}, "square");
-		raise.Content = Ui.Glyph("M6,12 L18,12 M12,6 L12,18", Ui.Brush("Ink"), 14, 2.2);
+		raise.Content = Ui.Glyph(Ui.Plus, Ui.Brush("Ink"), 14, 2.2);
 		AutomationProperties.SetName(raise, "Raise: " + label);
 
 		var column = Ui.Column(4, Ui.Columns("*,Auto", Ui.Text(label), Ui.Row(8, lower, figure, raise)));

@@ -233,7 +233,7 @@ internal sealed partial class SettingsWindow
             }, "small")));
         card.Children.Add(Ui.Wrap(
             "The text goes only to your own model. It is never logged. A selection of up to "
-                + N(20000) + " characters is taken. A terminal window is not read: "
+                + Number(20000) + " characters is taken. A terminal window is not read: "
                 + "Ctrl+C there would stop the program running in it.",
             "muted", "small"));
         return card;

@@ -214,7 +214,7 @@ internal sealed partial class SettingsWindow : Window
         column.Children.Add(Ui.Text("2 · Sign in with OpenRouter (a free account)", "strong"));
         // This must be the same source id the key is stored under in FinishSignInAsync, or a saved
         // key is not seen here.
-        bool hasKey = _w.Registry.ListSources().FirstOrDefault(o => o.Id == "openrouter-scribe")?.HasApiKey ?? false;
+        bool hasKey = _w.Registry.ListSources().FirstOrDefault(o => o.Id == OpenRouterSource.SourceId)?.HasApiKey ?? false;
         if (_signIn is not null)
         {
             // A cancel ends the wait.
@@ -299,7 +299,7 @@ internal sealed partial class SettingsWindow : Window
             string key = await auth!.WaitAsync();
             // Only a store that took the key counts as a sign-in.
             RegistryOperationResult stored = await _w.Registry.SetApiKeyAsync(
-                "openrouter-scribe", key, "you in the window");
+                OpenRouterSource.SourceId, key, "you in the window");
             if (!stored.Ok)
             {
                 // This is thrown into the catch below, so a refused store leaves _signedIn false
@@ -378,7 +378,7 @@ internal sealed partial class SettingsWindow : Window
         int added = 0;
         string? problem = null;
         // With no picks the loop does nothing, and the note reads "No free model was added."
-        foreach (CatalogModel model in _freePicks ?? (IReadOnlyList<CatalogModel>)Array.Empty<CatalogModel>())
+        foreach (CatalogModel model in _freePicks ?? Array.Empty<CatalogModel>())
         {
             if (!_freeTicked.Contains(model.Id))
             {

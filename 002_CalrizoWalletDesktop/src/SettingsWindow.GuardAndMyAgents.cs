@@ -22,17 +22,17 @@ sealed partial class SettingsWindow : Window
         Head(page, "Agent guard",
             "When a site is given your own agent, a small fast model reads every request before your agent does. It answers only yes or no to a few questions (could this harm your computer, does it try to give the agent orders, is it what the site said it is for), and what looks wrong waits for you.");
         // No judge named is Jev, as the guard itself reads it.
-        var g = _w.Store.Read(s => (Judge: string.IsNullOrWhiteSpace(s.Guard.Judge) ? "jev" : s.Guard.Judge,
+        var guard = _w.Store.Read(s => (Judge: string.IsNullOrWhiteSpace(s.Guard.Judge) ? "jev" : s.Guard.Judge,
             s.Guard.DailyLimit, s.Guard.StopWhenUnavailable, s.Guard.Strictness));
-        var limit = Money.Parse(g.DailyLimit, 2.00m);
+        var limit = Money.Parse(guard.DailyLimit, 2.00m);
         // The day is taken in UTC, so today's spend starts again at UTC midnight, not at local
         // midnight.
         var spent = _w.GuardLedger.SpentOn(DateOnly.FromDateTime(DateTime.UtcNow));
-        page.Children.Add(Ui.Box("card", JudgeCard(g.Judge)));
+        page.Children.Add(Ui.Box("card", JudgeCard(guard.Judge)));
         // Only the "jev-typesafe" judge looks for the TypeSafe key; every other judge, including
         // Kev and listed models, is shown against the OpenRouter key.
-        var hasKey = _w.Secrets.Has(g.Judge is "jev-typesafe" ? "typesafe" : "openrouter");
-        page.Children.Add(Ui.Box("card", JudgeKeyCard(g.Judge, hasKey, spent, limit)));
+        var hasKey = _w.Secrets.Has(guard.Judge is "jev-typesafe" ? "typesafe" : "openrouter");
+        page.Children.Add(Ui.Box("card", JudgeKeyCard(guard.Judge, hasKey, spent, limit)));
 
         page.Children.Add(Ui.Box("card", Ui.Column(8,
             Ui.Text("What it may spend a day", ["h2"]),
@@ -53,7 +53,7 @@ sealed partial class SettingsWindow : Window
             var radio = new RadioButton
             {
                 Content = $"{label} · {detail}", GroupName = "GuardStrictness",
-                IsChecked = g.Strictness == key || (g.Strictness is not ("strict" or "relaxed") && key == "normal")
+                IsChecked = guard.Strictness == key || (guard.Strictness is not ("strict" or "relaxed") && key == "normal")
             };
             AutomationProperties.SetAutomationId(radio, "GuardStrictness-" + key);
             radio.IsCheckedChanged += (_, _) =>
@@ -78,18 +78,18 @@ sealed partial class SettingsWindow : Window
             (false, "Let requests through without a look", "GuardWhenDown-let")
         })
         {
-            var one = stop;
+            var stopWhenDown = stop;
             var radio = new RadioButton
             {
-                Content = label, GroupName = "GuardWhenDown", IsChecked = g.StopWhenUnavailable == one
+                Content = label, GroupName = "GuardWhenDown", IsChecked = guard.StopWhenUnavailable == stopWhenDown
             };
             AutomationProperties.SetAutomationId(radio, id);
             radio.IsCheckedChanged += (_, _) =>
             {
                 // Writes only from the checked button and only on a real change, as with
                 // strictness above.
-                if (radio.IsChecked == true && _w.Store.Read(s => s.Guard.StopWhenUnavailable) != one)
-                    _w.Store.Update(s => s.Guard.StopWhenUnavailable = one);
+                if (radio.IsChecked == true && _w.Store.Read(s => s.Guard.StopWhenUnavailable) != stopWhenDown)
+                    _w.Store.Update(s => s.Guard.StopWhenUnavailable = stopWhenDown);
             };
             down.Children.Add(radio);
         }
@@ -231,7 +231,7 @@ sealed partial class SettingsWindow : Window
 
     private Control JudgeCard(string judge)
     {
-        var page = Ui.Column(6, Ui.Text("Who checks the requests", ["h2"]));
+        var card = Ui.Column(6, Ui.Text("Who checks the requests", ["h2"]));
         var combo = new ComboBox { MinWidth = 360 };
         combo.Items.Add(new ComboBoxItem { Content = "Jev, a decision model (through your OpenRouter key)", Tag = "jev" });
         combo.Items.Add(new ComboBoxItem { Content = "Jev, a decision model (straight at TypeSafe, with your TypeSafe key)", Tag = "jev-typesafe" });
@@ -257,11 +257,11 @@ sealed partial class SettingsWindow : Window
                 Render();
             }
         };
-        page.Children.Add(combo);
-        page.Children.Add(Ui.Wrap(JudgeNote(current), ["muted", "small"]));
+        card.Children.Add(combo);
+        card.Children.Add(Ui.Wrap(JudgeNote(current), ["muted", "small"]));
         // The max-input row is shown for every judge except the two Jev ones.
-        if (!IsJev(current)) page.Children.Add(MaxInputRow());
-        return page;
+        if (!IsJev(current)) card.Children.Add(MaxInputRow());
+        return card;
     }
 
     private static bool IsJev(string judge) => judge is "jev" or "jev-typesafe";

@@ -16,8 +16,7 @@ internal sealed partial class SettingsWindow : Window
 {
     private Control MaxInputRow()
     {
-        var big = _w.Store.Read(s => s.Guard.MaxInputChars);
-        var box = new TextBox { Text = big.ToString(CultureInfo.InvariantCulture), Width = 110, MinWidth = 110 };
+        var box = new TextBox { Text = _w.Store.Read(s => s.Guard.MaxInputChars).ToString(CultureInfo.InvariantCulture), Width = 110, MinWidth = 110 };
 
         AutomationProperties.SetAutomationId(box, "GuardMaxInputChars");
         AutomationProperties.SetName(box, "The longest input one call to the judge sees, in characters");
@@ -88,7 +87,7 @@ internal sealed partial class SettingsWindow : Window
                 Ui.Wrap($"{JudgeNote(judge)} Spent today on checking: {Money.Show(spent)}.", "muted", "small"));
         }
 
-        ((StyledElement)card.Children[0]).SetValue(AutomationProperties.AutomationIdProperty, "GuardKeyState");
+        card.Children[0].SetValue(AutomationProperties.AutomationIdProperty, "GuardKeyState");
 
         // The key entry appears only while the OpenRouter key is missing. The TypeSafe entry below
         // is always shown, to add, replace or remove.
@@ -133,7 +132,7 @@ internal sealed partial class SettingsWindow : Window
     /// <summary>
     /// Invariant grouping: 400000 shows as 400,000.
     /// </summary>
-    private static string N(int value) => value.ToString("N0", CultureInfo.InvariantCulture);
+    private static string Number(int value) => value.ToString("N0", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// A number limit, with an optional hint below it.
@@ -196,7 +195,7 @@ internal sealed partial class SettingsWindow : Window
                 10000,
                 v => EditLimits(site, b => b.InputChars = v),
                 "LimitInput-" + scope,
-                $"About 4 characters make a token. The wallet never takes more than {N(400_000)}."),
+                $"About 4 characters make a token. The wallet never takes more than {Number(400_000)}."),
 
             NumberLimit(
                 "Longest answer (tokens)",
@@ -206,7 +205,7 @@ internal sealed partial class SettingsWindow : Window
                 1000,
                 v => EditLimits(site, b => b.AnswerTokens = v),
                 "LimitAnswer-" + scope,
-                $"The most a model may write for one question. Up to {N(32_000)}."),
+                $"The most a model may write for one question. Up to {Number(32_000)}."),
 
             NumberLimit(
                 "Longest wait for one answer (seconds)",
@@ -216,7 +215,7 @@ internal sealed partial class SettingsWindow : Window
                 30,
                 v => EditLimits(site, b => b.CallSeconds = v),
                 "LimitWait-" + scope,
-                $"A model that is still starting may need a minute or two. Up to {N(600)}."),
+                $"A model that is still starting may need a minute or two. Up to {Number(600)}."),
 
             NumberLimit(
                 "Questions at once",
@@ -226,7 +225,7 @@ internal sealed partial class SettingsWindow : Window
                 1,
                 v => EditLimits(site, b => b.ParallelCalls = v),
                 "LimitParallel-" + scope,
-                $"A model on this PC answers one at a time; the others wait their turn. Up to {N(32)}."),
+                $"A model on this PC answers one at a time; the others wait their turn. Up to {Number(32)}."),
 
             NumberLimit(
                 "Questions a minute",
@@ -267,11 +266,11 @@ internal sealed partial class SettingsWindow : Window
             if (beyond is not null)
             {
                 var bits = new List<string>();
-                if (beyond.InputChars is { } wantedInput) bits.Add("text up to " + N(wantedInput) + " characters");
-                if (beyond.AnswerTokens is { } wantedAnswer) bits.Add("answers up to " + N(wantedAnswer) + " tokens");
-                if (beyond.CallSeconds is { } wantedSeconds) bits.Add("waiting up to " + N(wantedSeconds) + " seconds");
-                if (beyond.ParallelCalls is { } wantedAtOnce) bits.Add(N(wantedAtOnce) + " questions at once");
-                if (beyond.CallsPerMinute is { } wantedRate) bits.Add(N(wantedRate) + " questions a minute");
+                if (beyond.InputChars is { } wantedInput) bits.Add("text up to " + Number(wantedInput) + " characters");
+                if (beyond.AnswerTokens is { } wantedAnswer) bits.Add("answers up to " + Number(wantedAnswer) + " tokens");
+                if (beyond.CallSeconds is { } wantedSeconds) bits.Add("waiting up to " + Number(wantedSeconds) + " seconds");
+                if (beyond.ParallelCalls is { } wantedAtOnce) bits.Add(Number(wantedAtOnce) + " questions at once");
+                if (beyond.CallsPerMinute is { } wantedRate) bits.Add(Number(wantedRate) + " questions a minute");
 
                 var use = Ui.Button("Use these", "allow", "UseSiteLimits-" + Host(site),
                     () => EditLimits(site, b => Take(b, beyond)), "small");
@@ -451,9 +450,9 @@ internal sealed partial class SettingsWindow : Window
         {
             // NumberStyles.None takes plain digits only, so -5 or 2,000 is ignored rather than
             // stored.
-            if (!int.TryParse(box.Text?.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var word)) return;
+            if (!int.TryParse(box.Text?.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var budget)) return;
             // Kept within 0 to 20,000. 0 means no limit, as the hint says.
-            var kept = Math.Clamp(word, 0, 20_000);
+            var kept = Math.Clamp(budget, 0, 20_000);
 
             // The read is null when the store has no such source. Null never equals kept, so the
             // update still runs.

@@ -76,7 +76,7 @@ internal sealed partial class SettingsWindow : Window
             ?
             [
                 System.IO.Path.Combine(System.AppContext.BaseDirectory, exe),
-                System.IO.Path.Combine("/Applications", "Agent Wallet.app", "Contents", "MacOS", exe)
+                System.IO.Path.Combine("/Applications", MacBundle.FolderName, "Contents", "MacOS", exe)
             ]
             : System.OperatingSystem.IsLinux()
                 ?
@@ -235,9 +235,9 @@ internal sealed partial class SettingsWindow : Window
 
     private static Control ActivityRow(Activity.ActivityEntry e)
     {
-        Origins.TryParse(e.Origin, out var site, out _);
-        // Falls back to the raw origin when parsing yields no site.
-        if (site.Length == 0) site = e.Origin;
+        Origins.TryParse(e.Origin, out var host, out _);
+        // Falls back to the raw origin when parsing yields no host.
+        if (host.Length == 0) host = e.Origin;
 
         var description = e.Kind switch
         {
@@ -282,7 +282,7 @@ internal sealed partial class SettingsWindow : Window
                 _ => (e.Outcome == "failed" ? (e.Kind == "link" ? "Failed" : "No answer") : "Invalid", "ink")
             };
 
-        var headline = Ui.Row(8, Ui.Text(description, "strong"), Ui.Text(site, "muted", "mono"));
+        var headline = Ui.Row(8, Ui.Text(description, "strong"), Ui.Text(host, "muted", "mono"));
         var line = Ui.Wrap(string.Join(" · ", detail), "muted", "small", "mono");
 
         var time = Ui.Text(e.At.ToLocalTime().ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), "muted");

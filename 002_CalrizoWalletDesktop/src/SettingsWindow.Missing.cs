@@ -102,20 +102,20 @@ internal sealed partial class SettingsWindow
         {
             if (site is null)
             {
-                var l = s.Limits;
-                var own = new TextLimitEdit { InputChars = l.TextInputChars, AnswerTokens = l.TextAnswerTokens,
-                    CallSeconds = l.TextCallSeconds, ParallelCalls = l.ParallelCalls, CallsPerMinute = l.CallsPerMinute };
+                var limits = s.Limits;
+                var own = new TextLimitEdit { InputChars = limits.TextInputChars, AnswerTokens = limits.TextAnswerTokens,
+                    CallSeconds = limits.TextCallSeconds, ParallelCalls = limits.ParallelCalls, CallsPerMinute = limits.CallsPerMinute };
                 edit(own);
-                (l.TextInputChars, l.TextAnswerTokens, l.TextCallSeconds, l.ParallelCalls, l.CallsPerMinute) =
+                (limits.TextInputChars, limits.TextAnswerTokens, limits.TextCallSeconds, limits.ParallelCalls, limits.CallsPerMinute) =
                     (own.InputChars, own.AnswerTokens, own.CallSeconds, own.ParallelCalls, own.CallsPerMinute);
             }
             // A site forgotten since the page was drawn changes nothing.
-            else if (s.Site(site.Origin) is { } r)
+            else if (s.Site(site.Origin) is { } stored)
             {
-                var own = new TextLimitEdit { InputChars = r.TextInputChars, AnswerTokens = r.TextAnswerTokens,
-                    CallSeconds = r.TextCallSeconds, ParallelCalls = r.ParallelCalls, CallsPerMinute = r.CallsPerMinute };
+                var own = new TextLimitEdit { InputChars = stored.TextInputChars, AnswerTokens = stored.TextAnswerTokens,
+                    CallSeconds = stored.TextCallSeconds, ParallelCalls = stored.ParallelCalls, CallsPerMinute = stored.CallsPerMinute };
                 edit(own);
-                (r.TextInputChars, r.TextAnswerTokens, r.TextCallSeconds, r.ParallelCalls, r.CallsPerMinute) =
+                (stored.TextInputChars, stored.TextAnswerTokens, stored.TextCallSeconds, stored.ParallelCalls, stored.CallsPerMinute) =
                     (own.InputChars, own.AnswerTokens, own.CallSeconds, own.ParallelCalls, own.CallsPerMinute);
             }
         });

@@ -108,9 +108,8 @@ internal sealed partial class SettingsWindow : Window
             stateChip = chipButton;
         }
         // The details are passed as a callback, so SiteDetails runs only when FoldRow invokes it.
-        var row = FoldRow(left, stateChip, _openSites, site.Origin,
+        return FoldRow(left, stateChip, _openSites, site.Origin,
             "SiteExpand-" + host, host, () => SiteDetails(site, host, paused, line));
-        return row;
     }
 
     private Control SiteDetails(SiteRecord site, string host, string? paused, string line)

@@ -32,11 +32,11 @@ internal sealed partial class SettingsWindow : Window
         // Invalid text sources override the registry state text, but only when the registry still
         // lists the source; otherwise the row falls back to "configured".
         if (invalid != null && info != null) info = info with { StateText = "invalid: " + invalid.Message };
-        var enabled_ = new CheckBox { Content = "Use it", IsChecked = source.Enabled };
-        AutomationProperties.SetAutomationId(enabled_, "AddedSourceEnabled-" + source.Id);
-        enabled_.IsCheckedChanged += (_, _) =>
+        var enabled = new CheckBox { Content = "Use it", IsChecked = source.Enabled };
+        AutomationProperties.SetAutomationId(enabled, "AddedSourceEnabled-" + source.Id);
+        enabled.IsCheckedChanged += (_, _) =>
         {
-            _w.Registry.EnableSource(source.Id, enabled_.IsChecked == true, "you in the window");
+            _w.Registry.EnableSource(source.Id, enabled.IsChecked == true, "you in the window");
             Render();
         };
         var name = info?.Name ?? source.Label ?? source.Model ?? source.Id;
@@ -47,7 +47,7 @@ internal sealed partial class SettingsWindow : Window
         // A source with no skills is labelled as text generation, the same default the details and
         // order panels use.
         var capability = isAgent ? "Agent" : Vocabulary.SkillName(source.Skills.FirstOrDefault() ?? "text.generate");
-        return FoldRow(ModelLine(enabled_, firstName, info?.StateText ?? "configured"),
+        return FoldRow(ModelLine(enabled, firstName, info?.StateText ?? "configured"),
             Ui.Chip(capability, isAgent ? "" : "outline"),
             _openSources, source.Id, "AddedSourceExpand-" + source.Id, firstName,
             () => isAgent ? AgentSourceDetails(source, info) : AddedSourceDetails(source, info, name));
@@ -172,8 +172,7 @@ internal sealed partial class SettingsWindow : Window
         {
             // UseShellExecute is needed for a URL to open in the default browser. Start may return
             // null, so the handle is released only when one exists.
-            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://llama.app") { UseShellExecute = true });
-            p?.Dispose();
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(LocalRuntimes.LlamaPage) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
@@ -207,11 +206,11 @@ internal sealed partial class SettingsWindow : Window
     private Control SpeechSourceDetails(ISpeechSource source, Func<Control> description, Func<Control?> extras)
     {
         // Named languages are listed when known; otherwise only the count text is shown.
-        var speed = source.Languages == null ? LanguageCountText(source) : string.Join(", ", source.Languages.Select(Vocabulary.LanguageName));
+        var languages = source.Languages == null ? LanguageCountText(source) : string.Join(", ", source.Languages.Select(Vocabulary.LanguageName));
         var tags = new WrapPanel();
         var facts = new[]
         {
-            new { Title = "languages", Value = speed },
+            new { Title = "languages", Value = languages },
             new { Title = "runs", Value = source.Runs },
             new { Title = "speed", Value = source.HasMeasuredSeconds
                 ? "≈ " + source.ApproxSeconds.ToString("0.0", CultureInfo.InvariantCulture) + " s"
@@ -241,14 +240,14 @@ internal sealed partial class SettingsWindow : Window
         var content = new StackPanel { Spacing = 8 };
         // Whether a key exists is read once, when the page is drawn. The button label and the
         // Remove button depend on it.
-        var hasKey = _w.Registry.ListSources().FirstOrDefault(s => s.Id == "openrouter-scribe")?.HasApiKey == true;
+        var hasKey = _w.Registry.ListSources().FirstOrDefault(s => s.Id == OpenRouterSource.SourceId)?.HasApiKey == true;
         var input = new TextBox { MinWidth = 300, PasswordChar = '•', Watermark = "sk-or-…" };
         AutomationProperties.SetAutomationId(input, "KeyInput");
         var save = Ui.Button(hasKey ? "Replace the key" : "Add the key", "deny", "KeySave", () =>
         {
             // Blank or whitespace-only input is ignored, and nothing is sent.
             if (string.IsNullOrWhiteSpace(input.Text)) return;
-            var result = _w.Registry.SetApiKeyAsync("openrouter-scribe", input.Text, "you in the window", applyChanges: true).GetAwaiter().GetResult();
+            var result = _w.Registry.SetApiKeyAsync(OpenRouterSource.SourceId, input.Text, "you in the window", applyChanges: true).GetAwaiter().GetResult();
             // The box is cleared whether or not the key was accepted; a failure is shown as a
             // message.
             input.Text = "";

@@ -27,16 +27,16 @@ internal sealed partial class SettingsWindow : Window
 {
     private static readonly (string Id, string Label, string Icon)[] Pages =
     [
-        ("sites", "Sites", "M12,2 A10,10 0 1 0 12,22 A10,10 0 1 0 12,2 Z M2,12 L22,12 M12,2 C16,6 16,18 12,22 M12,2 C8,6 8,18 12,22"),
-        ("sources", "My models", "M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20"),
-        ("everywhere", "Everywhere", "M12,3 A3,3 0 0 1 15,6 L15,12 A3,3 0 0 1 9,12 L9,6 A3,3 0 0 1 12,3 Z M6,11 A6,6 0 0 0 18,11 M12,17 L12,21"),
-        ("myagents", "My agents", "M2,12 L20,12 M14,6 L20,12 L14,18"),
-        ("guard", "Agent guard", "M5,12 L10,17 L19,7"),
-        ("skills", "Skills & fallbacks", "M2,12 L20,12 M14,6 L20,12 L14,18"),
-        ("limits", "Limits", "M3,17 A9,9 0 0 1 21,17 M12,17 L16,10"),
-        ("activity", "Activity", "M5,6 L19,6 M5,12 L19,12 M5,18 L14,18"),
-        ("connect", "My MCP", "M6,12 L18,12 M12,6 L12,18"),
-        ("help", "Help", "M8,9 A4,4 0 1 0 8,17 A4,4 0 1 0 8,9 Z M12,13 L21,13 M18,13 L18,16 M21,13 L21,16")
+        ("sites", "Sites", Ui.Globe),
+        ("sources", "My models", Ui.Screen),
+        ("everywhere", "Everywhere", MicrophoneGlyph),
+        ("myagents", "My agents", Ui.Arrow),
+        ("guard", "Agent guard", Ui.Check),
+        ("skills", "Skills & fallbacks", Ui.Arrow),
+        ("limits", "Limits", Ui.Gauge),
+        ("activity", "Activity", Ui.List),
+        ("connect", "My MCP", Ui.Plus),
+        ("help", "Help", Ui.Key)
     ];
 
     /// <summary>
@@ -145,7 +145,7 @@ internal sealed partial class SettingsWindow : Window
         var busy = updater.State is UpdateState.Checking or UpdateState.Downloading;
         var check = new Button
         {
-            Content = Ui.Glyph("M23,4 L23,10 L17,10 M1,20 L1,14 L7,14 M3.51,9 A9,9 0 0 1 18.36,5.64 L23,10 M1,14 L5.64,18.36 A9,9 0 0 0 20.49,15",
+            Content = Ui.Glyph(Ui.Refresh,
                 Ui.Brush("Ink2"), 14, 2.2),
             IsEnabled = !busy
         };

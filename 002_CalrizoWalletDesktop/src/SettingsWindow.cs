@@ -207,8 +207,7 @@ internal sealed partial class SettingsWindow : Window
     // "everywhere" is only listed on Windows.
     internal static IReadOnlyList<(string Id, string Label, string Icon)> VisiblePages()
     {
-        var pages = Pages.Where(p => p.Id != "everywhere" || OperatingSystem.IsWindows()).ToList();
-        return pages;
+        return Pages.Where(p => p.Id != "everywhere" || OperatingSystem.IsWindows()).ToList();
     }
 
     // The sidebar carries one tab per interior page.

@@ -89,22 +89,22 @@ internal sealed class ToastWindow : CornerWindow
             Ui.Plain("Agent wallet", "muted", "small"));
         AutomationProperties.SetName(text, $"{model.Host} wants to use your AI");
         toast._body.Children.Add(toast.Header(
-            Ui.Tile("M12,2 A10,10 0 1 0 12,22 A10,10 0 1 0 12,2 Z M2,12 L22,12 M12,2 C16,6 16,18 12,22 M12,2 C8,6 8,18 12,22", 24),
+            Ui.Tile(Ui.Globe, 24),
             text));
 
-        var (wait, end) = Choices(model);
+        var (declineText, blockText) = Choices(model);
         var show = Ui.Button("Show", "allow", "NoticeShow", () => toast.Answer("show"), "small");
-        var decline = Ui.Button(wait, "deny", "NoticeDecline", () => toast.Answer("decline"), "small");
+        var decline = Ui.Button(declineText, "deny", "NoticeDecline", () => toast.Answer("decline"), "small");
         // A request that came from a link answers "sites", matching its "Block in Sites…" label.
         // Other requests answer "block".
-        var block = Ui.Link(end, "NoticeBlock", () => toast.Answer(model.FromLink ? "sites" : "block"));
+        var block = Ui.Link(blockText, "NoticeBlock", () => toast.Answer(model.FromLink ? "sites" : "block"));
         block.HorizontalAlignment = HorizontalAlignment.Right;
         toast._body.Children.Add(Ui.Columns("Auto,*", Ui.Row(8, show, decline), block));
         return toast;
     }
 
     /// <summary>The labels of the decline and block choices; a request that came from a link gets softer ones.</summary>
-    public static (string Wait, string End) Choices(Engine.NoticeModel model)
+    public static (string Decline, string Block) Choices(Engine.NoticeModel model)
         => model.FromLink ? ("Not now", "Block in Sites…") : ("Decline", "Block this site");
 
     /// <summary>Offers the user's named paid source rather than silently letting the backend choose.</summary>
@@ -173,7 +173,7 @@ internal sealed class ToastWindow : CornerWindow
         var toast = new ToastWindow("Agent wallet message");
         var text = Ui.Column(3, Ui.Runs((model.Title, true)), Ui.Wrap(model.Text, "muted"));
         toast._body.Children.Add(toast.Header(
-            Ui.Tile("M12,2 A10,10 0 1 0 12,22 A10,10 0 1 0 12,2 Z M2,12 L22,12 M12,2 C16,6 16,18 12,22 M12,2 C8,6 8,18 12,22", 24),
+            Ui.Tile(Ui.Globe, 24),
             text));
         if (model.ActionText is not null)
         {
@@ -207,7 +207,7 @@ internal sealed class ToastWindow : CornerWindow
             Ui.Wrap($"Loading {string.Join(" and ", model.Sources)} for {model.Host}, so its first answer is quick.", "muted"),
             run,
             Ui.Text("Agent wallet", "muted", "small"));
-        toast._body.Children.Add(toast.Header(Ui.Tile("M3,4 L21,4 L21,16 L3,16 Z M8,20 L16,20 M12,16 L12,20"), body));
+        toast._body.Children.Add(toast.Header(Ui.Tile(Ui.Screen), body));
         return toast;
     }
 
