@@ -42,10 +42,10 @@ internal static class ChatCompletions
         var content = Content(message?["content"]);
         // When the content is not JSON with an answer field, the choice is looked for in the
         // prose. The reasoning is read only when both give nothing.
-        var fromJson = FromJson(content, choices) ?? Texts.MatchChoice(content ?? "", choices);
-        if (fromJson is not null)
+        var fromContent = FromJson(content, choices) ?? Texts.MatchChoice(content ?? "", choices);
+        if (fromContent is not null)
         {
-            return fromJson;
+            return fromContent;
         }
 
         // reasoning_content is preferred over reasoning when both are present.

@@ -27,9 +27,9 @@ public sealed class CloudChatSource : ITextSource, IStreamingTextSource
         Label = SourceLabels.Clean(label) ?? _displayModel;
         // Plain http is accepted only for a loopback host, so the key can leave this machine only
         // over https. An address with no host is refused outright.
-        if (!Uri.TryCreate(endpoint?.Trim(), UriKind.Absolute, out var baked) || string.IsNullOrWhiteSpace(baked.Host)
-            || (baked.Scheme != Uri.UriSchemeHttps && (baked.Scheme != Uri.UriSchemeHttp
-                                                       || !OpenAiCompatibleSource.IsLoopback(baked.Host))))
+        if (!Uri.TryCreate(endpoint?.Trim(), UriKind.Absolute, out var uri) || string.IsNullOrWhiteSpace(uri.Host)
+            || (uri.Scheme != Uri.UriSchemeHttps && (uri.Scheme != Uri.UriSchemeHttp
+                                                     || !OpenAiCompatibleSource.IsLoopback(uri.Host))))
             throw new ArgumentException("A source behind an API key needs a complete https address: the key is never sent in the clear.", nameof(endpoint));
         _base = new Uri(endpoint!.Trim().TrimEnd('/') + "/");
         _http = http;
@@ -255,10 +255,10 @@ public sealed class CloudChatSource : ITextSource, IStreamingTextSource
                 _lastError = "HTTP " + status.ToString(CultureInfo.InvariantCulture) + reason;
                 throw new HttpRequestException((ApiServices.Find(Service)?.Name ?? "The service") + " answered " + _lastError);
             }
-            var settled = await ChatStream.ReadAsync(response, onText, ct).ConfigureAwait(false);
+            var streamed = await ChatStream.ReadAsync(response, onText, ct).ConfigureAwait(false);
             // The service has answered, so an earlier failure no longer describes this source.
             _lastError = null;
-            var (inputTokens, outputTokens) = ChatCompletions.Tokens(settled.Usage);
+            var (inputTokens, outputTokens) = ChatCompletions.Tokens(streamed.Usage);
             var fallback = EstimateCost(request);
             var model = _catalog().Find(Canonical);
             decimal estimate;
@@ -268,7 +268,7 @@ public sealed class CloudChatSource : ITextSource, IStreamingTextSource
                 estimate = Cost(pricedInput, pricedOutput, inputTokens, outputTokens) ?? fallback;
             else
                 estimate = fallback;
-            var answer = Texts.CleanAnswer(settled.Text);
+            var answer = Texts.CleanAnswer(streamed.Text);
             // An empty answer still costs money, so the estimate travels with the exception.
             if (answer.Length == 0) throw new TextSourceException("The service answered nothing", estimate, responseReceived: true, drew: true);
             return new TextAnswer(answer, estimate, inputTokens, outputTokens,
@@ -318,30 +318,29 @@ public sealed class CloudChatSource : ITextSource, IStreamingTextSource
 
     private TextAnswer Settle(string text, TextRequest request)
     {
-        JsonNode? answer;
-        try { answer = JsonNode.Parse(text); }
+        JsonNode? reply;
+        try { reply = JsonNode.Parse(text); }
         catch (System.Text.Json.JsonException) { _lastError = "not JSON"; throw new HttpRequestException("The service answered something that is not JSON"); }
         // Cleared as soon as the body parses, even though an empty answer may still throw below.
         _lastError = null;                                                   // it answered: setup no longer suspect
 
-        var (inputTokens, outputTokens) = ChatCompletions.Tokens(answer?["usage"]);
+        var (inputTokens, outputTokens) = ChatCompletions.Tokens(reply?["usage"]);
         var model = _catalog().Find(Canonical);
         var fallback = EstimateCost(request);
         // What the service just counted, at what it lists — and the estimate where it counted nothing or
         // the figures will not fit.
-        decimal estimate;
-        estimate = model?.PromptPerToken is decimal input
+        var estimate = model?.PromptPerToken is decimal input
                 && model.CompletionPerToken is decimal output
                 && (inputTokens > 0 || outputTokens > 0)
             ? Cost(input, output, inputTokens, outputTokens) ?? fallback
             : fallback;
         // A choice is read back against the list rather than believed; an answer with no list is cleaned
         // like any other.
-        var content = ChatCompletions.First(answer)?["message"];
+        var message = ChatCompletions.First(reply)?["message"];
         // A missing or unlisted choice becomes empty and is thrown below as a charged failure.
         var outcome = request.Choices != null
-            ? ChatCompletions.ExtractChoice(content, request.Choices) ?? ""
-            : Texts.CleanAnswer(ChatCompletions.Content(content?["content"]) ?? "");
+            ? ChatCompletions.ExtractChoice(message, request.Choices) ?? ""
+            : Texts.CleanAnswer(ChatCompletions.Content(message?["content"]) ?? "");
         if (outcome.Length == 0)
             throw new TextSourceException(request.Choices == null
                     ? "The service answered nothing"

@@ -227,12 +227,12 @@ public sealed class ModelDecisionClient : IDecisionClient
         if (fence.Success) body = fence.Groups[1].Value;
 
         JsonNode? root = null;
-        var start = FindObject(body);
-        if (start is not null)
+        var json = FindObject(body);
+        if (json is not null)
         {
             // Invalid JSON leaves root null, and every statement then refuses with the same
             // message as a missing answer.
-            try { root = JsonNode.Parse(start); }
+            try { root = JsonNode.Parse(json); }
             catch (JsonException) { }
         }
 

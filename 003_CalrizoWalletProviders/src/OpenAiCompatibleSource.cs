@@ -207,12 +207,12 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
         using var response = await _http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"{RuntimeName} answered HTTP {((int)response.StatusCode).ToString(CultureInfo.InvariantCulture)}");
-        var read = await ChatStream.ReadAsync(response, onText, ct).ConfigureAwait(false);
-        var text = Texts.CleanAnswer(read.Text);
+        var streamed = await ChatStream.ReadAsync(response, onText, ct).ConfigureAwait(false);
+        var text = Texts.CleanAnswer(streamed.Text);
         // Empty text with finish "length" and some reasoning means thinking used the whole budget.
         // The buffered path reruns from scratch with its own fourfold retry. The streamed
         // attempt's tokens are not counted in the returned answer.
-        if (text.Length == 0 && read.Finish == "length" && read.Reasoning.Length > 0)
+        if (text.Length == 0 && streamed.Finish == "length" && streamed.Reasoning.Length > 0)
         {
             var retried = await GenerateAsync(request, ct).ConfigureAwait(false);
             onText(retried.Text);
@@ -220,7 +220,7 @@ public sealed class OpenAiCompatibleSource : ITextSource, IStreamingTextSource, 
         }
         if (text.Length == 0)
             throw new TextSourceException($"{RuntimeName} answered nothing", 0m, responseReceived: true);
-        var (prompt, completion) = ChatCompletions.Tokens(read.Usage);
+        var (prompt, completion) = ChatCompletions.Tokens(streamed.Usage);
         return new TextAnswer(text, 0m, prompt, completion,
             $"{RuntimeName} · {Model} · {watch.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture)} s", false);
     }

@@ -200,13 +200,13 @@ public sealed class OpenAiCompatibleSpeechSource : ISpeechSource, ILiveness, ILo
     private async Task<JsonNode?> ChatAsync(float[] samples, string? language, CancellationToken ct)
     {
         // Samples are read as 16 kHz mono, the rate passed to Wav.Encode below.
-        var seconds = samples.Length / 16000.0;
+        var seconds = samples.Length / (double)Wav.SampleRate;
         var content = new JsonArray
         {
             new JsonObject
             {
                 ["type"] = "input_audio",
-                ["input_audio"] = new JsonObject { ["data"] = Convert.ToBase64String(Wav.Encode(samples, 16000)), ["format"] = "wav" },
+                ["input_audio"] = new JsonObject { ["data"] = Convert.ToBase64String(Wav.Encode(samples, Wav.SampleRate)), ["format"] = "wav" },
             },
         };
         var instruction = Instruction(language);

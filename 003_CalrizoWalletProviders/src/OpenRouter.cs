@@ -298,8 +298,8 @@ public sealed class OpenRouterAuth : IDisposable
 
         // "GET /callback?code=x HTTP/1.1" yields "/callback?code=x". Fewer than two fields gives
         // null, a stray.
-        var requestLine = Encoding.ASCII.GetString(buffer, 0, taken).Split("\r\n")[0].Split(' ');
-        return requestLine.Length >= 2 ? requestLine[1] : null;
+        var requestFields = Encoding.ASCII.GetString(buffer, 0, taken).Split("\r\n")[0].Split(' ');
+        return requestFields.Length >= 2 ? requestFields[1] : null;
     }
 
     private static async Task AnswerAsync(TcpClient client, int status, string text)

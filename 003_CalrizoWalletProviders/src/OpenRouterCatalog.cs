@@ -200,11 +200,11 @@ public sealed partial class OpenRouterCatalog : IModelCatalog
 
     private void Replace(IReadOnlyList<CatalogModel> models, DateTime at)
     {
-        var by = new Dictionary<string, CatalogModel>(StringComparer.Ordinal);
+        var byCanonical = new Dictionary<string, CatalogModel>(StringComparer.Ordinal);
         // Ids without ':' go first, so a base id keeps the canonical key over its ":free" variant.
         foreach (var model in models.OrderBy(m => m.Id.Contains(':') ? 1 : 0))
-            by.TryAdd(model.Canonical, model);
-        _snapshot = new Snapshot(models, by);
+            byCanonical.TryAdd(model.Canonical, model);
+        _snapshot = new Snapshot(models, byCanonical);
         ListedAt = at;
     }
 

@@ -51,7 +51,7 @@ public sealed class OpenRouterSource(HttpClient http, Func<string> key, Func<boo
             ["model"] = Model,
             ["input_audio"] = new JsonObject
             {
-                ["data"] = Convert.ToBase64String(Wav.Encode(samples, 16000)),
+                ["data"] = Convert.ToBase64String(Wav.Encode(samples, Wav.SampleRate)),
                 ["format"] = "wav",
             },
         };
@@ -77,8 +77,8 @@ public sealed class OpenRouterSource(HttpClient http, Func<string> key, Func<boo
             _lastError = "HTTP " + ((int)response.StatusCode).ToString(System.Globalization.CultureInfo.InvariantCulture);
             throw new HttpRequestException($"OpenRouter answered {_lastError}");
         }
-        JsonNode? response_;
-        try { response_ = JsonNode.Parse(text); }
+        JsonNode? reply;
+        try { reply = JsonNode.Parse(text); }
         catch (System.Text.Json.JsonException)
         {
             _lastError = "not JSON";
@@ -93,10 +93,10 @@ public sealed class OpenRouterSource(HttpClient http, Func<string> key, Func<boo
         _hasMeasuredSeconds = true;
         // This assumes the 16 kHz rate that Wav.Encode was given. 48000 samples is 3 s, so the
         // fallback cost is 0.00012.
-        var duration = samples.Length / 16000.0;
+        var duration = samples.Length / (double)Wav.SampleRate;
         // Provider usage is the preferred amount; without it, charge the per-second estimate.
-        var cost = Number(response_?["usage"]?["cost"]) ?? decimal.Ceiling((decimal)duration) * PricePerSecond;
-        return new Transcript(response_?["text"]?.GetValue<string>()?.Trim() ?? "",
+        var cost = Number(reply?["usage"]?["cost"]) ?? decimal.Ceiling((decimal)duration) * PricePerSecond;
+        return new Transcript(reply?["text"]?.GetValue<string>()?.Trim() ?? "",
             cost, "OpenRouter");
         static decimal? Number(JsonNode? node)
         {

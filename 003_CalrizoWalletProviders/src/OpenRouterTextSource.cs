@@ -13,16 +13,16 @@ using Calrizo.Wallet.Sources;
 namespace Calrizo.Wallet.Providers;
 
 /// <summary>
-/// <c>openrouter.ai/api</c> (OpenAI-compatible), keyed by a secret the user pasted — ADR-025
-/// (<c>open-product/recipe.md</c> §19): it does not open a door, it receives a name, so it is
-/// the <em>public</em> counterpart of <see cref="ChatGptTextSource"/>. <c>Runs=api-key</c>,
+/// <c>openrouter.ai/api</c> (OpenAI-compatible), keyed by a secret the user pasted: it does not
+/// open a door, it receives a name, so it is the <em>public</em> counterpart of the ChatGPT text
+/// source. <c>Runs=api-key</c>,
 /// <c>Paid=true</c>: it costs real money, which is why the settings dialog can never make it
 /// the default text source. The model is a free text box because the catalog is the vendor's,
 /// not ours — a closed dropdown is what <em>Model X not found</em> was; if OpenRouter deletes
-/// the open-ended box too, the answer is <em>add a provider</em>, not a local list (ADR-023,
-/// §16.2). The answer costs exactly what the return header says, and only when that words are present.
+/// the open-ended box too, the answer is <em>add a provider</em>, not a local list.
+/// The answer costs exactly what the return header says, and only when that words are present.
 ///
-/// Sim-first (rule 3). Every boundary is a seam: the HTTP client, the key, the endpoint.
+/// Sim-first. Every boundary is a seam: the HTTP client, the key, the endpoint.
 /// </summary>
 public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, IImageSource, ITextRefusal
 {
@@ -49,7 +49,7 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
         SecretRef = string.IsNullOrWhiteSpace(secretRef) ? SecretName : secretRef;
         _http = http; _key = key; _hasKey = hasKey;
         // A relative request URI is appended to the base path, so the host form cannot say
-        // https://host/api/v1/... — that would replace the configured /api root, an openai.ts F9.
+        // https://host/api/v1/... — that would replace the configured /api root.
         _baseUrl = baseUrl ?? OpenRouterAddress.Root;
     }
 
@@ -79,7 +79,7 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
     public string? StateText => State switch
     {
         SourceState.NeedsKey => "no API key added",
-        // The unrehearsed path failing must be said where the user looks — rule 2, F2.
+        // The unrehearsed path failing must be said where the user looks.
         _ => _lastError is { } err
             ? "key added · last call failed: " + err
             : "key added · paid, about " + Money.Show(EstimateCost(Typical)) + " for a short answer",
@@ -93,15 +93,15 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
 
     /// <summary>
     /// OpenRouter prices in USD per token, fractional: GPT-5.2 is 0.00000175 in, which per token
-    /// rounds to $0.0000017 — exactly the kind of figure the <c>0.000001</c> grid was built against,
-    /// and the place the student's <em>Canceled</em> showed $0. The per-token rate is the price,
+    /// rounds to $0.0000017 — exactly the kind of figure the <c>0.000001</c> grid was built against.
+    /// The per-token rate is the price,
     /// from the live catalogue when it can be fetched; only tokens or the output bound being
     /// unknown make it <see cref="FlatEstimate"/>. The wallet's ledger keeps six places
     /// (<c>Ledger.Show</c> says so), so the grid below is the ledger's grid, not flattered for it.
     /// </summary>
     /// <remarks>The model identifier is not a credential, so this does not take the consent
     /// the key has; the price includes it, and the host and the price line the consent sheet
-    /// shows the user (ADR-023).</remarks>
+    /// shows the user.</remarks>
     public async Task PrimePricesAsync(CancellationToken ct = default)
     {
         // The stamp is taken before the fetch, not after it succeeds. Concurrent callers within
@@ -115,12 +115,12 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
             // The catalogue runs to megabytes; four MB leaves room for it, so it completes and
             // the bound does its job.
-            using var r = await _http.GetAsync(new Uri(_baseUrl, ModelEndpoint),
+            using var response = await _http.GetAsync(new Uri(_baseUrl, ModelEndpoint),
                 HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
-            r.EnsureSuccessStatusCode();
+            response.EnsureSuccessStatusCode();
             // A catalogue over 4 MB, or one without a data array, leaves the known rates
             // unchanged. The stamp stays set either way.
-            var data = JsonNode.Parse(await BoundedHttp.ReadJsonAsync(r, timeout.Token, 4 * 1024 * 1024).ConfigureAwait(false))?["data"] as JsonArray;
+            var data = JsonNode.Parse(await BoundedHttp.ReadJsonAsync(response, timeout.Token, 4 * 1024 * 1024).ConfigureAwait(false))?["data"] as JsonArray;
             if (data is null) return;
             foreach (var item in data)
             {
@@ -154,7 +154,7 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
         return v.TryGetValue<string>(out var s) && decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var dec) && dec is >= 0 and <= 1 ? dec : null;
     }
 
-    /// <summary>The axis the gate cannot guess (rule 40): <c>awaiting</c> or <c>"Truth"</c> is not
+    /// <summary>The axis the gate cannot guess: <c>awaiting</c> or <c>"Truth"</c> is not
     /// a prediction at all — it is the start of the shape the learned answer has.</summary>
     public string? RefusesText => _refusesText;
     public void RefuseText(string why) => _refusesText = why;
@@ -199,9 +199,9 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
         if (request.Choices is not null && !_schemaBlocked)
         {
             // A strict, named field an OpenAI-compatible vendor refuses is declared, refused,
-            // and never asked of again — the observed 400 is not the whole set (F2/F9, ADR-029).
+            // and never asked of again — the observed 400 is not the whole set.
             body["response_format"] = ChatCompletions.ChoiceSchema(request.Choices);
-            body["provider"] = new JsonObject { ["require_parameters"] = true };   // A silently ignored schema is a cost result (F9)
+            body["provider"] = new JsonObject { ["require_parameters"] = true };   // A silently ignored schema is a cost result
         }
 
         using var msg = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseUrl, "api/v1/chat/completions"))
@@ -212,17 +212,17 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
         msg.Headers.Add("X-Title", "CALRIZO agent wallet");  // OpenRouter app attribution
         // The header already holds the key string, so the request stays authorized; blanking only
         // stops this local from carrying it further.
-        key = "";  // The key is held no longer than the header (rule 1)
+        key = "";  // The key is held no longer than the header
 
         using var response = await _http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
         // The body is read through the 4 MB bound before the status is checked, so error bodies
         // are bounded too.
-        var raw = await BoundedHttp.ReadJsonAsync(response, ct, 4 * 1024 * 1024).ConfigureAwait(false);
+        var raw = await BoundedHttp.ReadJsonAsync(response, ct, BoundedHttp.MaxJsonBytes).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
             _lastError = "HTTP " + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture);
             // A refusal of the schema fields is declared and never asked of again — every strict
-            // named field a vendor refuses, not the one the first model happened to use (F2/F9).
+            // named field a vendor refuses, not the one the first model happened to use.
             if (request.Choices is not null && !_schemaBlocked && response.StatusCode == System.Net.HttpStatusCode.BadRequest)
             {
                 // Any 400 on a request with choices sets the flag, whatever the body says. The
@@ -243,21 +243,21 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
         // A trial relay receipt is the balance-checked cost; "cost" with max_tokens is the
         // declared/catalog result, never a measured reply charge. This provider's callable
         // API key still reports "cost" as usage accounting after the call completes.
-        var header = ChatCompletions.Cost(usage);
+        var reportedCost = ChatCompletions.Cost(usage);
         // A reported cost of zero counts as no report, and the estimate is recorded instead. The
         // estimate never falls below 0.000001, so even a free model's answer records at least one
         // millionth here.
-        var cost = header is > 0 ? header.Value : estimate;
+        var cost = reportedCost is > 0 ? reportedCost.Value : estimate;
         var (tokensIn, tokensOut) = ChatCompletions.Tokens(usage);
-        var choice = ChatCompletions.First(json)?["message"];
-        var drewPicture = ChatCompletions.Drew(choice, usage);
+        var message = ChatCompletions.First(json)?["message"];
+        var drewPicture = ChatCompletions.Drew(message, usage);
         var text = request.Choices is { } allowed
-            ? ChatCompletions.ExtractChoice(choice, allowed) ?? ""
-            : Texts.CleanAnswer(ChatCompletions.Content(choice?["content"]) ?? "");
+            ? ChatCompletions.ExtractChoice(message, allowed) ?? ""
+            : Texts.CleanAnswer(ChatCompletions.Content(message?["content"]) ?? "");
         // Running out of tokens is claimed only when no picture was drawn. An empty answer to a
         // choice request is never marked settled.
         var ranOut = !drewPicture && ChatCompletions.Str(ChatCompletions.First(json)?["finish_reason"]) == "length";
-        // The vendor's text is not parsed for presentation (rule 36): a missing declared
+        // The vendor's text is not parsed for presentation: a missing declared
         // usage/cost pair is unsettled and empty content stays ambiguous.
         if (text.Length == 0) throw new TextSourceException(
             drewPicture ? DrewInstead
@@ -316,17 +316,17 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
             _lastError = "HTTP " + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture);
             throw new HttpRequestException("OpenRouter answered " + _lastError);
         }
-        var stream = await ChatStream.ReadAsync(response, onText, ct).ConfigureAwait(false);
+        var streamed = await ChatStream.ReadAsync(response, onText, ct).ConfigureAwait(false);
         _lastError = null;
 
-        var header = ChatCompletions.Cost(stream.Usage);
-        var cost = header is > 0 ? header.Value : EstimateCost(request);
-        var (tokensIn, tokensOut) = ChatCompletions.Tokens(stream.Usage);
-        var text = Texts.CleanAnswer(stream.Text);
+        var reportedCost = ChatCompletions.Cost(streamed.Usage);
+        var cost = reportedCost is > 0 ? reportedCost.Value : EstimateCost(request);
+        var (tokensIn, tokensOut) = ChatCompletions.Tokens(streamed.Usage);
+        var text = Texts.CleanAnswer(streamed.Text);
         // The stream carries no message object, so besides what the stream reader saw, usage alone
         // decides whether a picture was drawn.
-        var drewPicture = stream.Drew || ChatCompletions.Drew(null, stream.Usage);
-        var ranOut = !drewPicture && stream.Finish == "length";
+        var drewPicture = streamed.Drew || ChatCompletions.Drew(null, streamed.Usage);
+        var ranOut = !drewPicture && streamed.Finish == "length";
         if (text.Length == 0) throw new TextSourceException(
             drewPicture ? DrewInstead
             : ranOut ? _displayModel + " spent all its tokens on hidden reasoning; raise maxTokens"
@@ -390,7 +390,7 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
             // when tokens are billed, and a picture the user paid for must show what they paid.
             ["usage"] = new JsonObject { ["include"] = true },
         };
-        // The shape vendors document for nano-banana (recipe.md §19). Newer models take the
+        // The shape vendors document for nano-banana. Newer models take the
         // size in the prompt instead; a provider that rejects the shape bears the rejection as
         // a fault — never worked around here.
         if (request.Aspect is { } aspect)
@@ -446,7 +446,7 @@ public sealed class OpenRouterTextSource : ITextSource, IStreamingTextSource, II
         catch (OverflowException) { return FlatEstimate; }
     }
 
-    /// <summary>What the model is known to refuse (rule 40); empty again after a restart.</summary>
+    /// <summary>What the model is known to refuse; empty again after a restart.</summary>
     private volatile string? _refusesText;
 
     /// <summary>Set once a strict schema was refused; the choices then go as a plain instruction.</summary>

@@ -495,14 +495,14 @@ public sealed class SourceSet : IDisposable
             .Where(pair => pair.Item1 != pair.Item2)];
         foreach ((string oldId, string newId) in renames)
         {
-            SourceSetting? source = settings.Sources.FirstOrDefault(s => s.Id == oldId);
-            if (source is null || settings.Sources.Any(s => s.Id == newId && !ReferenceEquals(s, source)))
+            SourceSetting? setting = settings.Sources.FirstOrDefault(s => s.Id == oldId);
+            if (setting is null || settings.Sources.Any(s => s.Id == newId && !ReferenceEquals(s, setting)))
                 continue;
-            source.Id = newId;
-            if (!source.AddedByAgent && Uri.TryCreate(source.Endpoint, UriKind.Absolute, out Uri? uri) &&
+            setting.Id = newId;
+            if (!setting.AddedByAgent && Uri.TryCreate(setting.Endpoint, UriKind.Absolute, out Uri? uri) &&
                 (OpenAiCompatibleSource.IsLoopback(uri.Host) ||
                  uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase)))
-                source.EndpointConfirmed = true;
+                setting.EndpointConfirmed = true;
             foreach (SkillChain chain in settings.Chains)
                 foreach (ChainStop stop in chain.Stops.Where(stop => stop.SourceId == oldId))
                     stop.SourceId = newId;

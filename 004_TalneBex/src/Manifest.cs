@@ -57,7 +57,7 @@ public static class Manifest
         }
 
         var view = new JsonObjectView(manifest);
-        if (VersionProblem(view.Get("calrizo")) is { } version) Bad("version-unsupported", "/calrizo", version);
+        if (VersionProblem(view.Get("calrizo")) is { } versionProblem) Bad("version-unsupported", "/calrizo", versionProblem);
 
         var skills = view.Get("skills");
         if (!JsonValues.IsObject(skills))

@@ -353,8 +353,8 @@ public static class Gate
 
 		var grantView = new JsonObjectView(grant);
 
-		var version = Manifest.VersionProblem(grantView.Get("calrizo"));
-		if (version != null) Bad("/calrizo", version);
+		var versionProblem = Manifest.VersionProblem(grantView.Get("calrizo"));
+		if (versionProblem != null) Bad("/calrizo", versionProblem);
 
 		var skillsValue = grantView.Get("skills");
 		var skills = new HashSet<string>(StringComparer.Ordinal);

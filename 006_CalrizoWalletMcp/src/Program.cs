@@ -344,8 +344,7 @@ internal sealed class StdioMcpServer
             _wallet?.Dispose();
             try
             {
-                var wallet = await AgentPipeClient.ConnectAsync(_clientName, ct, _connectionOptions).ConfigureAwait(false);
-                _wallet = wallet;
+                _wallet = await AgentPipeClient.ConnectAsync(_clientName, ct, _connectionOptions).ConfigureAwait(false);
                 return new ConnectionAttempt(_wallet, null);
             }
             catch (AgentPipeRefusedException refusal)

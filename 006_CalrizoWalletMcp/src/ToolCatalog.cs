@@ -12,13 +12,13 @@ internal static class ToolCatalog
     /// Each call builds new nodes, because a node already attached to one array cannot be added to
     /// another.
     /// </summary>
-    public static JsonArray All() => new(JsonArrayTools());
+    public static JsonArray All() => new(Tools());
 
     /// <summary>
     /// Rebuilds the whole catalog on every lookup; the match on name is exact and case-sensitive.
     /// </summary>
     public static bool Contains(string name) =>
-        JsonArrayTools().Any(tool => tool["name"] is JsonValue value &&
+        Tools().Any(tool => tool["name"] is JsonValue value &&
             value.TryGetValue<string>(out var candidate) &&
             candidate == name);
 
@@ -26,7 +26,7 @@ internal static class ToolCatalog
     /// The tool names here are the operation names the agent sends, so renaming one changes the
     /// contract with the wallet.
     /// </summary>
-    private static JsonNode[] JsonArrayTools() =>
+    private static JsonNode[] Tools() =>
     [
         Tool("help", "Explain the CALRIZO wallet and how to manage it. Call this first when you do not know the wallet. Optional topic returns one embedded article.",
             [Prop("topic", "string", "Optional help topic. Without it, return a short overview and the topic list.")]),
@@ -140,16 +140,16 @@ internal static class ToolCatalog
     {
         // Each property keeps its schema object, which is fresh per call because Prop and
         // ArrayProp allocate a new one.
-        var property = new JsonObject();
+        var propertySchemas = new JsonObject();
         foreach (var (propertyName, propertySchema) in properties)
         {
-            property[propertyName] = propertySchema;
+            propertySchemas[propertyName] = propertySchema;
         }
 
         var schema = new JsonObject
         {
             ["type"] = "object",
-            ["properties"] = property,
+            ["properties"] = propertySchemas,
             ["additionalProperties"] = false,
         };
         // The "required" key is left out when there are none, rather than written as an empty

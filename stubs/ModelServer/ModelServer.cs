@@ -155,7 +155,7 @@ public sealed class ModelServer : IDisposable
         },
     };
 
-    private async Task ChatAsync(HttpListenerContext context, JsonObject? body, bool router)
+    private async Task ChatAsync(HttpListenerContext context, JsonObject? body, bool openRouter)
     {
         var name = Str(body?["model"]);
         if (Models.FirstOrDefault(m => m.Id == name) is not { } model)
@@ -165,7 +165,7 @@ public sealed class ModelServer : IDisposable
         }
         // What the last user message carries: its text, the samples of any audio, the number of pictures.
         var text = new StringBuilder();
-        var (samples, silent, pictures, prompt) = (-1, false, 0, 0);
+        var (samples, silent, pictures, promptChars) = (-1, false, 0, 0);
         foreach (var message in body!["messages"] as JsonArray ?? [])
         {
             var content = message?["content"];
@@ -174,7 +174,7 @@ public sealed class ModelServer : IDisposable
             foreach (var part in parts)
             {
                 var words = Str(part?["text"]) ?? "";
-                prompt += words.Length;
+                promptChars += words.Length;
                 if (Str(message?["role"]) != "user") continue;
                 text.Append(words);
                 if (Str(part?["type"]) == "image_url") pictures++;
@@ -188,9 +188,9 @@ public sealed class ModelServer : IDisposable
         var limit = (int?)body["max_tokens"] ?? (int?)body["max_completion_tokens"] ?? int.MaxValue / 4;
         var finish = answer.Length > limit * 4 ? "length" : "stop";
         if (finish == "length") answer = answer[..(limit * 4)];
-        var (tokensIn, tokensOut) = ((prompt + 3) / 4 + Math.Max(samples, 0) / 1600, (answer.Length + 3) / 4);
+        var (tokensIn, tokensOut) = ((promptChars + 3) / 4 + Math.Max(samples, 0) / 1600, (answer.Length + 3) / 4);
         var usage = new JsonObject { ["prompt_tokens"] = tokensIn, ["completion_tokens"] = tokensOut, ["total_tokens"] = tokensIn + tokensOut };
-        if (router) usage["cost"] = tokensIn * model.PromptPrice + tokensOut * model.CompletionPrice;
+        if (openRouter) usage["cost"] = tokensIn * model.PromptPrice + tokensOut * model.CompletionPrice;
         JsonArray? images = draws ? [new JsonObject { ["type"] = "image_url", ["image_url"] = new JsonObject { ["url"] = "data:image/png;base64," + Convert.ToBase64String(Png(said)) } }] : null;
         if (body["stream"] is JsonValue stream && stream.TryGetValue<bool>(out var streamed) && streamed)
         {

@@ -4,11 +4,11 @@
 // address (CALRIZO_OPENROUTER_URL) and any local source at it.
 using Calrizo.Stubs;
 
-var at = Array.IndexOf(args, "--port");
-var model = Array.IndexOf(args, "--model");
-using var server = new ModelServer(model >= 0 && model + 1 < args.Length
-        ? [.. ModelServer.DefaultModels, new StubModel(args[model + 1], 0m, 0m, ["text"], ["text"])]
+var portAt = Array.IndexOf(args, "--port");
+var modelAt = Array.IndexOf(args, "--model");
+using var server = new ModelServer(modelAt >= 0 && modelAt + 1 < args.Length
+        ? [.. ModelServer.DefaultModels, new StubModel(args[modelAt + 1], 0m, 0m, ["text"], ["text"])]
         : null)
-    .Start(at >= 0 && at + 1 < args.Length ? int.Parse(args[at + 1]) : 0);
+    .Start(portAt >= 0 && portAt + 1 < args.Length ? int.Parse(args[portAt + 1]) : 0);
 Console.WriteLine(server.Address);
 await Task.Delay(Timeout.Infinite);

@@ -89,9 +89,9 @@ public sealed class SiteEnd : IDisposable
             var welcome = new JsonObject { ["type"] = "welcome" };
             if (session != null)
             {
-                var fresh = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-                _keys[fresh] = true;
-                welcome["pairing"] = fresh;
+                var newPairingKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+                _keys[newPairingKey] = true;
+                welcome["pairing"] = newPairingKey;
             }
             await Frames.WriteAsync(stream, welcome);
             var grant = (await Frames.ReadAsync(stream))?["result"] as JsonObject;

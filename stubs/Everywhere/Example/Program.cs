@@ -71,7 +71,7 @@ async Task PlayAsync()
         for (var i = 0; i < 1000 && !hook.Running; i++) await Task.Delay(10);
         Console.WriteLine($"the program holds the hotkeys: {hook.Running}");
 
-        // E1: hold the dictation keys while the clip plays, then let go.
+        // Hold the dictation keys while the clip plays, then let go.
         window.Text = "Note: ";
         hook.Press(Ctrl);
         hook.Press(Alt);
@@ -83,7 +83,7 @@ async Task PlayAsync()
         await Until("EverywhereIndicatorText", shown => shown is not ("Listening…" or "Writing…"));
         Console.WriteLine($"dictation: window reads \"{window.Text}\"");
 
-        // E2: select, press the check's key, run the first action, copy, replace.
+        // Select, press the check's key, run the first action, copy, replace.
         clipboard.SetText("kept on the clipboard", restore: false);
         window.Text = "i has send the report. Bye.";
         window.Select("i has send the report.");

@@ -33,7 +33,7 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
         var forwards = new List<Task>();
         while (!ct.IsCancellationRequested)
         {
-            var frame = await Framing.ReadAsync(_browserIn, 8 * 1024 * 1024, ct).ConfigureAwait(false);
+            var frame = await Framing.ReadAsync(_browserIn, Framing.DefaultMaxBytes, ct).ConfigureAwait(false);
             if (frame is null) break; // extension closed the port
 
             // Frames without a readable id and type are dropped silently, with no reply.
@@ -88,9 +88,9 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
         {
             // A failed write drops the pipe and fails every pending request, not only this one.
             if (wallet is not null) Drop(wallet);
-            foreach (var pending in _pending.Keys.ToList())
-                if (_pending.TryRemove(pending, out var o))
-                    await AnswerAsync(o.Id, o.Type == "status" ? NotRunning() : Wire.Fallback(o.Type),
+            foreach (var key in _pending.Keys.ToList())
+                if (_pending.TryRemove(key, out var orphan))
+                    await AnswerAsync(orphan.Id, orphan.Type == "status" ? NotRunning() : Wire.Fallback(orphan.Type),
                         CancellationToken.None).ConfigureAwait(false);
         }
     }
@@ -126,7 +126,7 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
         {
             while (true)
             {
-                var reply = await Framing.ReadAsync(wallet, 8 * 1024 * 1024, ct).ConfigureAwait(false);
+                var reply = await Framing.ReadAsync(wallet, Framing.DefaultMaxBytes, ct).ConfigureAwait(false);
                 if (reply is null) break; // wallet hung up
                 if (!Wire.TryPeek(reply, out var id, out var type)) continue;
                 // A reply's picture frames follow it under the same id; they pass until the last
@@ -164,9 +164,9 @@ public sealed class HostRelay(Stream browserIn, Stream browserOut, IWalletConnec
         Drop(wallet);
         // Wallet is gone: everything still in flight fails fast.
         foreach (var key in _pending.Keys.ToList())
-            if (_pending.TryRemove(key, out var p))
-                await AnswerAsync(p.Id,
-                    p.Type == "status" ? NotRunning() : Wire.Fallback(p.Type),
+            if (_pending.TryRemove(key, out var orphan))
+                await AnswerAsync(orphan.Id,
+                    orphan.Type == "status" ? NotRunning() : Wire.Fallback(orphan.Type),
                     CancellationToken.None).ConfigureAwait(false);
     }
 
