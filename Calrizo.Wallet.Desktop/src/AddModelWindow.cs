@@ -195,7 +195,7 @@ internal sealed class AddModelWindow : Window
         // When none runs, FindIndex gives -1 and Math.Max falls back to the first entry.
         if (_runtime.Items.Count > 0 && _runtime.SelectedIndex < 0)
         {
-            var again = _runtimes.FindIndex(r => (r.Kind == "ollama" ? r.Endpoint.TrimEnd('/') + "/v1" : r.Endpoint) == keptEndpoint);
+            var again = _runtimes.FindIndex(r => SourceEndpoint(r) == keptEndpoint);
             _runtime.SelectedIndex = again >= 0 ? again : Math.Max(0, _runtimes.FindIndex(r => r.Running));
         }
         // The model already filled in is picked again while the runtime lists it.
@@ -500,10 +500,13 @@ internal sealed class AddModelWindow : Window
     {
         // A stopped runtime leaves the endpoint and model as they were.
         if ((_runtime.SelectedItem as ComboBoxItem)?.Tag is not RegistryRuntimeInfo runtime || !runtime.Running) return;
-        _endpoint.Text = runtime.Kind == "ollama" ? runtime.Endpoint.TrimEnd('/') + "/v1" : runtime.Endpoint;
+        _endpoint.Text = SourceEndpoint(runtime);
         if ((_runtimeModel.SelectedItem as ComboBoxItem)?.Tag is RuntimeModel m) _model.Text = m.Id;
         UpdateSuggestion(); UpdateButtons();
     }
+
+    /// <summary>The address a source of this runtime is saved with: Ollama's OpenAI surface is under /v1.</summary>
+    static string SourceEndpoint(RegistryRuntimeInfo runtime) => runtime.Kind == "ollama" ? runtime.Endpoint.TrimEnd('/') + "/v1" : runtime.Endpoint;
 
     string SelectedSkill() => (_skill.SelectedItem as ComboBoxItem)?.Tag as string ?? "text.generate";
 

@@ -150,8 +150,9 @@ internal sealed class AgentPipeClient : IDisposable
     }
 
     /// <summary>
-    /// Never throws for pipe failures. Every failure ends the connection and comes back as an error
-    /// object plus a PipeCallFailure kind, so the caller can decide whether to reconnect.
+    /// Never throws for pipe failures. Every failure comes back as an error object plus a
+    /// PipeCallFailure kind, so the caller can decide whether to reconnect; each one after the call
+    /// took its turn on the pipe also ends the connection.
     /// </summary>
     public async Task<(JsonObject Response, PipeCallFailure Failure)> CallDetailedAsync(
         string operation,
