@@ -273,8 +273,9 @@ internal sealed partial class SettingsWindow : Window
     {
         try
         {
-            _signIn = OpenRouterAuth.Start(_w.Http, OpenBrowser);
+            // Cleared first: OpenBrowser notes the address here when the browser cannot open.
             _getStartedNote = null;
+            _signIn = OpenRouterAuth.Start(_w.Http, OpenBrowser);
             Render();
             // This is not awaited. FinishSignInAsync catches every failure except running out of
             // memory, and it renders by itself.

@@ -89,6 +89,24 @@ public class DesktopJobsTests
     });
 
     [Fact]
+    public Task ASignInWhoseBrowserCannotOpenShowsTheAddressToOpen() => Run(() =>
+    {
+        var services = new WalletServices(() => { });
+        var window = new SettingsWindow(services);
+        try
+        {
+            window.Show();
+            window.Show("sources");
+            // No program here opens a browser (no xdg-open), so the card names the address instead.
+            Button(window, "GetStartedSignIn").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            Assert.Contains(Texts(window), t => t.StartsWith("Could not open the browser. Open this address yourself: http"));
+            Button(window, "GetStartedSignInCancel").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        }
+        finally { window.Close(); services.Sources.Dispose(); }
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public Task AModelTheScanFindsIsTestedAndSavedAsASource() => Run(async () =>
     {
         var endpoint = Stub.Address + "v1";
